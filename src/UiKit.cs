@@ -236,11 +236,11 @@ public class UiKit : MonoBehaviour
         {
             // Hotspot (3,2) is for a 32 px cursor and scales with texture width, e.g. a 64 px
             // texture gives (6,4).
-            Cursor.SetCursor(cursorTex, new Vector2(3f, 2f) * (cursorTex.width / 32f), CursorMode.Auto);
+            UnityEngine.Cursor.SetCursor(cursorTex, new Vector2(3f, 2f) * (cursorTex.width / 32f), CursorMode.Auto);
             return;
         }
         // Falls back to the OS default cursor when the texture is missing.
-        Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+        UnityEngine.Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
     }
 
     public static float EaseOut(float k)
@@ -1280,5 +1280,16 @@ public class UiKit : MonoBehaviour
                 Refresh();
             }
         }
+    }
+}
+
+public static class UiKitExt
+{
+    /// <summary>Selection look of a row: background and border colour (an unknown colour such as "" is clear) and corner radius.</summary>
+    public static void SetSel(this VisualElement e, string bg, string border, float radius)
+    {
+        e.style.backgroundColor = UiKit.Hex(bg);
+        e.style.borderTopColor = e.style.borderBottomColor = e.style.borderLeftColor = e.style.borderRightColor = UiKit.Hex(border);
+        e.style.borderTopLeftRadius = e.style.borderTopRightRadius = e.style.borderBottomLeftRadius = e.style.borderBottomRightRadius = radius;
     }
 }

@@ -1,0 +1,135 @@
+// The host's part: what the Unity scene and player would do for this program, and no more.
+// It builds the scene objects that the code expects to find, runs the player loop at 60 frames a
+// second, and is the program's device and screen: commands on standard input between frames.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
+
+public static class Host
+{
+    public static readonly List<GameObject> Scene = new List<GameObject>();
+    static float waitUntil;
+
+    /// <summary>Builds the scene as Unity would load it. dataPath: the folder that holds Resources.</summary>
+    public static void Boot(string dataPath = null, string persistentPath = null)
+    {
+        if (dataPath != null) EngineHost.DataPath = dataPath;
+        if (persistentPath != null) EngineHost.PersistentDataPath = persistentPath;
+        Scene.Clear();
+        Add<UiKit>("UiKit");
+        Add<KAudio>("KAudio");
+    }
+
+    static T Add<T>(string name) where T : MonoBehaviour
+    {
+        var go = new GameObject(name);
+        Scene.Add(go);
+        return go.AddComponent<T>();
+    }
+
+    /// <summary>Runs one console command; returns what it prints.</summary>
+    public static string Command(string line)
+    {
+        line = line.Trim();
+        int sp = line.IndexOf(' ');
+        string cmd = sp < 0 ? line : line.Substring(0, sp), arg = sp < 0 ? "" : line.Substring(sp + 1).Trim();
+        switch (cmd)
+        {
+            case "": return "";
+            case "click": return UiKit.ClickText(arg) ? "" : "no visible text: " + arg + "\n";
+            case "type": Keyboard.current.Type(arg); return "";
+            case "key": return Key(arg, k => Keyboard.current.Tap(k));
+            case "hold":
+            {
+                var p = arg.Split(' ');
+                float secs = p.Length > 1 ? float.Parse(p[1], CultureInfo.InvariantCulture) : 1f;
+                return Key(p[0], k => { Keyboard.current.Press(k); Later(secs, () => Keyboard.current.Release(k)); });
+            }
+            case "point": case "rpoint":
+            {
+                var p = arg.Split(' ');
+                if (p.Length < 2) return "usage: " + cmd + " x y\n";
+                float x = float.Parse(p[0], CultureInfo.InvariantCulture), y = float.Parse(p[1], CultureInfo.InvariantCulture);
+                // Console coordinates are top-left like the screen; the Input System's are bottom-left.
+                Mouse.current.Move(new Vector2(x, UnityEngine.Screen.height - y));
+                Mouse.current.Click(cmd == "point" ? 0 : 1);
+                return "";
+            }
+            case "wait": waitUntil = Time.unscaledTime + float.Parse(arg, CultureInfo.InvariantCulture); return "";
+            case "screen": return Screen();
+            case "quit": Application.Quit(); return "";
+            default: return "commands: click <text> | type <text> | key <Key> | hold <Key> [s] | point x y | rpoint x y | wait <s> | screen | quit\n";
+        }
+    }
+
+    static string Key(string name, Action<Key> act)
+    {
+        if (!Enum.TryParse(name, true, out Key k)) return "no such key: " + name + "\n";
+        act(k);
+        return "";
+    }
+
+    static readonly List<(float at, Action a)> timers = new List<(float, Action)>();
+    static void Later(float secs, Action a) => timers.Add((Time.unscaledTime + secs, a));
+
+    /// <summary>One frame of the player loop, with the host's own timers.</summary>
+    public static void Frame()
+    {
+        EngineHost.Frame();
+        for (int i = timers.Count - 1; i >= 0; i--)
+            if (Time.unscaledTime >= timers[i].at) { var a = timers[i].a; timers.RemoveAt(i); a(); }
+    }
+
+    /// <summary>The visible UI text, indented by depth, then the named objects of the scene.</summary>
+    public static string Screen()
+    {
+        var sb = new StringBuilder();
+        foreach (var panel in UIStandIn.Panels)
+        {
+            // Each panel starts with the names of its top elements (UiKit's is kroot).
+            sb.Append("panel:").AppendJoin("", panel.visualTree.Children().Where(UIStandIn.IsShown).Select(c => " " + c.name)).Append('\n');
+            Print(panel.visualTree, 1, sb);
+        }
+        sb.Append("objects:");
+        foreach (var go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None))
+            if (go.transform.parent == null && go.activeSelf) sb.Append(' ').Append(go.name);
+        return sb.Append('\n').ToString();
+    }
+
+    static void Print(VisualElement e, int depth, StringBuilder sb)
+    {
+        if (!UIStandIn.IsShown(e)) return;
+        string text = e is TextField f ? "[" + (f.isPasswordField ? new string('*', (f.value ?? "").Length) : f.value) + "]"
+            : e is TextElement t ? t.text : null;
+        if (!string.IsNullOrWhiteSpace(text)) { sb.Append(' ', depth * 2).Append(text.Replace("\n", " ")).Append('\n'); depth++; }
+        if (e is TextField) return;
+        foreach (var c in e.hierarchy.Children()) Print(c, depth, sb);
+    }
+
+    public static int Main(string[] args)
+    {
+        Boot();
+        var input = new ConcurrentQueue<string>();
+        new Thread(() => { string l; while ((l = Console.ReadLine()) != null) input.Enqueue(l); }) { IsBackground = true }.Start();
+        var clock = Stopwatch.StartNew();
+        long frame = 0;
+        while (!EngineHost.QuitRequested)
+        {
+            while (Time.unscaledTime >= waitUntil && input.TryDequeue(out var line))
+                Console.Write(Command(line));
+            Frame();
+            frame++;
+            long due = frame * 1000 / EngineHost.Fps - clock.ElapsedMilliseconds;
+            if (due > 0) Thread.Sleep((int)due);
+        }
+        return 0;
+    }
+}

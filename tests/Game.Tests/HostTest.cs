@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Each test boots the start's scene on a fresh player loop with its own user folder.</summary>
+public abstract class HostTest : IDisposable
+{
+    protected readonly string UserDir = Path.Combine(Path.GetTempPath(), "gt-" + Guid.NewGuid().ToString("N"));
+
+    protected HostTest()
+    {
+        EngineHost.Reset();
+        EngineHost.PersistentDataPath = UserDir;
+        Directory.CreateDirectory(UserDir);
+        Boot();
+        EngineHost.Frames(2);
+    }
+
+    protected virtual void Boot() => Host.Boot(AppContext.BaseDirectory, UserDir);
+
+    protected static void Until(Func<bool> done, float secs = 10f) => Assert.True(EngineHost.RunUntil(done, secs));
+
+    public virtual void Dispose()
+    {
+        EngineHost.Reset();
+        try { Directory.Delete(UserDir, true); } catch (IOException) { }
+    }
+}
