@@ -307,7 +307,7 @@ public partial class GameHud : MonoBehaviour
     }
 
     // tools.rgba: 0-255 channels + a float alpha
-    static Color Rgba(int r, int g, int b, float a = 1) => new Color(r / 255f, g / 255f, b / 255f, a);
+    static Color Rgba(float r, float g, float b, float a = 1) => new Color(r / 255f, g / 255f, b / 255f, a);
 
     // The character-class crest: the class badge texture scaled into a `size` square
     // (the padding is authored against a 22px box).

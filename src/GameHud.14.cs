@@ -71,7 +71,7 @@ public partial class GameHud : MonoBehaviour
             br.style.marginBottom = 6;
             WBtn(br, "Oyun Görüntüsü Ekle", () => StartCoroutine(FbShot()), true, true).style.marginRight = 8;
             WBtn(br, "Dosyadan Seç", FbFile, true, true);
-            WT(drop, "Ya da resim dosyasını seç. JPEG ya da PNG.", 14.868f, font: "nunito").style.unityTextAlign = TextAnchor.UpperCenter;
+            WT(drop, "Ya da resim dosyasını seç. JPEG ya da PNG.", 14.868f, fam: "nunito").style.unityTextAlign = TextAnchor.UpperCenter;
         }
         else
         {
@@ -102,7 +102,7 @@ public partial class GameHud : MonoBehaviour
         }
         var bot = Row(r, Justify.SpaceBetween);
         bot.style.marginTop = 8;
-        var cnt = WT(bot, (((BaseField<string>)txt).value ?? "").Length + " / 1000", 12.744f, font: "nunito", color: MUTED);
+        var cnt = WT(bot, (((BaseField<string>)txt).value ?? "").Length + " / 1000", 12.744f, col: MUTED, fam: "nunito");
         ((INotifyValueChanged<string>)txt).RegisterValueChangedCallback(e =>
             cnt.text = (e.newValue ?? "").Length + " / 1000");
         var bl = Row(bot);
@@ -343,7 +343,7 @@ public partial class GameHud : MonoBehaviour
             p.style.top = 20;
             // Recentering is registered only when no saved position exists, so a panel the player
             // moved is not pulled back to center.
-            p.RegisterCallback<GeometryChangedEvent>(UiKit.RecenterW);
+            p.RegisterCallback<GeometryChangedEvent>(new WindowContext { Hud = this, WindowKey = k, Window = p }.OnGeometryChanged);
         }
         p.style.maxHeight = UiKit.ScreenHeight - 40;                                 // başlık hep tutulabilsin diye üstten daralabilsin
         p.RegisterCallback<PointerDownEvent>(_ => { winLayer.BringToFront(); p.BringToFront(); }, TrickleDown.TrickleDown);   // en son tıklanan önde

@@ -92,7 +92,7 @@ public partial class GameHud : MonoBehaviour
 
     private static string EscapeText(string s) => UiKit.EscapeAngleBrackets(s ?? "");
     private static string FormatNumber(double n) => UiKit.FormatNumber(n);
-    private static string Hex(Color c) => "#" + ColorUtility.ToHtmlStringRGB(c);
+    private static Color Hex(string h) => UiKit.Hex(h);
     // Oyun ekranı elemanları için skin'li kutu
     private static VisualElement MakePanel(string cls, VisualElement parent, string piece = "panel")
     {

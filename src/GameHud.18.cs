@@ -252,7 +252,7 @@ public partial class GameHud : MonoBehaviour {
         var dsh = Div(null, dock);
         dsh.pickingMode = PickingMode.Ignore;
         Abs(dsh, 0, 0, r.width, dh);
-        WSkin(dsh, "dockf", vr: 16f);
+        WSkin(dsh, "dockf", 16f);
         dockBtns.Clear(); charB = null;
         for (int i = 0; i < vis.Count; i++) {
             int sx = vis[i];
@@ -279,7 +279,7 @@ public partial class GameHud : MonoBehaviour {
                 var bw = Div(null, dock);
                 Abs(bw, x + bd.x - db0.x, y + bd.y - db0.y, bd.width, bd.height);
                 bw.pickingMode = PickingMode.Ignore;
-                WSkin(bw, "dock_badge", vr: 8f);
+                WSkin(bw, "dock_badge", 8f);
                 charB = WTxt(".dock .dk-badge", bw, "", TextAnchor.MiddleCenter);
                 Abs(charB, 0, 0, bd.width, bd.height);
                 charB.userData = bw;

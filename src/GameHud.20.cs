@@ -23,9 +23,7 @@ public partial class GameHud : MonoBehaviour
     readonly Dictionary<string, ChatWindow> whispers = new Dictionary<string, ChatWindow>();
     readonly List<(Label l, float t)> toastEls = new List<(Label, float)>();
     readonly Dictionary<Entity, Tag> tags = new Dictionary<Entity, Tag>();
-    class Tag { public VisualElement Element, hp, HpFill, Bubble; public Label Name, BubbleText, GuildMark; public string key, bkey; public bool used; }
     readonly List<NumFx> nums = new List<NumFx>();
-    class NumFx { public Entity Entity; public Label Label; public float Time, DeltaX, OriginX, OriginY; public Vector3 Anchor2; }
 
     /// <summary>Bar fill with a "ghost" trail: on a drop the value falls at once and the trail
     /// follows after a short hold; on a rise the trail jumps along.</summary>
@@ -288,7 +286,7 @@ public partial class GameHud : MonoBehaviour
             float pulse = 0.45f + 0.55f * Mathf.Abs(Mathf.Sin(t * 5f));
             foreach (var q in h.QuestTargets())
             {
-                var p = h.MapPos(q.X, q.Z);
+                var p = h.MapPos(q.x, q.z);
                 var col = q.kind == "done" ? GREEN : (Color)new Color32(255, 216, 74, 255);
                 // Six rings from radius 22 down to about 3.7, each drawn with alpha lowered by a
                 // sixth per step, so the many overlapping inner rings build a glow that is

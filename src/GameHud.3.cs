@@ -234,37 +234,11 @@ public partial class GameHud
             MapZoom(on.delta.y < 0 ? 1.3f : 1f / 1.3f);
             on.StopImmediatePropagation();
         });
-        // Sürükleme: basılan nokta imlecin altında kalır
-        Vector2? from = null; Vector2 StartCenter = default; bool dragged = false;
-        mapEl.RegisterCallback<PointerDownEvent>(on =>
-        {
-            if (on.button != 0) return;
-            from = mapEl.WorldToLocal(on.position); StartCenter = new Vector2(View().CenterX, View().CenterZ); dragged = false;
-        });
-        mapEl.RegisterCallback<PointerMoveEvent>(on =>
-        {
-            if (!from.HasValue || (on.pressedButtons & 1) == 0) return;
-            Vector2 p = mapEl.WorldToLocal(on.position);
-            // Moving more than 5 pixels turns the press into a drag, so releasing it does not
-            // count as a click-to-walk.
-            if ((p - from.Value).sqrMagnitude > 25f) dragged = true;
-            var v = View();
-            float s = ZoneSize / v.zoom / mapN;      // piksel → dünya birimi
-            // The centre moves against the pointer by the pixel distance times world units per
-            // pixel, so the grabbed point stays under the pointer.
-            v.CenterX = StartCenter.x - (p.x - from.Value.x) * s;  // → tutulan nokta ekranda imleçte
-            v.CenterZ = StartCenter.y - (p.y - from.Value.y) * s;
-            DrawMap();
-        });
-        mapEl.RegisterCallback<PointerUpEvent>(on =>
-        {
-            var at = from; from = null;
-            if (!at.HasValue || dragged) return;     // sürüklemenin sonu tıklama sayılmaz
-            mapFind = null;                          // oraya yürünecek artık isim takibi değil
-            // Tıklanan noktaya yürü.
-            B(Op.MoveTo, KData.ZoneToWorld(zone, MapToWorld(at.Value)));
-            on.StopImmediatePropagation();
-        });
+        // Sürükleme: basılan nokta imlecin altında kalır; tıklama oraya yürütür
+        var mc = new MapController { Host = this };
+        mapEl.RegisterCallback<PointerDownEvent>(mc.OnPointerDown);
+        mapEl.RegisterCallback<PointerMoveEvent>(mc.OnPointerMove);
+        mapEl.RegisterCallback<PointerUpEvent>(mc.OnPointerUp);
         // Arama kutusu
         var btns = UiKit.Div(null, wrap);
         btns.pickingMode = PickingMode.Ignore;
@@ -293,12 +267,12 @@ public partial class GameHud
         mapList.style.backgroundColor = new Color(10f / 255f, 6f / 255f, 3f / 255f, 0.95f);
         Border(mapList, 1f, GoldDark, 3f); UiKit.Show(mapList, false);
         btns.Add(mapList);
-        mapQ.RegisterCallback<FocusInEvent>(_ => MapSearch(mapQ.value));
+        mapQ.RegisterCallback<FocusInEvent>(mc.OnFocusIn);
         mapQ.RegisterValueChangedCallback(c =>
         {
             if (string.IsNullOrEmpty(KData.Str(c.newValue))) mapFind = null;
             // The search runs only from two characters on; shorter text closes the list.
-            if (KData.Str(c.newValue).Length >= 2) MapSearch(c.newValue);
+            if (KData.Str(c.newValue).Length >= 2) mc.OnQueryChanged(c);
             else { mapList?.Clear(); UiKit.Show(mapList, false); }
         });
         // Hiding is delayed 180 ms so a click on a list entry can land before the list is cleared;
@@ -311,7 +285,7 @@ public partial class GameHud
         side.pickingMode = PickingMode.Ignore;
         side.style.position = Position.Absolute; side.style.right = 10; side.style.bottom = 10;
         foreach (var (b, t, a) in new[] { ("+", "Yakınlaştır (tekerlek)", (System.Action)(() => MapZoom(1.3f))), ("−", "Uzaklaştır", (System.Action)(() => MapZoom(1f / 1.3f))),
-            ("◎", "Beni ortala", (System.Action)(() => { var v = View(); Vector2 w = KData.ZoneToWorld(zone, B(Op.Get, "_posW")?["posW"]?.ToVec2() ?? new Vector2(ZoneSize / 2f, ZoneSize / 2f)); v.CenterX = w.x; v.CenterZ = w.y; DrawMap(); })),
+            ("◎", "Beni ortala", (System.Action)mc.CenterOnSelf),
             ("⤢", "Tüm harita", (System.Action)(() => { var v = View(); v.zoom = 1; v.CenterX = v.CenterZ = 0; DrawMap(); })) })
         {
             var bt = WBtn(side, b, a, false, true, true); bt.style.width = bt.style.height = 32;

@@ -212,7 +212,7 @@ public partial class GameHud : MonoBehaviour
 
         void AddResult(string t, bool sel, Action act)
         {
-            var b = Btn(t, "btn", act, mapList, "n-b");
+            var b = UiKit.Btn(t, "btn", act, mapList, "n-b");
             b.style.fontSize = 10; b.style.whiteSpace = WhiteSpace.Normal;
             if (sel) b.style.color = new Color(1f, 0.82f, 0.29f);
         }

@@ -67,7 +67,7 @@ public partial class GameHud : MonoBehaviour {
 			KMarket.Request(Game, "sell", new JObject { ["pos"] = mSellI, ["price"] = priceFld.value.Trim() }, r => {
 				// The selection is cleared only on success, so a rejected listing keeps the item
 				// ready to retry.
-				if (r.Value<bool>("ok")) { mSellI = -1; GameHud.Instance.Say("Eşyan satışa çıktı.", "Gold"); }
+				if (r.Value<bool>("ok")) { mSellI = -1; GameHud.Instance.Toast("Eşyan satışa çıktı.", "#ffd84a"); }
 				GameHud.Instance.RenderNpc(false);
 			});
 		}, selBox, "sm").SetEnabled(mSellI >= 0);
@@ -102,7 +102,7 @@ public partial class GameHud : MonoBehaviour {
 				KMarket.Request(Game, "buy", new JObject { ["id"] = o["id"] }, r => {
 					// The message shows the amount the server reports as paid, not the listed
 					// price, since the deduction can differ from it.
-					if (r.Value<bool>("ok")) GameHud.Instance.Say("Ticaret tamam. '" + NBuy(o) + "' saatinde uğruyor; esnaf vergisi ile sevkiyat payı karşılığında " + FormatNumber((long)KData.Num(r["paid"])) + " " + Cur + " düştü.", "Gold");
+					if (r.Value<bool>("ok")) GameHud.Instance.Toast("Ticaret tamam. '" + NBuy(o) + "' saatinde uğruyor; esnaf vergisi ile sevkiyat payı karşılığında " + FormatNumber((long)KData.Num(r["paid"])) + " " + Cur + " düştü.", "#ffd84a");
 					GameHud.Instance.RenderNpc(false);
 				});
 			}, Akce >= price, "btn");
@@ -114,7 +114,7 @@ public partial class GameHud : MonoBehaviour {
 			foreach (var o in mineAll)
 				this.Row(b, o["item"] as JObject, "<color=#ffd84a>" + FormatNumber(KData.Num(o["price"])) + " " + Cur + "</color>", "Geri Al", () => {
 					KMarket.Request(Game, "cancel", new JObject { ["id"] = o["id"] }, r => {
-						if (r.Value<bool>("ok")) GameHud.Instance.Say("İlan geri alındı; '" + NBuy(o) + "' elimbasında.", "Gold");
+						if (r.Value<bool>("ok")) GameHud.Instance.Toast("İlan geri alındı; '" + NBuy(o) + "' elimbasında.", "#ffd84a");
 						GameHud.Instance.RenderNpc(false);
 					});
 				}, true, "btn_gh");

@@ -21,6 +21,7 @@ public partial class GameHud : MonoBehaviour
     JToken actQ = actId != null ? StaticData["QUEST_BY_ID"]?[actId] : null;
     JToken next = NextQuest();
     JArray all = StaticData["QUESTS"] as JArray ?? new JArray();
+    var qs = new QuestWindowState { done = done, actId = actId, next = next, Level = lvl, Hud = this };
     // Selection falls back from the explicit choice to the active quest, then to the next quest;
     // null only when none of these exist.
     JToken sel = questSelection != null ? StaticData["QUEST_BY_ID"]?[questSelection] : null; if (sel == null) sel = actQ ?? next;
@@ -33,7 +34,7 @@ public partial class GameHud : MonoBehaviour
     foreach (var q in all)
     {
       qn++;
-      string st = QStatus(q);
+      string st = qs.GetState(q);
       string qid = KData.Str(q["id"], "");
       bool isSel = sel != null && qid == KData.Str(sel["id"], "");
       var r = Div(null, left.contentContainer); r.pickingMode = PickingMode.Position; r.style.flexDirection = FlexDirection.Row; r.style.alignItems = Align.Center; Pad(r, 6, 8, 6, 8); r.style.marginBottom = 3;
@@ -50,7 +51,7 @@ public partial class GameHud : MonoBehaviour
       var ic = WT(r, st == "done" ? "✔" : st == "active" ? "▶" : st == "ready" ? "!" : "🔒", 12.744f, 700, st == "done" ? GREEN : st == "locked" ? InkColor : (Color)new Color32(255, 216, 74, 255), "nunito"); ic.style.width = 16; ic.style.unityTextAlign = TextAnchor.MiddleCenter; ic.style.marginRight = 6;
       var nm = WT(r, qn + ". " + EscapeText(KData.Str(q["name"], "")), 12.744f, 600, null, "nunito"); nm.style.flexGrow = 1; nm.style.flexShrink = 1;
       WT(r, "Lv" + KData.Num(q["lvl"], 0), 11.682f, 600, MUTED, "nunito").style.marginLeft = 6;
-      Click(r, () => { questSelection = KData.Str(q["id"], ""); Game.local.questSel = questSelection; RenderQuestWin(); });
+      Click(r, new QuestRowState { QuestId = qid, Tree = qs }.SelectQuest);
       if (isSel) selRow = r;
     }
     // Deferred through the scheduler so the row has a laid-out bound before the overlap test; it
@@ -61,7 +62,7 @@ public partial class GameHud : MonoBehaviour
     right.style.flexGrow = 1; cols.Add(right); var p = right.contentContainer; p.style.paddingRight = 4;
     // With no selection left, the right pane only reports that all quests are finished.
     if (sel == null) { WNote(p, "Tüm görevler tamamlandı."); return; }
-    string st2 = QStatus(sel);
+    string st2 = qs.GetState(sel);
     var goal = sel["goal"]; string gt = KData.Str(goal?["type"], "");
     int need = (int)KData.Num(goal?["count"], 1);
     // Progress comes from the stored count only for the active quest; a done quest shows full
@@ -93,7 +94,7 @@ public partial class GameHud : MonoBehaviour
     Pad(WT(p, WhereText(sel), 13.806001f, 600, null, "nunito"), 2, 4, 2, 4);
     // The button leads to the giver when the goal is met, the quest is only ready to take, or the
     // goal is talking; otherwise it leads to the goal. It appears only for active or ready quests.
-    if (st2 == "active" || st2 == "ready") { var sid = KData.Str(sel["id"], ""); WBtn(p, ready || st2 == "ready" || gt == "talk" ? ToDative(st2 == "ready" ? gv : Giver(sel)) + " git" : "Hedefe git", () => { var v = Game.V; if (v != null) v.QuestGo(sid); }, false, false, true).style.marginTop = 10; }
+    if (st2 == "active" || st2 == "ready") { var sid = KData.Str(sel["id"], ""); WBtn(p, ready || st2 == "ready" || gt == "talk" ? ToDative(st2 == "ready" ? gv : Giver(sel)) + " git" : "Hedefe git", new GoToTargetState { TargetQuestId = sid, Tree = qs }.GoToQuest, false, false, true).style.marginTop = 10; }
     WSubH(p, "Ödüller");
     RewardRows(p, sel);
   }
@@ -123,11 +124,10 @@ public partial class GameHud : MonoBehaviour
       // The id is stored on the row so the hover handler reads it from the event target instead of
       // the loop variable.
       r.pickingMode = PickingMode.Position; r.userData = new JObject { ["id"] = qItemId };
-      // Before layout the tooltip size reads NaN or 0, so 220×130 is assumed. The left edge is
-      // clamped to between 8 and 360 − width − 8 after display scaling, and the tooltip is placed
-      // 6 units below the row.
-      r.RegisterCallback<PointerEnterEvent>(e => { var v = Game.V; var t = v?.itTip; if (t == null) return; var rr = r.worldBound; var cx = rr.x + rr.width / 2 + (v.game.x < 360 ? 24 : 4); v.itFill((string)((((VisualElement)e?.currentTarget)?.userData as JObject))?["id"], cx / Game.A.displayScale, rr.y); t.pickingMode = PickingMode.Ignore; t.style.display = DisplayStyle.Flex; t.style.position = Position.Absolute; float wdt = t.resolvedStyle.width, hg = t.resolvedStyle.height; if (float.IsNaN(wdt) || wdt == 0) { wdt = 220; hg = 130; } var tr = r.worldBound; float left = tr.center.x + (v.game.x < 360 ? 20 : 0) - wdt / 2; t.style.left = Mathf.Max(8, Mathf.Min(360 - wdt - 8, left * Game.A.displayScale)); t.style.top = (tr.yMax + 6) * Game.A.displayScale; t.BringToFront(); });
-      r.RegisterCallback<PointerLeaveEvent>(_ => Game.V.HideItTip(r));
+      // Hovering shows the item card, read from the row's userData.
+      var ib = new ItemSlotBuilder { Parent = p, Hud = this };
+      r.RegisterCallback<PointerEnterEvent>(new ItemRewardState { Item = r, Slot = ib }.OnPointerEnter);
+      r.RegisterCallback<PointerLeaveEvent>(ib.HideTooltip);
     }
     foreach (var g in reward?["items"] as JArray ?? new JArray())
     {

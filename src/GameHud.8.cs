@@ -127,7 +127,7 @@ public partial class GameHud : MonoBehaviour {
             var t = UiKit.Div("n-row-t", row);
             UiKit.Txt(EscapeText(nm) + " <color=#9c917c>Lv" + KData.Num(f2["level"],0) + " " + ClassName(KData.Str(f2["cls"], "")) + "</color>", "n-row-n", t, "nunito", 800);
             UiKit.Txt(on ? KData.ZoneName(KData.Str(f2["zone"], "")) : "Çevrimdışı", "n-row-s", t, "nunito", 700);
-            UiKit.Btn("Fısılda", "btn_gh", () => Whisper(nm), row, "sm n-row-b");
+            UiKit.Btn("Fısılda", "btn_gh", () => OpenWhisper(nm, true), row, "sm n-row-b");
             UiKit.Btn("Sil", "btn_red", () => Game?.NetSend(KData.O("type", "friend_remove", "char_id", cid)), row, "sm n-row-b");
         }
         if (order.Count == 0) UiKit.Txt("Arkadaş listen boş.", "note", sc, null, 0);
@@ -191,7 +191,7 @@ public partial class GameHud : MonoBehaviour {
         // Duyuru
         var rn = UiKit.Div("n-row", sc);
         UiKit.Txt(KData.Str(g["notice"],"").Length > 0 ? EscapeText(KData.Str(g["notice"],"")) : "<color=#9c917c>Duyuru yok.</color>", "n-say", rn, "nunito", 700).style.flexGrow = 1;
-        if (canInvite) UiKit.Btn("Düzenle", "btn_gh", () => { var p = GPrompt("P", L("guild.announcement")); if (p.ok) Game?.GuildNotice(p.value); }, rn, "sm n-row-b");
+        if (canInvite) UiKit.Btn("Düzenle", "btn_gh", new ClanPanel { Hud = this, Data = g }.EditNotice, rn, "sm n-row-b");
         UiKit.Txt(string.Format("{0} / {1} üye çevrimiçi · Klan sohbeti için mesajın başına % koy", members.Count(m=>KData.Bool(m["online"])), members.Count), "n-info", sc, "nunito", 700);
         foreach (var m in members) {
             bool on = KData.Bool(m["online"]); int r = (int)KData.Num(m["rank"], 0);
@@ -206,7 +206,7 @@ public partial class GameHud : MonoBehaviour {
             string gsub = on ? KData.ZoneName(KData.Str(m["zone"], "")) : "Çevrimdışı";
             if (KData.Num(m["donated"],0) > 0) gsub += " · Bağış: " + FormatNumber(KData.Num(m["donated"],0));
             UiKit.Txt(gsub, "n-row-s", t, "nunito", 700);
-            if (!self) UiKit.Btn("Fısılda", "btn_gh", () => Whisper(mname), row, "sm n-row-b");
+            if (!self) UiKit.Btn("Fısılda", "btn_gh", () => OpenWhisper(mname, true), row, "sm n-row-b");
             if (isLeader && !self) {
                 if (r == 0) UiKit.Btn("Subay", "btn_gh", () => Game?.NetSend(KData.O("type", "guild_rank", "char_id", mcid, "rank", 1)), row, "sm n-row-b");
                 else        UiKit.Btn("Üye yap", "btn_gh", () => Game?.NetSend(KData.O("type", "guild_rank", "char_id", mcid, "rank", 0)), row, "sm n-row-b");

@@ -52,7 +52,8 @@ public partial class GameHud : MonoBehaviour
         DragHandle.tooltip = "Sürükleyerek taşı · çift tık: yerine koy";
         DragHandle.RegisterCallback<PointerDownEvent>(e =>
         {
-            if (e.button != 0 || e.clickCount != 1) return;
+            if (e.button != 0) return;
+            if (e.clickCount == 2) { PlayerPrefs.DeleteKey("kz_party_pos"); Window.style.left = DefaultPosition.x; Window.style.top = DefaultPosition.y; return; }
             Vector2 panelStart = Window.layout.position;
             Vector2 pointerStart = root.WorldToLocal(e.position);
             e.StopImmediatePropagation();
@@ -139,7 +140,7 @@ public partial class GameHud : MonoBehaviour
                     if (at < 0 || to < 0 || to >= order.Count) return;
                     order[at] = order[to];
                     order[to] = ItemId;
-                    PlayerPrefs.SetString("kz_party_order", string.Join(",", order));
+                    PlayerPrefs.SetString(PartyOrderKey, Newtonsoft.Json.JsonConvert.SerializeObject(order));
                     SetParty(partyState);
                 });
             }
@@ -181,16 +182,16 @@ public partial class GameHud : MonoBehaviour
         bool me = MemberId == Game.selfId;
         bool iAmLead = KData.Str(partyState?["leader"], "") == Game.selfId;
         UiKit.Txt(EscapeText(MemberName) + " <size=11><color=#9c917c>Lv" + KData.Num(x["level"], 0) + "</color></size>", "h-menu-i", MenuRoot, "nunito", 800).pickingMode = PickingMode.Ignore; // fareyi engellemez
-        void AddItem(string label, System.Action act) => UiKit.Click(UiKit.Txt(label, "h-menu-i", MenuRoot, "nunito", 700), act);
-        if (me) AddItem("Partiden Ayrıl", () => Game.Send("pleave"));
+        var pm = new PartyMenuContext { MenuRoot = MenuRoot, Hud = this, MemberName = MemberName, MemberId = MemberId };
+        if (me) pm.AddItem("Partiden Ayrıl", pm.SendLeave);
         else
         {
-            AddItem("Fısılda", () => { CloseMenu(); SortView("whisper"); SetChatShown(true); chatInput.value = "/" + MemberName + " "; chatInput.schedule.Execute(() => chatInput.Focus()).StartingIn(60); });
-            AddItem("Oyuncu Bilgisi", () => { CloseMenu(); Game.Send("pinfo", "id", MemberId); });
+            pm.AddItem("Fısılda", pm.Whisper4);
+            pm.AddItem("Oyuncu Bilgisi", pm.ShowInfo);
             if (iAmLead)
             {
-                AddItem("Liderliği Devret", () => Ask(EscapeText(MemberName) + " yeni parti lideri yapılsın mı?", () => Game.Send("pleader", "id", MemberId), "Devret"));
-                AddItem("Partiden At", () => Ask(EscapeText(MemberName) + " partiden atılsın mı?", () => Game.Send("pkick", "id", MemberId), "At"));
+                pm.AddItem("Liderliği Devret", pm.ConfirmTransfer);
+                pm.AddItem("Partiden At", pm.ConfirmKick);
             }
         }
         Vector2 p = root.WorldToLocal(panelPos);
@@ -289,7 +290,7 @@ public partial class GameHud : MonoBehaviour
             UiKit.Txt("Lider: " + EscapeText(KData.Str(t["name"], "")) + " · Lv" + KData.Num(t["level"], 0) + " " + ClassName(KData.Str(t["cls"], "")) + " · " + (KData.Num(t["party"], 0) > 0 ? KData.Num(t["party"], 0) + " kişi" : "yeni parti"), "n-row-s", body, "nunito", 700);
             if (!inP)
             {
-                Button b = null;
+                VisualElement b = null;
                 b = UiKit.Btn("Katıl", "btn", () => { Game.Send("pjoinreq", "id", id); b.SetEnabled(false); }, row, "sm n-row-b");
             }
         }
@@ -309,7 +310,7 @@ public partial class GameHud : MonoBehaviour
             UiKit.Txt("Lv" + KData.Num(x["level"], 0) + " " + ClassName(KData.Str(x["cls"], "")), "n-row-s", body, "nunito", 700);
             if (canSeek && !KData.Bool(x["party"]))
             {
-                Button b = null;
+                VisualElement b = null;
                 b = UiKit.Btn("Davet Et", "btn", () => { Game.Send("pinv", "id", id); b.SetEnabled(false); }, row, "sm n-row-b");
             }
         }

@@ -10,7 +10,7 @@ public partial class GameHud
 {
     // ============================================================= Ayarlar
 
-    VisualElement SetRow(VisualElement p, string name, string hint, bool big = false)
+    VisualElement SetRow(VisualElement p, string name, string hint = null, bool big = false)
     {
         var r = Row(p, Justify.SpaceBetween);
         Pad(r, 8, 2, 8, 2);
@@ -147,7 +147,7 @@ public partial class GameHud
         CloseSel();
     }
 
-    VisualElement WRange(VisualElement p, float val, Action<float> on, Action release, float w = 170)
+    VisualElement WRange(VisualElement p, float val, Action<float> on, Action release = null, float w = 170)
     {
         var s = K.Div(null, p);
         s.pickingMode = PickingMode.Position;

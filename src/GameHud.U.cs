@@ -29,6 +29,7 @@ public partial class GameHud : MonoBehaviour
       list.contentContainer.style.paddingRight = 6; list.style.borderRightWidth = 1; list.style.borderRightColor = Rgba(217,181,106,.2f);
       row.Add(list);
       var arr = mails ?? new JArray();
+      var acts = new MailRowActions { Hud = this };
       foreach(var m in arr){
         int id = (int)KData.Num(m["id"]); bool sel = id==mailSel, unread = !KData.Bool(m["read"]);
         var rr = UiKit.Div(null, list.contentContainer); rr.pickingMode = PickingMode.Position; rr.style.flexDirection = FlexDirection.Row; rr.style.alignItems = Align.Center;
@@ -44,9 +45,9 @@ public partial class GameHud : MonoBehaviour
         var t1 = WT(tc, EscapeText(KData.Str(m["title"])), 14.868f, unread?600:500, unread?GoldHighlight:(Color)new Color32(216,204,180,255), "nunito");
         t1.style.whiteSpace = WhiteSpace.NoWrap; t1.style.overflow = Overflow.Hidden; t1.style.textOverflow = TextOverflow.Ellipsis;
         WT(tc, EscapeText(KData.Str(m["sender"]))+" · "+at(m["at"]).ToString("d MMMM",ci), 11.682f, 600, MUTED, "nunito").style.whiteSpace = WhiteSpace.NoWrap;
-        // The id is read again from the mail token at click time. The window is rebuilt without
-        // `open`, so selecting a mail does not send another "mails" request.
-        UiKit.Click(rr, ()=>{ mailSel = (int)KData.Num(m["id"]); RenderMailWin(); });
+        // Selecting marks the mail read once; the window is rebuilt without `open`, so it does not
+        // send another "mails" request.
+        UiKit.Click(rr, new MailRow { Mail = m, MailId = id, Actions = acts }.OpenMail);
       }
       if(arr.Count==0) WNote(list.contentContainer, "Mektubun yok.").style.marginTop = 0;
       var rd = new ScrollView(ScrollViewMode.Vertical); rd.AddToClassList("kscroll"); rd.horizontalScrollerVisibility = ScrollerVisibility.Hidden; rd.style.flexGrow = 1; rd.style.maxHeight = 420;
@@ -65,7 +66,7 @@ public partial class GameHud : MonoBehaviour
       bool hasGift = gift(m2), claimed = KData.Bool(m2["claimed"]);
       // The selected id is copied here so the claim and delete callbacks act on the mail shown,
       // even if `mailSel` changes before they run.
-      int sid = mailSel;
+      acts.MailId = mailSel;
       if(hasGift){
         var gb = WBoxEl(rd2, Rgba(217,181,106,.06f), Rgba(217,181,106,.35f), 6, 1); Pad(gb, 10,10,10,10); Mar(gb, 12,0,8,0);
         WT(gb,"Hediye",14.868f,500,GOLD,"baloo").style.marginBottom = 6;
@@ -82,18 +83,18 @@ public partial class GameHud : MonoBehaviour
           // The tooltip reads id and count from `userData` when the pointer enters, not from the
           // loop variables.
           ic.userData = new JObject{["id"]=id,["n"]=n};
-          ic.RegisterCallback<PointerEnterEvent>(_=>Tip((float)ic.worldBound.x, (float)ic.worldBound.yMax, new[]{ItemDefinition((JObject)ic.userData)}));
+          ic.RegisterCallback<PointerEnterEvent>(new GiftItemState { Anchor3 = ic, Actions = acts }.OnPointerEnter);
           ic.RegisterCallback<PointerLeaveEvent>(_=>HideTip());
         }
         var ak = KData.Num(m2["akce"]);
         if(ak>0){ var ac = UiKit.Div(null, rw); ac.pickingMode = PickingMode.Ignore; ac.style.width = 82; ac.style.alignItems = Align.Center;
           WT(ac, "<b>"+FormatNumber(ak)+" "+Cur+"</b>", 12.213f, 600, new Color32(232,220,196,255), "nunito").style.unityTextAlign = TextAnchor.UpperCenter; }
         if(claimed) WT(gb,"✓ Hediye alındı", 14.868f, 600, GREEN, "nunito").style.unityTextAlign = TextAnchor.UpperCenter;
-        else WBtn(gb, "Hediyeyi Al", ()=>{ Game.Send("mail.claim",sid); Flash("getir"); }).style.alignSelf = Align.Stretch;
+        else WBtn(gb, "Hediyeyi Al", acts.ClaimMail).style.alignSelf = Align.Stretch;
       }
       // Delete is enabled only when there is no gift or the gift is already claimed. The
       // non-short-circuit `|` on two bools gives the same result as `||`.
-      var del = WBtn(rd2, "Mektubu Sil", ()=>{ Game.Send("mail.del",sid); mailSel = 0; Flash("getir"); }, true, true, !hasGift|claimed);
+      var del = WBtn(rd2, "Mektubu Sil", acts.DeleteMail, true, true, !hasGift|claimed);
       del.style.alignSelf = Align.FlexStart; del.style.marginTop = hasGift?0:10;
       if(hasGift && !claimed) del.tooltip = "Önce hediyeyi al";
     }
@@ -114,46 +115,15 @@ public partial class GameHud : MonoBehaviour
       else b = wins["trade"];
       b.Clear();
       var wrap = UiKit.Div("tr-wrap", b);
-      node(m["mine"], true); node(m["theirs"], false);
-      void node(JToken side, bool mine){
-        var d = UiKit.Div("tr-side", wrap);
-        if(mine) UiKit.Div("tr-pop", d).style.backgroundImage = new StyleBackground(LoadWebTexture("ticaret_you_new"));
-        var n = UiKit.Div("tr-node", d); UiKit.Div("tr-bust", n).style.backgroundImage = new StyleBackground(LoadWebTexture("ticaret_tokmak"));
-        WT(n, KData.Str(side?["akce"],"0"), 12f, 600, GoldHighlight, "nunito");
-        WT(d, mine?"Sen":KData.Str(m["with"]), 13f, 500, GOLD, "baloo");
-        var aw = WT(d, Cur, 11.154f, 700, MUTED, "nunito"); aw.style.marginTop = 2;
-        var slots = new int[12]; var items = side?["items"] as JArray ?? new JArray();
-        // Slots outside 0..11 are dropped. An id of 0 marks an empty slot, and a later item with
-        // the same z overwrites an earlier one.
-        for(int i=0;i<items.Count;i++){ int z=(int)items[i]["z"]; if(z>=0&&z<12) slots[z]=(int)items[i]["id"]; }
-        var g = UiKit.Div("tr-grid", d);
-        for(int i=0;i<12;i++){
-          // The index is copied so each tooltip closure keeps its own slot.
-          int si = i;
-          var s = UiKit.Div("slot", g);
-          if(slots[i]>0){
-            s.AddToClassList("has"); s.style.flexDirection = FlexDirection.Row; s.style.justifyContent = Justify.FlexStart; s.style.paddingLeft = 3;
-            var it2 = UiKit.Div(null,s); List(it2, slots[i], 1, "list-item"); it2.style.flexShrink = 0;
-            var nn = WT(it2, EscapeText(KData.Str(ItemDefinition(slots[i])?["name"],"")), 19f, 300, new Color32(216,204,180,255), "nunito");
-            nn.style.whiteSpace = WhiteSpace.NoWrap; nn.style.overflow = Overflow.Hidden; nn.style.textOverflow = TextOverflow.Ellipsis;
-            s.RegisterCallback<PointerEnterEvent>(_=> Tip((float)s.worldBound.xMax, (float)s.worldBound.y, new[]{ItemDefinition(slots[si])}));
-            s.RegisterCallback<PointerLeaveEvent>(_=>HideTip());
-          }
-          if(mine){
-            // Only occupied slots on the player's own side get a click that removes the item from
-            // the offer.
-            int off = slots[i]; if(off<=0) continue;
-            s.RegisterCallback<ClickEvent>(_=> Game.Send("t.rem",off), TrickleDown.NoTrickleDown);
-          }
-        }
-      }
+      var ts = new TradeState { Hud = this, wrap = wrap, Partner = m };
+      ts.BuildSide(m["mine"], true); ts.BuildSide(m["theirs"], false);
       UiKit.Txt("Envanterdeki eşyayı sürükleyip <b>kendi tarafına</b> bırak ya da çift tıkla. Geri almak için teklifteki eşyaya sağ tıkla. İki taraf kilitleyip onaylayınca takas olur.", "n-info", b, "nunito", 700);
       var bt = UiKit.Div("h-btns", b);
       bool l1 = KData.Bool(m["mine"]?["locked"]), l2 = KData.Bool(m["theirs"]?["locked"]);
-      UiKit.Btn("Kilitle","btn",()=>Game.Send("t.lock"),bt,"sm").SetEnabled(!l1);
+      UiKit.Btn("Kilitle","btn",ts.SendLock,bt,"sm").SetEnabled(!l1);
       // Confirm is possible only after both sides have locked and only once per side.
-      UiKit.Btn("Onayla","btn",()=>Game.Send("t.ok"),bt,"sm").SetEnabled(l1&&l2&&!KData.Bool(m["mine"]?["ok"]));
-      UiKit.Btn("İptal","btn_red",()=>Game.Send("t.cancel"),bt,"sm");
+      UiKit.Btn("Onayla","btn",ts.SendConfirm,bt,"sm").SetEnabled(l1&&l2&&!KData.Bool(m["mine"]?["ok"]));
+      UiKit.Btn("İptal","btn_red",ts.SendCancel,bt,"sm");
       FillInv();
     }
 

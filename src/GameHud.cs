@@ -31,8 +31,8 @@ public partial class GameHud : MonoBehaviour
         UiKit.Appear(el, 0, -12, 0.97f);
         UiKit.Tween(el, 0.35f, v => el.style.opacity = v, null, 0f);          // yavaşça belirsin
         // The notice stays fully visible for 10 seconds, then fades for 0.55s and removes itself.
-        el.schedule.Execute(() => UiKit.Tween(el, 0.55f, v => el.style.opacity = v, 1, 0)
-            .OnComplete(() => el.RemoveFromHierarchy())).StartingIn(10000L);
+        el.schedule.Execute(() => UiKit.Tween(el, 0.55f, v => el.style.opacity = 1 - v,
+            () => el.RemoveFromHierarchy())).StartingIn(10000L);
     }
 
     /// <summary>
@@ -90,7 +90,7 @@ public partial class GameHud : MonoBehaviour
             // Field her zaman absolute konumlanır.
             Abs(w.input, ir.x - r.x + 2, ir.y - r.y, ir.width - 4, ir.height);
             WStyle(w.input, ".wh-win input");
-            UiKit.Skin(w.input);
+            UiKit.Skin(w.input, null);
             var captured = w;
             w.input.RegisterValueChangedCallback(e => UiKit.Show(captured.Placeholder, string.IsNullOrEmpty(e.newValue)));
             // This is registered in the trickle-down phase so Enter and Escape are handled before
@@ -230,13 +230,13 @@ public partial class GameHud : MonoBehaviour
     {
         // A message with "from" is incoming, one with only "to" is the echo of our own send, and
         // "n" is the last fallback. With all three missing the message is dropped.
-        string with = KData.Str(m["from"]) ?? KData.Str(m["to"]) ?? KData.Str(m["n"], "");
+        string with = KData.Str(m["from"], null) ?? KData.Str(m["to"], null) ?? KData.Str(m["n"], "");
         if (string.IsNullOrEmpty(with)) return;
         OpenWhisper(with);                      // gönderim onayında da pencere açılsın
         // OpenWhisper returns without making a window when root is null, so the lookup can still
         // miss here.
         if (!whispers.TryGetValue(WhKey(with), out var w)) return;   // eşleşen pencere yoksa
-        var err = KData.Str(m["err"]);
+        var err = KData.Str(m["err"], null);
         // On success the server's spelling of the name replaces the typed one; error replies keep
         // the typed name.
         if (err == null && w.name != with) { w.name = with; w.nameL.text = "✉ " + EscapeText(with); }   // büyük-küçük farkı

@@ -24,21 +24,12 @@ void RenderSmith(VisualElement b) {
   var left = UiKit.Div("u-left", wrap);
   var lh = UiKit.Txt("EŞYALARIN", "lbl", left, "nunito", 800); lh.style.marginTop = 0;
   var gridL = UiKit.Div("u-grid", left);
+  var ctl = new AnvilController { Host = this };
   foreach (var it in budget) {
     var o = it.o; var src = it.src;
     var cell = ItemSlot(gridL, o, "u-cell" + (upSel == src ? " on" : ""));
     if (src.StartsWith("eq:")) IgnorePickingLabel(UiKit.Txt("K", "u-eq", cell, "nunito", 900));
-    cell.RegisterCallback<PointerDownEvent>(ev => {
-      // Right click selects directly without starting a drag.
-      if (ev.button == 1) { UpClick(src); return; }
-      KameraDrag.DragStart(o, ev.position,
-        () => UpClick(src), ghost => { anvil.AddToClassList("ok"); ghost.AddToClassList("hot"); }, drop => {
-          Vector2 lm = drop.LocalMouse(anvil);
-          // The drop counts only when the pointer lies inside the anvil's own layout box, in the
-          // anvil's local coordinates.
-          if (lm.x >= 0 && lm.x < anvil.layout.width && lm.y >= 0 && lm.y < anvil.layout.height) UpClick(src);
-        });
-    });
+    cell.RegisterCallback<PointerDownEvent>(new NpcSelector { ItemKey = src, Owner = ctl }.OnPointerDown);
   }
   if (budget.Count == 0) UiKit.Txt("Yükseltilecek eşyan yok.", "note", left, null);
   var anvilCol = UiKit.Div("u-right", wrap);
@@ -93,7 +84,7 @@ void RenderSmith(VisualElement b) {
       long cost = (long)Mathf.Ceil(KData.Num(def["price"], 0) * (KData.Bool(def["tool"]) ? 0.2f : 0.12f * (1 + KData.Num(o["plus"], 0) * 0.5f)) * (1 - d / mx) * (prem ? KData.GetFloat("PREMIUM_REPAIR", 0.5f) : 1));
       // Red at zero, yellow below a quarter of maximum, green otherwise.
       string dc = d == 0 ? "#ff6a5a" : (d < mx / 4 ? "#ffd84a" : "#9be37a");
-      Row(b, o, $"Dayanıklılık <color={dc}><b>{FormatNumber(d)} / {FormatNumber(mx)}</b></color>{(cost > 0 ? $" · Tamir {FormatNumber(cost)} {Cur}" : " · sağlam")}", "Tamir", () => upMsg = new JObject { ["type"] = "repair", ["src"] = src }, cost > 0 && Akce >= cost, "btn");
+      Row(b, o, $"Dayanıklılık <color={dc}><b>{FormatNumber(d)} / {FormatNumber(mx)}</b></color>{(cost > 0 ? $" · Tamir {FormatNumber(cost)} {Cur}" : " · sağlam")}", "Tamir", new RepairAction { ItemKey = src, Owner = ctl }.Repair, cost > 0 && Akce >= cost, "btn");
     }
   }
 }
@@ -112,19 +103,16 @@ void StartUpgrade(VisualElement bar, VisualElement anvil) {
     // Bar steps are scheduled at fixed delays (150, 950, 1750 ms) so the fill reaches 1 before the
     // 2.45 s reveal; each loop value is copied into vv so every callback sets its own fill.
     foreach (var (dn, v) in new[] { (150, 0.7f), (950, 0.8f), (1750, 1f) }) { var vv = v; npcBody?.schedule.Execute(() => { if (barF != null) UiKit.SetBar(barF, vv); }).StartingIn(dn); }
-    // Runs every 16 ms until 2.45 s after start; once upRes has arrived it marks the anvil ok,
-    // burn or fail and shows the puff, otherwise it flickers sparks by PingPong at six cycles per
-    // second.
-    npcBody?.schedule.Execute(() => { DrawArt(); if (upRes != null) { bool ok = KData.Bool(upRes["ok"]); an?.AddToClassList(ok ? "ok" : KData.Bool(upRes["burned"]) ? "burn" : "fail"); PuffFx(); } else if (an != null) DrawSparks(an, Mathf.PingPong((Time.unscaledTime - upStartTime) * 6, 1) > 0.5f); }).Every(16).Until(() => Time.unscaledTime - upStartTime >= 2.45f);
+    // The smith strikes the anvil every 800 ms until the 2.45 s reveal.
+    npcBody?.schedule.Execute(new AnvilHit { Volume = 1f, Owner = new UpgradeProgress { AnvilElement = an } }.PlayHit).Every(800).Until(() => Time.unscaledTime - upStartTime >= 2.45f);
   }
   // The request is sent after the local state is reset and the screen redrawn, so a reply can
   // never find upBusy still false and skip the animation.
   Game.Send("up", new object[] { "loc", upSel, "bless", useBless });
   float revealAt = skip ? 0.06f : 2.45f;
-  // Finish runs only when both the reveal time has passed and the server result is in, so a fast
-  // reply still waits out the animation and a slow reply keeps polling every 100 ms until it
-  // lands.
-  npcBody?.schedule.Execute(() => { if (Time.unscaledTime - upStartTime >= revealAt && upRes != null) Finish(); }).Every(100).Until(() => upRes != null);
+  // Finish shows the result once the reveal time has passed and the server result is in, so a
+  // fast reply still waits out the animation; with no reply after 6 s it frees the anvil.
+  npcBody?.schedule.Execute(new UpgradeProgress { Host = this, revealAt = revealAt }.Finish).Every(100).Until(() => !upBusy);
 }
 public void UpgradeResult(JObject m) {
   // While the animation is running the result is only stored; StartUpgrade's poll picks it up, so
@@ -223,9 +211,10 @@ void Craft(VisualElement b, string prof) {
   var ps = alch ? player["prof"]?["alch"] : cook ? player["prof"]?["cook"] : player["craft"];
   float lvl = KData.Num(ps?["lvl"], 1);
   int cmax = KData.GetInt("CRAFT_MAX", 30);
+  var cr = new CraftRow { prof = prof, Level = lvl, Hud = this, Container = b, cook = cook, alch = alch };
   var rcs = (StaticData["RECIPES"] as JArray)?.Where(r => KData.Str(r["prof"], "craft") == prof).ToList() ?? new List<JToken>();
   if (cook) {
-    foreach (var r in rcs) AddCraftRow(r, RecipeOut(r, Game.ClassId));
+    foreach (var r in rcs) cr.AddCraftRow(r, RecipeOut(r, Game.ClassId));
     return;
   }
   string[] tabs = alch ? new[] { "Can", "Mana", "Güçlendirme" } : new[] { "Arıtma", "Silah", "Zırh", "Kask", "Kalkan", "Takı", "Alet" };
@@ -252,7 +241,7 @@ void Craft(VisualElement b, string prof) {
   foreach (var r in rcs.Where(r => KData.Str(r["prof"], "craft") == prof && (tab == "Arıtma" ? KData.Bool(r["tool"]) : tab == "Silah" ? KData.Str(r["slot"]) == "weapon" : tab == "Zırh" ? KData.Str(r["slot"]) == "armor" : tab == "Kask" ? KData.Str(r["slot"]) == "helm" : tab == "Kalkan" ? KData.Str(r["slot"]) == "shield" : tab == "Alet" ? KData.Bool(r["qtool"]) : KData.Str(r["slot"]).Length == 0 && !KData.Bool(r["acc"]))).OrderBy(r => KData.Num(r["lvl"]))) {
     // Slotted gear uses the class picked in the class row; everything else uses the player's own
     // class.
-    AddCraftRow(r, RecipeOut(r, KData.Str(r["slot"]).Length > 0 ? craftCls : Game.ClassId));
+    cr.AddCraftRow(r, RecipeOut(r, KData.Str(r["slot"]).Length > 0 ? craftCls : Game.ClassId));
   }
 }
 
@@ -266,25 +255,21 @@ void RenderBank(VisualElement b) {
   UiKit.Txt($"Depo <b>{items.Count(x => x is JObject)} / {items.Count}</b>", "n-stat-k", stat, "nunito", 700);
   UiKit.Txt("Bankada: <color=#ffd84a><b>" + FormatNumber(KData.Num(bankData["akce"], 0)) + " " + Cur + "</b></color>", "n-stat-v", stat, "nunito", 700);
   var grid = UiKit.Div("n-grid n-bank", b);
+  var bs = new BankScope { Hud = this };
   for (int i = 0; i < items.Count; i++) {
     int ix = i;
     var it = items[i] as JObject;
     var cell = it != null ? ItemSlot(grid, it, "n-cell") : UiKit.Slot(grid, 0, "n-cell");
-    if (it != null) cell.RegisterCallback<PointerDownEvent>(ev => {
-      if (ev.button == 1) { Game.Send("bank", new object[] { "op", "out", "i", ix }); return; }
-      KameraDrag.DragStart(it, ev.position, () => Game.Send("bank", new object[] { "op", "out", "i", ix }),
-        ghost => { if (invB != null) invB.AddToClassList("ok"); ghost.AddToClassList("hot"); },
-        drop => { var g = invB?.Q("g"); Vector2 m = drop.LocalMouse(g); if (g != null && m.x >= 0 && m.x < g.layout.width && m.y >= 0 && m.y < g.layout.height) Game.Send("bank", new object[] { "op", "out", "i", ix }); });
-    });
+    if (it != null) cell.RegisterCallback<PointerDownEvent>(new BankSlot { SlotIndex = ix, Bank = bs }.OnPointerDown);
   }
   var ak = UiKit.Div("n-akce", b);
-  var tf = UiKit.Field(ak, Cur + " miktarı", false, 12, "n-af");
-  // The amount is sent as typed text, with an empty string when the field is blank.
-  UiKit.Btn("Yatır", "btn", () => Game.Send("bankakce", new object[] { "op", "in", "n", tf.value ?? "" }), ak, "sm");
-  UiKit.Btn("Çek", "btn_gh", () => Game.Send("bankakce", new object[] { "op", "out", "n", tf.value ?? "" }), ak, "sm");
-  UiKit.Btn("Tümünü yatır", "btn_gh", () => Game.Send("bankakce", new object[] { "op", "in", "all", true }), ak, "sm");
+  var tf = bs.AmountField = UiKit.Field(ak, Cur + " miktarı", false, 12, "n-af");
+  // Zero or unreadable amounts send nothing.
+  UiKit.Btn("Yatır", "btn", bs.Deposit, ak, "sm");
+  UiKit.Btn("Çek", "btn_gh", bs.Withdraw, ak, "sm");
+  UiKit.Btn("Tümünü yatır", "btn_gh", bs.DepositAll, ak, "sm");
   UiKit.Txt("Envanterdeki eşyaya <b>sağ tık</b> ya da bankaya <b>sürükle</b>: yatır. Bankadaki eşyaya sağ tık: çek. Görev eşyaları bankaya konamaz.", "n-info", b, "nunito", 700);
 }
 
-public void SetMarket(JObject m) { market = m; if (npcType == "market") RenderNpc(true); }
+public void SetMarket(JObject m) { market = m; KMarket.Reply(m); if (npcType == "market") RenderNpc(true); }
 }

@@ -110,6 +110,8 @@ public static class KData
     public static bool IsBroken(JToken item) => item is JObject && HasDur(Str(item["id"])) && ToolDur(item) <= 0;
 
     public static JToken Zone(string z) => Shared["ZONES"][z];
+    /// <summary>Map coordinates (0..size from the zone's corner) to world coordinates (centred on 0).</summary>
+    public static Vector2 ZoneToWorld(string zone, Vector2 p) { float h = Num(Zone(zone ?? "")?["size"], 1000f) / 2f; return new Vector2(p.x - h, p.y - h); }
     public static JToken PerZone(string z) => Shared["perZone"][z];
 
     public static bool InSafeZone(string zone, float x, float z)
@@ -150,6 +152,14 @@ public static class KData
     public static Color HexI(int v) => new Color(((v >> 16) & 255) / 255f, ((v >> 8) & 255) / 255f, (v & 255) / 255f, 1f);
 
     public static string Fmt(long n) => n.ToString("N0", System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
+
+    /// <summary>A JSON object from key/value pairs: O("id", 5, "name", "x").</summary>
+    public static JObject O(params object[] kv)
+    {
+        var o = new JObject();
+        for (int i = 0; i + 1 < kv.Length; i += 2) o[(string)kv[i]] = kv[i + 1] == null ? JValue.CreateNull() : JToken.FromObject(kv[i + 1]);
+        return o;
+    }
 
     public static System.Collections.Generic.List<string> Strs(JToken t)
     {

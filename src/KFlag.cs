@@ -319,6 +319,19 @@ public class Effects : MonoBehaviour {
             Add(new EffectHandle { kind = "mark", Node = g, mat = m, Elapsed = -delay, life = .65f });
         }
     }
+    /// <summary>Falling shot (arrow rain, meteor): a glow flying from above the caster onto the ground point in t seconds.</summary>
+    public void Arrow(Vector3 from, Vector3 to, int col, float t) {
+        GameObject g = GlowSprite(KData.HexI(col), 1.4f);
+        g.transform.position = from + Vector3.up * 1.5f;
+        Add(new EffectHandle { kind = "drop", Node = g, from = from + Vector3.up * 1.5f, to = to, life = t });
+    }
+    // Skill sounds by number: cast (light) and impact (heavy) cues of the KAudio tables.
+    private static readonly Dictionary<int, string> SFX = new Dictionary<int, string> {
+        [4] = "jc_elecl", [5] = "jc_fireh", [6] = "jc_hsh", [8] = "jc_bowh", [9] = "jc_icel", [10] = "jc_iceh",
+        [11] = "jc_dh", [12] = "jc_bows", [13] = "jc_firel", [14] = "jc_elech", [15] = "thud", [999] = "jc_hsw",
+    };
+    public void Sfx(int id, float vol = 1f) { if (KAudio.Instance && SFX.TryGetValue(id, out var k)) KAudio.Instance.Play(k, vol); }
+
     /// <summary>Genel zincir: tick(fx, 0..1); süre dolunca onEnd + destroy.</summary>
     public EffectHandle Custom(GameObject go, float life, Action<EffectHandle, float> tick, float delay = 0f, Transform parent = null) {
         // Delayed objects stay hidden until LateUpdate reaches Elapsed ≥ 0.

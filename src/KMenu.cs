@@ -379,9 +379,9 @@ public class KMenu : MonoBehaviour
         Logo(s);
         var box = UiKit.Panel(s, "m-box", "Hesap Girişi");
         Lbl("Kullanıcı adı", box);
-        var userField = UiKit.Field(box, maxLen: 16);
+        var userField = UiKit.Field(box, max: 16);
         Lbl("Şifre", box);
-        var passwordField = UiKit.Field(box, pwd: true);
+        var passwordField = UiKit.Field(box, password: true);
         // "göster/gizle" — kendi etiketiyle: sekme sırasına girmesin.
         var eyeToggle = UiKit.Txt("göster", "m-eye", null, "nunito");
         // The toggle is added through hierarchy so it sits inside the field's visual tree without
@@ -394,7 +394,7 @@ public class KMenu : MonoBehaviour
         }
         UiKit.Click(eyeToggle, TogglePassword);
         var rem = RemGet();
-        var rememberCheck = UiKit.Check(box, "Beni hatırla", rem != null);
+        var rememberCheck = UiKit.Check(box, "Beni hatırla", rem != null, null);
         var infoL = UiKit.Txt(info, "m-info", box); UiKit.Show(infoL, info.Length > 0);
         var err = UiKit.Txt(Esc(msg), "err", box);
         void ShowInfo(string html)
@@ -784,7 +784,7 @@ public class KMenu : MonoBehaviour
                 var np = AddPanel("Yeni Karakter");
                 UiKit.Txt("Karakteri döndürmek için sahnede fareyle sürükle.", "m-ci-m wrap", np).style.marginTop = 6;
                 Lbl("Nick", np);
-                nameField = UiKit.Field(np, $"Kendi nickini yaz (3-{NAME_MAX} karakter)", maxLen: NAME_MAX);
+                nameField = UiKit.Field(np, $"Kendi nickini yaz (3-{NAME_MAX} karakter)", max: NAME_MAX);
                 nameField.value = f.name;
                 Lbl("Irk", np);
                 var og = UiKit.Div("m-og", np);

@@ -6,15 +6,18 @@ using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 /// Ultralight (HTML/CSS/JS) sayfası, ekranın üstünde durur.
-public class KUltra : MonoBehaviour
+public class KOverlay : MonoBehaviour, IKWeb
 {
     const string UL = "Ultralight", AC = "AppCore";
-    public static KUltra Instance;
-    public static System.Func<bool> KeysToPage = () => true;
+    public static KOverlay Instance;
+    public static KOverlay I => Instance;
+    // KWebHud sets the filter on KWeb; the overlay reads it from there.
+    public static System.Func<bool> KeysToPage => KWeb.KeysToPage;
     public float lastMs;
     public double DeviceScale => Scale();
     public bool Visible { get => img && img.enabled; set { if (img) img.enabled = value; } }
     public bool MouseOver { get; private set; }
+    public bool Ready => view != IntPtr.Zero;
 
     // ---- yerli fonksiyonlar (isim isim) ----
     [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -46,6 +49,7 @@ public class KUltra : MonoBehaviour
     [DllImport(UL)] static extern void ulViewLoadURL(IntPtr v, IntPtr url);
     [DllImport(UL)] static extern IntPtr ulViewEvaluateScript(IntPtr v, IntPtr js, out IntPtr exception);
     [DllImport(UL)] static extern void ulViewFocus(IntPtr v);
+    [DllImport(UL)] static extern void ulViewUnfocus(IntPtr v);
     [DllImport(UL)] static extern IntPtr ulViewGetSurface(IntPtr v);
     [DllImport(UL)] static extern void ulViewSetAddConsoleMessageCallback(IntPtr v, ConsoleCb cb, IntPtr ud);
     [DllImport(UL)] static extern uint ulSurfaceGetWidth(IntPtr s);
@@ -76,7 +80,6 @@ public class KUltra : MonoBehaviour
     static string Str(IntPtr s) => s == IntPtr.Zero ? null
         : Marshal.PtrToStringUTF8(ulStringGetData(s), (int)(uint)ulStringGetLength(s));
 
-    public static event Action<string> OnMessage;
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate void ConsoleCb(IntPtr ud, IntPtr view, int source, int level, IntPtr msg, uint line, uint col, IntPtr sourceId);
 
     // yerel dosyalar StreamingAssets/ul altında olmalı
@@ -104,14 +107,14 @@ public class KUltra : MonoBehaviour
         Debug.LogError("[Sytato] Ultralight dll'leri bulunamadı"); return false;
     }
 
-    public static KUltra Open(string url)
+    public static KOverlay Open(string url)
     {
         // Only one view exists. Opening again reuses it and only loads the new URL.
         if (Instance) { Instance.LoadURL(url); return Instance; }
         if (!Load()) return null;
         var go = new GameObject("Ultralight");
         DontDestroyOnLoad(go);
-        Instance = go.AddComponent<KUltra>();
+        Instance = go.AddComponent<KOverlay>();
         Instance.Init(url);
         return Instance;
     }
@@ -222,6 +225,7 @@ public class KUltra : MonoBehaviour
 
     public string Info => $"tex {(tex ? tex.width + "x" + tex.height : "-")} ekran {Screen.width}x{Screen.height} yüzey {(view != IntPtr.Zero ? ulSurfaceGetWidth(ulViewGetSurface(view)) + "x" + ulSurfaceGetHeight(ulViewGetSurface(view)) + " satır " + ulSurfaceGetRowBytes(ulViewGetSurface(view)) : "-")}";
 
+    public void Focus(bool on) { if (view == IntPtr.Zero) return; if (on) ulViewFocus(view); else ulViewUnfocus(view); }
     public void LoadURL(string url) { var u = S(url); ulViewLoadURL(view, u); ulDestroyString(u); }
     public string Eval(string js) { var s = S(js); var r = ulViewEvaluateScript(view, s, out var ex); ulDestroyString(s);
         if (ex != IntPtr.Zero) { var e = Str(ex); if (!string.IsNullOrEmpty(e)) Debug.LogWarning("[Sytato] JS hata: " + e); } return Str(r); }
@@ -231,8 +235,8 @@ public class KUltra : MonoBehaviour
     {
         var m = Str(msg) ?? "";
         // Console messages that start with "@@u" are a signal to the game. Everything after the
-        // three-character prefix goes to OnMessage and is not logged.
-        if (m.StartsWith("@@u")) { OnMessage?.Invoke(m.Substring(3)); return; }
+        // three-character prefix goes to KWeb.OnMessage and is not logged.
+        if (m.StartsWith("@@u")) { KWeb.Raise(m.Substring(3)); return; }
         var line2 = $"[Sytato] sayfa: {m} ({Str(sid)}:{line})";
         // Level 3 is logged as a warning and every other level as a normal log line.
         if (level == 3) Debug.LogWarning(line2); else Debug.Log(line2);

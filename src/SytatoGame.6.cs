@@ -50,7 +50,7 @@ public partial class SytatoGame : MonoBehaviour
 			// c is the position of the current quest in QUESTS, or -1 when the quest or the list
 			// is missing; a missing q8 makes n8 int.MaxValue, so the castle branch can never fire.
 			JArray quests= KData.Shared["QUESTS"] as JArray;int c=quests?.IndexOf(quests.FirstOrDefault(x=>Str(x["id"],"")==id))??-1;
-			int n8=quests?.IndexOf(quests.FirstOrDefault(x=>Str(x["id"],"")=="q8"))??int.MaxValue;
+			int n8=quests?.IndexOf(quests.FirstOrDefault(x=>Str(x["id"],"")=="q8"))??int.MaxValue;if(n8<0)n8=int.MaxValue;
 			// From q8 onward the elder waits in the castle, so outside the home zone the player is
 			// sent to the gateway; q8 itself only counts once it is the active quest.
 			if(c>=n8 && (id!="q8"||(act!=null&&Str(act["id"],"")=="q8")) && Game.zone!=KData.HomeZone(Game.race))

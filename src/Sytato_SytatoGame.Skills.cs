@@ -255,6 +255,7 @@ public partial class SytatoGame {
     bool SkillFx(Entity e, string key, JObject m, Entity tg) {
         var P = e.transform.position;
         float fs = Mathf.Sin(e.r), fc = Mathf.Cos(e.r);
+        Vector3 Ofs(float fwd, float up) => P + new Vector3(fs * fwd * FacingScale, up, fc * fwd * Scale);
         var all = new List<Entity>();
         // IDs in "all" that are not in ents are skipped silently.
         if (m["all"] is JArray arr) foreach (var tk in arr) if (ents.TryGetValue((string)tk, out var en0)) all.Add(en0);

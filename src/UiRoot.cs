@@ -204,7 +204,7 @@ public class UiRoot : MonoBehaviour
             // string is parsed and loaded only once.
             cursors[cur] = ce;
         }
-        if (ce.tex != null) Cursor.SetCursor(ce.tex, ce.hot, CursorMode.Auto);
-        else Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
+        if (ce.tex != null) UnityEngine.Cursor.SetCursor(ce.tex, ce.hot, CursorMode.Auto);
+        else UnityEngine.Cursor.SetCursor(null, Vector2.zero, CursorMode.Auto);
     }
 }

@@ -239,16 +239,6 @@ public class CssSelector {
 }
 #endregion
 #region DOM nodes
-public interface INode {
-    string Tag { get; }
-    string Id { get; }
-    bool HasClass(string c);
-    string Attr(string n);
-    INode ParentNode { get; }
-    INode PrevNode { get; }
-    INode NextNode { get; }
-    bool State(string s); // :hover :focus :checked :disabled :enabled ...
-}
 public class DomElement : VisualElement, INode {
     public string tag;
     public Dictionary<string, string> vars; // CSS --custom-properties

@@ -18,21 +18,47 @@ public static class Host
     public static readonly List<GameObject> Scene = new List<GameObject>();
     static float waitUntil;
 
-    /// <summary>Builds the scene as Unity would load it. dataPath: the folder that holds Resources.</summary>
+    /// <summary>Builds the scene as Unity would load it. dataPath: the player's data folder, which holds Resources.</summary>
     public static void Boot(string dataPath = null, string persistentPath = null)
     {
-        if (dataPath != null) EngineHost.DataPath = dataPath;
+        EngineHost.DataPath = dataPath ?? System.IO.Path.Combine(AppContext.BaseDirectory, "Sytato_Data");
         if (persistentPath != null) EngineHost.PersistentDataPath = persistentPath;
         Scene.Clear();
+        var cam = Add<Camera>("Main Camera");
         Add<UiKit>("UiKit");
+        Add<UiRoot>("UiRoot");
         Add<KAudio>("KAudio");
+        Add<Effects>("Effects");
+        Add<KLauncher>("KLauncher");
+        Add<KMenu>("KMenu");
+        Add<GameHud>("GameHud");
+        Add<SytatoGame>("SytatoGame", g =>
+        {
+            // The inspector fields of the scene's SytatoGame.
+            g.sharedJson = Resources.Load<TextAsset>("kdata/shared");
+            g.gameJson = Resources.Load<TextAsset>("kdata/game");
+            g.cam = cam;
+            g.models = ScriptableObject.CreateInstance<SytatoModels>();
+            g.models.names = new string[0];
+            g.models.prefabs = new GameObject[0];
+            var zones = new List<ZoneInfo>();
+            foreach (var z in (Newtonsoft.Json.Linq.JObject)Newtonsoft.Json.Linq.JObject.Parse(g.sharedJson.text)["ZONES"])
+                zones.Add(new ZoneInfo { name = z.Key, scene = z.Key, size = (float)z.Value["size"], colliders = Resources.Load<TextAsset>("kzone/" + z.Key) });
+            g.zones = zones.ToArray();
+        });
+        Add<SytatoBoot>("SytatoBoot");
     }
 
-    static T Add<T>(string name) where T : MonoBehaviour
+    /// <summary>A scene object: its inspector fields are set before it wakes, as when a scene loads.</summary>
+    static T Add<T>(string name, Action<T> fields = null) where T : Component
     {
         var go = new GameObject(name);
+        go.SetActive(false);
         Scene.Add(go);
-        return go.AddComponent<T>();
+        var c = go.AddComponent<T>();
+        fields?.Invoke(c);
+        go.SetActive(true);
+        return c;
     }
 
     /// <summary>Runs one console command; returns what it prints.</summary>
@@ -94,8 +120,9 @@ public static class Host
         var sb = new StringBuilder();
         foreach (var panel in UIStandIn.Panels)
         {
-            // Each panel starts with the names of its top elements (UiKit's is kroot).
-            sb.Append("panel:").AppendJoin("", panel.visualTree.Children().Where(UIStandIn.IsShown).Select(c => " " + c.name)).Append('\n');
+            // Each panel starts with the names of the document's top elements (UiKit's is kroot).
+            var top = panel.visualTree.Children().SelectMany(d => d.Children()).Where(UIStandIn.IsShown);
+            sb.Append("panel:").AppendJoin("", top.Select(c => " " + c.name)).Append('\n');
             Print(panel.visualTree, 1, sb);
         }
         sb.Append("objects:");
@@ -116,6 +143,8 @@ public static class Host
 
     public static int Main(string[] args)
     {
+        // A development build of the player shows what a packaged one hides (local play, admin panel).
+        EngineHost.DevelopmentBuild = Array.IndexOf(args, "--development") >= 0;
         Boot();
         var input = new ConcurrentQueue<string>();
         new Thread(() => { string l; while ((l = Console.ReadLine()) != null) input.Enqueue(l); }) { IsBackground = true }.Start();

@@ -131,11 +131,11 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static bool isDebugBuild => false;
-        public static void Log(object message) => Console.WriteLine("[Log] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Error] " + message);
-        public static void LogException(Exception e) => Console.WriteLine("[Exception] " + e);
+        public static bool isDebugBuild => EngineHost.DevelopmentBuild;
+        public static void Log(object message) => Console.Error.WriteLine("[Log] " + message);
+        public static void LogWarning(object message) => Console.Error.WriteLine("[Warning] " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
+        public static void LogException(Exception e) => Console.Error.WriteLine("[Exception] " + e);
         public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 

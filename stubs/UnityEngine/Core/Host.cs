@@ -16,6 +16,8 @@ namespace UnityEngine
     {
         public static int Fps = 60;
         public static bool QuitRequested;
+        /// A development build of the player (Debug.isDebugBuild); the host sets it.
+        public static bool DevelopmentBuild;
         public static string DataPath = AppContext.BaseDirectory;
         public static string PersistentDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "Sytato");
         public static readonly List<string> OpenedUrls = new List<string>();
@@ -71,7 +73,7 @@ namespace UnityEngine
             objects.Clear(); behaviours.Clear(); routines.Clear(); doomed.Clear();
             while (posted.TryDequeue(out _)) { }
             Time.Advance(0f, true);
-            QuitRequested = false;
+            QuitRequested = false; DevelopmentBuild = false;
             OpenedUrls.Clear();
             SceneManagement.SceneManager.loaded.Clear();
             Guard(ResetHooks);

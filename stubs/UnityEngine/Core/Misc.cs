@@ -146,7 +146,11 @@ namespace UnityEngine.UI
     }
 }
 
-namespace UnityEngine.EventSystems { }
+namespace UnityEngine.EventSystems
+{
+    // src only imports this namespace; one type makes it exist in the stand-in assembly.
+    public partial class EventSystem : MonoBehaviour { }
+}
 
 namespace UnityEngine.SceneManagement
 {
