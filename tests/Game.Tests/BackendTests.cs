@@ -10,62 +10,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>SytatoApi and SytatoSocket against the stand-in server, started on a free port per test.</summary>
-public class BackendTests : HostTest
+public class BackendTests : ServerTest
 {
-    readonly StandInServer server = new StandInServer { Build = "b7", Log = TextWriter.Null };
-    readonly string oldBase = SytatoApi.Base, oldToken = SytatoApi.Token;
-
-    public BackendTests()
-    {
-        server.Start(0, Path.Combine(AppContext.BaseDirectory, "Resources/kdata/shared.json"), null);
-        SytatoApi.Base = "http://127.0.0.1:" + server.Port;
-        SytatoApi.Token = null;
-    }
-
-    public override void Dispose()
-    {
-        server.Stop();
-        (SytatoApi.Base, SytatoApi.Token) = (oldBase, oldToken);
-        base.Dispose();
-    }
-
-    static void Run(IEnumerator co)
-    {
-        bool done = false;
-        UiKit.Instance.StartCoroutine(Then(co, () => done = true));
-        Until(() => done);
-    }
-    static IEnumerator Then(IEnumerator co, Action a) { yield return co; a(); }
-
-    static (long, JToken) Fetch(string method, string path, JToken body = null)
-    {
-        (long, JToken) got = default;
-        Run(SytatoApi.Fetch(method, path, body, (c, j) => got = (c, j)));
-        return got;
-    }
-
-    static (JToken ok, string err) Call(string method, string path, JToken body = null)
-    {
-        (JToken, string) got = default;
-        Run(SytatoApi.Call(method, path, body, j => got = (j, null), e => got = (null, e)));
-        return got;
-    }
-
-    static void Login(string user)
-    {
-        string err = null;
-        Run(SytatoApi.Login(user, "pw", () => { }, e => err = e));
-        Assert.Null(err);
-        Assert.NotNull(SytatoApi.Token);
-    }
-
-    static int CreateChar(string name)
-    {
-        var (ok, err) = Call("POST", "/api/characters", new JObject
-            { ["name"] = name, ["cls"] = "warrior", ["race"] = 0, ["gender"] = "m", ["face"] = 1, ["hair"] = 1, ["server"] = 1 });
-        Assert.Null(err);
-        return (int)ok["id"];
-    }
+    public BackendTests() : base("b7") { }
 
     static string BuildId()
     {
