@@ -184,7 +184,7 @@ public partial class GameHud : MonoBehaviour {
             var df = UiKit.Field(ad, "Savaş Puanın: " + FormatNumber(KData.Num(player?["pvp"],0)), false, 9, "n-af");
             // Input that does not parse reads as 0, and negative amounts are raised to 0 before
             // sending.
-            UiKit.Btn("Bağışla", "btn", () => { Game?.GuildDonate((int)Mathf.Max(0f, KData.Num(df.value, 0))); df.value = ""; }, ad, "sm").SetEnabled(KData.Num(player?["pvp"],0) >= 1);
+            UiKit.Btn("Bağışla", "btn", () => { int.TryParse(df.value, out int dn); Game?.GuildDonate(Mathf.Max(0, dn)); df.value = ""; }, ad, "sm").SetEnabled(KData.Num(player?["pvp"],0) >= 1);
             UiKit.Txt("Üyeler Savaş Puanı bağışlayarak klanı yükseltir. Bağış haftalık sıralama puanını düşürmez.", "n-row-s", pr, "nunito", 700);
         }
 

@@ -52,7 +52,8 @@ public partial class GameHud : MonoBehaviour
         DragHandle.tooltip = "Sürükleyerek taşı · çift tık: yerine koy";
         DragHandle.RegisterCallback<PointerDownEvent>(e =>
         {
-            if (e.button != 0) return;
+            // A press on the close button must not start a drag: the capture would swallow its click.
+            if (e.button != 0 || e.target == CloseButton) return;
             if (e.clickCount == 2) { PlayerPrefs.DeleteKey("kz_party_pos"); Window.style.left = DefaultPosition.x; Window.style.top = DefaultPosition.y; return; }
             Vector2 panelStart = Window.layout.position;
             Vector2 pointerStart = root.WorldToLocal(e.position);

@@ -208,9 +208,9 @@ public partial class GameHud : MonoBehaviour
             glow.style.unitySliceBottom = Mathf.RoundToInt((tp.w + 4) * 2);
             glow.style.unitySliceScale = 0.5f;
             glow.style.opacity = 0;
-            // Index 1 is assumed to place the glow right after the first child of the tab, so the
-            // label added after it is drawn on top.
-            t.hierarchy.Insert(1, glow);
+            // The glow goes right after the tab's skin (its first child; none when the skin art is
+            // missing), so the label added after it is drawn on top.
+            t.hierarchy.Insert(Mathf.Min(1, t.hierarchy.childCount), glow);
             var lb = WTxt(".wh-tab", t, "✉ " + EscapeText(w.name), TextAnchor.MiddleCenter); lb.style.position = Position.Relative;
             // sekme yüksekliği görselden
             var tr = GetWebElementRect("wh_tab"); t.style.height = tr.height;

@@ -49,8 +49,8 @@ public class KAvatar : MonoBehaviour
         Bone("handslot.r", hips, new Vector3(-.42f, 0, .1f)); Bone("handslot.l", hips, new Vector3(.42f, 0, .1f));
         a.bodyCol = KData.KingdomColor(race);
         a.body = Part("govde", hips, Vector3.zero, new Vector3(.6f, 1.1f, .35f), a.bodyCol);
-        Part("yuz" + l.face, head, Vector3.zero, Vector3.one * .36f, KData.Hex(KData.Str(lk?["skins"]?[l.skin]?["c"], "#e0b090")));
-        var hc = KData.Hex(KData.Str(lk?["hairColors"]?[l.HairColor]?["c"], "#3a2a1a"));
+        Part("yuz" + l.face, head, Vector3.zero, Vector3.one * .36f, KData.Hex(KData.Str(lk?["skins"]?[l.skin], "#e0b090")));
+        var hc = KData.Hex(KData.Str(lk?["hairColors"]?[l.HairColor], "#3a2a1a"));
         a.hairPart = Part("sac" + l.hair, head, new Vector3(0, .2f, 0), new Vector3(.4f, .12f, .4f), hc);
         a.HeadParts = 2;
         if (l.beard > 0) { Part("sakal" + l.beard, head, new Vector3(0, -.14f, .16f), new Vector3(.3f, .12f, .08f), hc); a.HeadParts++; }

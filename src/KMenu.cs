@@ -774,7 +774,7 @@ public class KMenu : MonoBehaviour
                 UiKit.Btn("Vazgeç", "btn_gh", () => { editing = null; Rebuild(); }, er);
                 UiKit.Div("m-gap", er);
                 UiKit.Btn("Kaydet", "btn", () => StartCoroutine(
-                    Api($"/characters/{cur["id"]}/look", new JObject { ["face"] = f.face },
+                    Api($"/characters/{cur["id"]}/look", new JObject { ["face"] = f.face, ["hair"] = f.hair },
                         ReloadCharacters,
                         (m, _d) => { editMsg = m; Rebuild("look"); })),
                     er).style.flexGrow = 2;

@@ -183,7 +183,8 @@ public static class KStyle
     {
         bool custom = prop.StartsWith("--");
         var m = custom ? (e.vars ??= new Dictionary<string, string>()) : (e.inline ??= new Dictionary<string, string>());
-        if (string.IsNullOrEmpty(val)) m.Remove(prop); else m[prop] = val;
+        // Recorded in own too, so a restyle before the next tick still resets it.
+        if (string.IsNullOrEmpty(val)) { m.Remove(prop); e.Style.own.Remove(prop); } else m[prop] = e.Style.own[prop] = val;
         if (custom) { DirtyTree(e); return; }
         Apply(e, prop, string.IsNullOrEmpty(val) ? null : ResolveVars(e, val));
         dirty.Add(e);

@@ -92,7 +92,9 @@ public static class Host
             case "wait": waitUntil = Time.unscaledTime + float.Parse(arg, CultureInfo.InvariantCulture); return "";
             case "screen": return Screen();
             case "quit": Application.Quit(); return "";
-            default: return "commands: click <text> | type <text> | key <Key> | hold <Key> [s] | point x y | rpoint x y | wait <s> | screen | quit\n";
+            // The page side of the web HUD: a line on the browser view's console ("@@u{...}" is a message to the game).
+            case "page": if (!KChrome.I) return "no page view\n"; KChrome.I.view.Client.Console(arg); return "";
+            default: return "commands: click <text> | type <text> | key <Key> | hold <Key> [s] | point x y | rpoint x y | wait <s> | page <console line> | screen | quit\n";
         }
     }
 

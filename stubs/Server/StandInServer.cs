@@ -27,11 +27,12 @@ public partial class StandInServer
     readonly object gate = new object();         // guards every state field below
     readonly Dictionary<string, string> passwords = new Dictionary<string, string>();   // account -> password
     readonly Dictionary<string, string> tokens = new Dictionary<string, string>();      // token -> account
+    readonly Dictionary<string, string> unverified = new Dictionary<string, string>();  // account -> mail address, until its mail is sent
     readonly List<JObject> chars = new List<JObject>();      // every character, with its "owner" account
     readonly Dictionary<string, byte[]> images = new Dictionary<string, byte[]>();
     int nextChar = 1;
 
-    class Err : Exception { public int Code; public Err(int code, string m) : base(m) { Code = code; } }
+    class Err : Exception { public int Code; public bool Verify; public Err(int code, string m) : base(m) { Code = code; } }
 
     /// <summary>Starts listening on 127.0.0.1:port (0 picks a free port); returns once it listens.</summary>
     public void Start(int port, string dataPath, string filesDir, bool pipe = false)
@@ -85,7 +86,7 @@ public partial class StandInServer
             else if (body is string html) Send(c, 200, Encoding.UTF8.GetBytes(html), "text/html; charset=utf-8");
             else Json(c, 200, (JToken)body);
         }
-        catch (Err e) { code = e.Code; Json(c, code, new JObject { ["error"] = e.Message }); }
+        catch (Err e) { code = e.Code; var j = new JObject { ["error"] = e.Message }; if (e.Verify) j["needVerify"] = true; Json(c, code, j); }
         catch (Exception e) { code = 400; Print("  bad request: " + e.Message); Json(c, code, new JObject { ["error"] = "Geçersiz istek." }); }
         Print($"HTTP {m} {q.Url.PathAndQuery} -> {code}");
     }
@@ -161,7 +162,10 @@ public partial class StandInServer
             return h.StartsWith("Bearer ") && tokens.TryGetValue(h.Substring(7), out var acc) ? acc : throw new Err(401, "Oturum geçersiz, tekrar giriş yap.");
     }
 
-    // login: the first login of a name registers it; resend: every account here counts as verified
+    /// <summary>An account registered on the web site: unverified until its confirmation mail is sent (the mail's link counts as followed).</summary>
+    public void Register(string user, string pw, string mail) { lock (gate) { passwords[user] = pw; unverified[user] = mail; } }
+
+    // login: the first login of a name registers it, verified; resend: sends the mail of an unverified account
     JObject Login(JObject b, bool resend)
     {
         string u = ((string)Need(b, "username")).Trim(), pw = (string)Need(b, "password");
@@ -173,6 +177,12 @@ public partial class StandInServer
                 passwords[u] = known = pw;
             }
             if (known != pw) throw new Err(401, "Kullanıcı adı ya da şifre hatalı.");
+            if (unverified.TryGetValue(u, out var mail))
+            {
+                if (!resend) throw new Err(403, "Hesabın onaylanmamış, e-postandaki bağlantıyla onayla.") { Verify = true };
+                unverified.Remove(u);
+                return new JObject { ["email"] = mail };
+            }
             if (resend) return new JObject { ["already"] = true };
             string t = Guid.NewGuid().ToString("N");
             tokens[t] = u;
@@ -191,6 +201,9 @@ public partial class StandInServer
         };
         if (name.Length < 3 || name.Length > max) throw new Err(400, $"İsim 3-{max} karakter olmalı.");
         if (data["CLASSES"] is JObject cl && cl[cls] == null) throw new Err(400, "Geçersiz sınıf.");
+        // A new character holds its class's starting weapon: the first ITEMS weapon whose users name the class.
+        var w = (data["ITEMS"] as JObject)?.Properties().FirstOrDefault(p => (string)p.Value["slot"] == "weapon" && p.Value["users"] is JArray u && u.Any(x => (string)x == cls));
+        if (w != null) c["items"] = new JObject { ["eq"] = new JObject { ["weapon"] = new JObject { ["id"] = w.Name, ["plus"] = 0 } } }.ToString(Formatting.None);
         lock (gate)
         {
             if (chars.Any(x => string.Equals((string)x["name"], name, StringComparison.OrdinalIgnoreCase))) throw new Err(400, "Bu isim alınmış.");

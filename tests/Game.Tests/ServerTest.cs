@@ -96,7 +96,8 @@ public abstract class WorldTest : ServerTest
     protected void Inbound(JObject m)
     {
         Assert.True(server.Broadcast(m.ToString(Newtonsoft.Json.Formatting.None)));
-        EngineHost.Frames(3);
+        // The line crosses the socket on other threads; the game's time stands still meanwhile.
+        System.Threading.Thread.Sleep(100);
         Until(() => G.sock == null || G.sock.Inbox.IsEmpty);
         EngineHost.Frames(2);
     }

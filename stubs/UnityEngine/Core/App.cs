@@ -144,7 +144,7 @@ namespace UnityEngine
         public static int processorCount => Environment.ProcessorCount;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static string graphicsDeviceName => "Stand-in";
-        public static bool supportsAsyncGPUReadback => false;
+        public static bool supportsAsyncGPUReadback => true;
     }
 
     public static partial class Cursor

@@ -297,15 +297,21 @@ namespace UnityEngine.Rendering
     public enum IndexFormat { UInt16, UInt32 }
     public enum ShadowCastingMode { Off, On }
 
-    // No GPU: requests are never carried out (SystemInfo.supportsAsyncGPUReadback is false).
+    // No GPU: a request completes at once with the texture's RGBA32 bytes, blank since nothing is drawn.
     public partial struct AsyncGPUReadbackRequest
     {
-        public bool hasError => true;
-        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct => new Unity.Collections.NativeArray<T>(new T[0]);
+        internal byte[] data;
+        public bool hasError => data == null;
+        public Unity.Collections.NativeArray<T> GetData<T>(int layer = 0) where T : struct => new Unity.Collections.NativeArray<T>((T[])(object)data);
     }
     public static partial class AsyncGPUReadback
     {
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => new AsyncGPUReadbackRequest();
+        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null)
+        {
+            var rq = new AsyncGPUReadbackRequest { data = new byte[src.width * src.height * 4] };
+            callback?.Invoke(rq);
+            return rq;
+        }
     }
 }
 
