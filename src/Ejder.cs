@@ -300,7 +300,7 @@ public static class KApp
         // trimmed before paths are appended.
         string baseUrl = ((string)c["updateUrl"] ?? (string)c["url"] ?? GameUrl()).TrimEnd('/');
         if (!baseUrl.StartsWith("https://") && !Regex.IsMatch(baseUrl, @"^http://(localhost|127\.0\.0\.1)(:|/|$)"))
-        { done(Offline(new UpdateResult { version = LocalVersion() }, Localize("Güncelleme adresi güvenli değil (https gerekli); yerel sürümle oynanabilir.", "The update address is not secure (https required); you can play the local version."))); yield break; }
+        { done(Offline(new UpdateResult { version = LocalVersion(), news = LocalNews() }, Localize("Güncelleme adresi güvenli değil (https gerekli); yerel sürümle oynanabilir.", "The update address is not secure (https required); you can play the local version."))); yield break; }
 
         send(Localize("Güncelleme sunucusuna bağlanılıyor...", "Connecting to the update server..."), 5);
         JObject m = null;

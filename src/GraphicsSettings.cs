@@ -138,9 +138,9 @@ public static class GraphicsSettings {
     static int GpuTier(string n) {
         bool M(string rx) => System.Text.RegularExpressions.Regex.IsMatch(n, rx, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (string.IsNullOrEmpty(n) || M(@"SwiftShader|llvmpipe|Microsoft Basic|Software")) return 0;
-        if (M(@"RTX\s*(20[6-8]0|30[6-9]0|40[6-9]0|50\d0)|RX\s*(6[6-9]\d\d|7[6-9]\d\d|9\d\d\d)|Arc\s*A7|Titan")) return 3;
-        if (M(@"RTX\s*(2050|3050|4050)|GTX\s*(1060|1070|1080|16\d0)|RX\s*(5[5-7]\d\d|6[45]\d\d|7600S?|5[78]0|590|Vega\s*(56|64))|Arc\s*A[35]")) return 2;
-        if (M(@"GTX\s*(7\d0|9\d0|1050)|GT\s*\d{3,4}|MX\s*\d{3}|RX\s*(4[6-9]0|5[0-6]0)|Radeon\s*(R7|R9|HD)|Quadro|Iris\s*Xe|Radeon\(TM\)\s*(680M|780M|880M|890M)")) return 1;
+        if (M(@"RTX\s*(20[6-8]0|30[6-9]0|40[6-9]0|50\d0)|RX\s*(6[6-9]\d\d|7[6-9]\d\d|9\d\d\d)|Arc(\(TM\))?\s*A7|Titan")) return 3;
+        if (M(@"RTX\s*(2050|3050|4050)|GTX\s*(1060|1070|1080|16\d0)|RX\s*(5[5-7]\d\d|6[45]\d\d|7600S?|5[78]0|590|Vega\s*(56|64))|Arc(\(TM\))?\s*A[35]")) return 2;
+        if (M(@"GTX\s*(7\d0|9\d0|1050)|GT\s*\d{3,4}|MX\s*\d{3}|RX\s*(4[6-9]0|5[0-6]0)|Radeon\s*(R7|R9|HD)|Quadro|Iris(\(R\))?\s*Xe|Radeon\(TM\)\s*(680M|780M|880M|890M)")) return 1;
         if (M(@"Intel|UHD|HD Graphics|Iris|Radeon\(TM\)\s*Graphics|Vega\s*\d\b|Mali|Adreno|Apple")) return 0;
         // Unmatched desktop vendor names get mid; anything else unknown gets low.
         return M(@"NVIDIA|GeForce|Radeon|AMD") ? 1 : 0;

@@ -46,6 +46,10 @@ public static class Host
                 zones.Add(new ZoneInfo { name = z.Key, scene = z.Key, size = (float)z.Value["size"], colliders = Resources.Load<TextAsset>("kzone/" + z.Key) });
             g.zones = zones.ToArray();
         });
+        // The scene's render and debug components: the camera's tonemap, grass drawing, the FPS overlay (editor only).
+        cam.gameObject.AddComponent<SytatoTonemap>();
+        Add<SytatoGrass>("SytatoGrass");
+        Add<SytatoFps>("SytatoFps");
         Add<SytatoBoot>("SytatoBoot");
     }
 
