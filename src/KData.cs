@@ -111,7 +111,6 @@ public static class KData
 
     public static JToken Zone(string z) => Shared["ZONES"][z];
     /// <summary>Map coordinates (0..size from the zone's corner) to world coordinates (centred on 0).</summary>
-    public static Vector2 ZoneToWorld(string zone, Vector2 p) { float h = Num(Zone(zone ?? "")?["size"], 1000f) / 2f; return new Vector2(p.x - h, p.y - h); }
     public static JToken PerZone(string z) => Shared["perZone"][z];
 
     public static bool InSafeZone(string zone, float x, float z)

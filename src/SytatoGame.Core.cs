@@ -277,5 +277,4 @@ public partial class SytatoGame : MonoBehaviour
     public void FriendInvite(string name) { if (!string.IsNullOrEmpty(name)) Send("freq", "name", name); }
     public void GuildCreate(string name) => Send("gcreate", "name", name);
     public void GuildDonate(int n) { if (n > 0) Send("gdonate", "n", n); }
-    public void GuildNotice(string text) => Send("gnotice", "text", text);
 }

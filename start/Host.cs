@@ -142,8 +142,15 @@ public static class Host
         if (!UIStandIn.IsShown(e)) return;
         string text = e is TextField f ? "[" + (f.isPasswordField ? new string('*', (f.value ?? "").Length) : f.value) + "]"
             : e is TextElement t ? t.text : null;
-        if (!string.IsNullOrWhiteSpace(text)) { sb.Append(' ', depth * 2).Append(text.Replace("\n", " ")).Append('\n'); depth++; }
-        if (e is TextField) return;
+        if (!string.IsNullOrWhiteSpace(text)) { sb.Append(' ', depth * 2).Append(text.Replace("\n", " ")); depth++; }
+        if (e is TextField)
+        {
+            // A field shows the screen point that `point` clicks to focus it.
+            float k = 1f / RuntimePanelUtils.ScreenToPanel(e.panel, Vector2.right).x;
+            sb.Append(" @").Append((int)(e.worldBound.center.x * k)).Append(',').Append((int)(e.worldBound.center.y * k)).Append('\n');
+            return;
+        }
+        if (!string.IsNullOrWhiteSpace(text)) sb.Append('\n');
         foreach (var c in e.hierarchy.Children()) Print(c, depth, sb);
     }
 
@@ -158,7 +165,8 @@ public static class Host
         long frame = 0;
         while (!EngineHost.QuitRequested)
         {
-            while (Time.unscaledTime >= waitUntil && input.TryDequeue(out var line))
+            // One command a frame, so that keys and typed text reach the UI in the order given.
+            if (Time.unscaledTime >= waitUntil && input.TryDequeue(out var line))
                 Console.Write(Command(line));
             Frame();
             frame++;
