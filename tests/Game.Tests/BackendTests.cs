@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
@@ -12,7 +10,7 @@ using Xunit;
 /// <summary>SytatoApi and SytatoSocket against the stand-in server, started on a free port per test.</summary>
 public class BackendTests : ServerTest
 {
-    public BackendTests() : base("b7") { }
+    protected override string ServerUrl() { server.Build = "b7"; return base.ServerUrl(); }
 
     static string BuildId()
     {
@@ -60,10 +58,7 @@ public class BackendTests : ServerTest
     [Fact]
     public void RefusedConnectionGivesStatusZeroErrorTextAndDevBuild()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        SytatoApi.Base = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        SytatoApi.Base = "http://127.0.0.1:" + FreePort();
 
         Assert.Equal((0L, null), Fetch("GET", "/api/servers"));
         long code = -1;

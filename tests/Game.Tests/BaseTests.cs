@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -23,8 +22,7 @@ public class UiKitTests : HostTest
         Assert.Contains("AYARLAR", Host.Screen());
 
         field.Focus();
-        Keyboard.current.Type("abcdefgh");
-        EngineHost.Frames(2);
+        Type("abcdefgh");
         Assert.Equal("abcde", field.value);
     }
 
@@ -111,10 +109,7 @@ public class KAudioTests : HostTest
         KAudio.Instance.SetVolume("sfx", 0.2f);
         KAudio.Instance.SetVolume("music", 0.9f);
         PlayerPrefs.Save();
-        EngineHost.Reset();
-        EngineHost.PersistentDataPath = UserDir;
-        Boot();
-        EngineHost.Frames(1);
+        Restart();
         Assert.Equal(0.2f, KAudio.Instance.SfxVolume);
         Assert.Equal(0.9f, KAudio.Instance.musicVol);
     }

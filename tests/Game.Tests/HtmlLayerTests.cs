@@ -20,14 +20,6 @@ public class HtmlLayerTests : HostTest
         return box;
     }
 
-    // The mouse over an element's centre (the Input System's y is bottom-up).
-    static void Point(VisualElement e)
-    {
-        var c = e.worldBound.center;
-        Mouse.current.Move(new Vector2(c.x, Screen.height - c.y));
-        EngineHost.Frames(2);
-    }
-
     static void Same(Color want, Color got) => Assert.True(want == got, want + " != " + got);
 
     [Fact]
@@ -93,7 +85,7 @@ public class HtmlLayerTests : HostTest
         Assert.True(M("t", "input:focus") && M("a", "div:focus-within"));
         Assert.False(M("cb", ":focus"));
 
-        Point(KDom.ById("p1"));
+        MouseAt(KDom.ById("p1"), -1);
         Assert.True(M("p1", "p:hover"));
         Assert.True(M("a", "div:hover"));
         Assert.False(M("p2", ":hover"));
@@ -160,8 +152,7 @@ public class HtmlLayerTests : HostTest
 
         KDom.Click(E("go"));
         Assert.Equal(1, submits);
-        Keyboard.current.Tap(Key.Enter);
-        EngineHost.Frames(2);
+        Tap(Key.Enter);
         Assert.Equal(2, submits);
     }
 
@@ -201,7 +192,7 @@ public class HtmlLayerTests : HostTest
     {
         KDom.AppendHtml(KDom.Root, "<span id='h' data-tt='Kılıç +3'>Silah</span>");
         EngineHost.Frame();
-        Point(KDom.ById("h"));
+        MouseAt(KDom.ById("h"), -1);
         var tip = KDom.QuerySelector(KDom.Root, ".ttip");
         Assert.Equal("Kılıç +3", KDom.GetText(tip));
         Assert.Contains("Kılıç +3", Host.Screen());

@@ -1,12 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.WebSockets;
-using System.Reflection;
-using System.Text;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -16,123 +10,6 @@ using Xunit;
 /// <summary>The HUD's first half in the world: status, buffs, cast bar, death, chat and logs, whispers, maps, quests, target card, player menu, hotbar, EXP bar and dock.</summary>
 public class HudTestsA : WorldTest
 {
-    readonly StringWriter log = new StringWriter();
-
-    public HudTestsA()
-    {
-        lock (server.Log) server.Log = log;
-        // What the launcher's Play does before the menu boots (WorldTest boots the menu only): the launcher
-        // window goes and the game window opens at the 1600x900 reference, so the world can be clicked.
-        ((VisualElement)typeof(KLauncher).GetField("root", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(KLauncher.Instance))?.RemoveFromHierarchy();
-        UiKit.SetRef(1600, 900);
-        KApp.OpenGameWindow();
-        Until(() => UiKit.Root.Q(className: "m-load") == null);          // the loading screen has faded out
-    }
-
-    // ---- what the server got, server state typed on its console, presses and private fields ----
-
-    List<JObject> Sent(string t)
-    {
-        string s; lock (log) s = log.ToString();
-        string pre = "WS " + G.selfId + " {";
-        return s.Split('\n').Where(l => l.StartsWith(pre)).Select(l => JObject.Parse(l.Substring(pre.Length - 1))).Where(m => (string)m["t"] == t).ToList();
-    }
-
-    JObject WaitSent(string t, int n = 1)
-    {
-        Until(() => Sent(t).Count >= n, 5f);
-        return Sent(t)[n - 1];
-    }
-
-    int seq;
-
-    /// <summary>A snapshot with these "me" fields, handled once the client has it; it keeps every player and mob the client sees.</summary>
-    void Me(JObject me)
-    {
-        me["seq"] = ++seq;
-        Inbound(Snap(me));
-        Until(() => (int?)G.MyState["seq"] == seq);
-    }
-
-    JObject Snap(JObject me)
-    {
-        var ps = G.ents.Values.Where(e => e.type == "player").Select(e => new JArray(e.id, e.x, e.z, e.r, e.hp, e.maxHp, 0, 0));
-        var ms = G.ents.Values.Where(e => e.type == "mob").Select(e => new JArray(e.id, e.x, e.z, e.r, e.hp, 0, 0));
-        return new JObject { ["t"] = "s", ["p"] = new JArray(ps), ["m"] = new JArray(ms), ["me"] = me };
-    }
-
-    /// <summary>A line typed on the server's console, then frames until the client shows it.</summary>
-    void In(JObject m, Func<bool> shown) { Inbound(m); Until(shown); }
-
-    T F<T>(string name) => (T)typeof(GameHud).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(H);
-
-    static void Tap(Key k) { Keyboard.current.Tap(k); EngineHost.Frames(3); }
-    static void Type(string s) { Keyboard.current.Type(s); EngineHost.Frames(2); }
-    static void Click(string text) { Assert.True(UiKit.ClickText(text), "no label " + text); EngineHost.Frames(2); }
-
-    /// <summary>A mouse click at a panel point (origin top-left), the way the player clicks.</summary>
-    static void MouseAt(Vector2 panelPos, int button = 0)
-    {
-        float s = Screen.width / UiKit.ScreenWidth;
-        Mouse.current.Move(new Vector2(panelPos.x * s, Screen.height - panelPos.y * s));
-        EngineHost.Frames(2);
-        Mouse.current.Press(button); EngineHost.Frames(2);
-        Mouse.current.Release(button); EngineHost.Frames(3);
-    }
-
-    bool Open(string k) => F<Dictionary<string, VisualElement>>("wins").TryGetValue(k, out var w) && w.panel != null;
-    static bool OnScreen(string text) => Host.Screen().Contains(text);
-
-    /// <summary>A second player, "Veli", on the same server: a plain WebSocket client whose received messages the test reads.</summary>
-    sealed class Peer : IDisposable
-    {
-        readonly ClientWebSocket ws = new ClientWebSocket();
-        readonly List<JObject> got = new List<JObject>();
-        public readonly string Id;
-
-        public Peer(int port, string name)
-        {
-            var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) };
-            JObject Post(string path, JObject b) =>
-                JObject.Parse(http.PostAsync(path, new StringContent(b.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
-            string token = (string)Post("/api/login", new JObject { ["username"] = "u" + name, ["password"] = "pw" })["token"];
-            http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
-            int id = (int)Post("/api/characters", new JObject { ["name"] = name, ["cls"] = "warrior", ["race"] = 0, ["gender"] = "m", ["face"] = 1, ["hair"] = 1, ["server"] = 1 })["id"];
-            Id = "p" + id;
-            ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/ws?token={token}&char={id}"), default).Wait();
-            Task.Run(async () =>
-            {
-                var buf = new byte[65536];
-                while (ws.State == WebSocketState.Open)
-                {
-                    var r = await ws.ReceiveAsync(buf, default);
-                    if (r.MessageType == WebSocketMessageType.Close) break;
-                    var m = JObject.Parse(Encoding.UTF8.GetString(buf, 0, r.Count));
-                    if ((string)m["t"] != "s") lock (got) got.Add(m);
-                }
-            });
-        }
-
-        public void Send(JObject m) => ws.SendAsync(Encoding.UTF8.GetBytes(m.ToString()), WebSocketMessageType.Text, true, default).Wait();
-
-        public JObject Got(string t)
-        {
-            JObject m = null;
-            Assert.True(EngineHost.RunUntil(() => { lock (got) m = got.FirstOrDefault(x => (string)x["t"] == t); return m != null; }, 5f), "Veli got no " + t);
-            return m;
-        }
-
-        public void Dispose() => ws.Abort();
-    }
-
-    Peer Veli()
-    {
-        var p = new Peer(server.Port, "Veli");
-        Until(() => G.ents.ContainsKey(p.Id));
-        EngineHost.Frames(2);
-        return p;
-    }
-
     // ---- status, buffs, cast bar, death ----
 
     [Fact]
@@ -189,16 +66,8 @@ public class HudTestsA : WorldTest
     [Fact]
     public void DeathDialogWaitsThenRevives()
     {
-        // The stand-in's own snapshot says alive again within 100 ms: the dead one is sent until the dialog is caught open.
-        void Die(int respawn)
-        {
-            for (int i = 0; i < 10 && F<VisualElement>("deathM") == null; i++)
-            {
-                server.Broadcast(Snap(new JObject { ["dead"] = true, ["respawn"] = respawn }).ToString());
-                EngineHost.RunUntil(() => F<VisualElement>("deathM") != null, 0.5f);
-            }
-        }
-        Die(0);
+        HoldTicks();                                                             // the stand-in's own snapshots say alive
+        Me(new JObject { ["dead"] = true, ["respawn"] = 0 });
         Assert.NotNull(F<VisualElement>("deathM"));
         var here = F<VisualElement>("deathM").Q("r1");
         Assert.StartsWith("Burada Yeniden Başla (", here.Q<Label>().text);     // "here" waits longer than the way home
@@ -207,9 +76,11 @@ public class HudTestsA : WorldTest
         Click("Köye Dön");
         Assert.Equal(0, (int)WaitSent("revive")["here"]);
         Assert.Single(Sent("revive"));
+        HoldTicks(false);
         Until(() => F<VisualElement>("deathM") == null);                         // alive again: the dialog goes
 
-        Die(-5000);                                                              // the wait is over: both ways are open
+        HoldTicks();
+        Me(new JObject { ["dead"] = true, ["respawn"] = -5000 });               // the wait is over: both ways are open
         Click("Burada Yeniden Başla");
         Assert.Equal(1, (int)WaitSent("revive", 2)["here"]);
     }
@@ -232,7 +103,7 @@ public class HudTestsA : WorldTest
         EngineHost.Frames(10);
         Assert.Single(Sent("chat"));
 
-        In(new JObject { ["t"] = "chat", ["n"] = "Ayşe", ["k"] = 1, ["m"] = "toplanın", ["ch"] = "party" },
+        Inbound(new JObject { ["t"] = "chat", ["n"] = "Ayşe", ["k"] = 1, ["m"] = "toplanın", ["ch"] = "party" },
             () => OnScreen("[Parti]</color> <color=#D84A4A><b>Ayşe</b></color>: toplanın"));
         Click("Parti");                                  // the party tab shows party lines only
         Assert.True(OnScreen("Ayşe</b></color>: toplanın"));
@@ -253,7 +124,7 @@ public class HudTestsA : WorldTest
         Inbound(new JObject { ["t"] = "loot", ["m"] = "Kurt Postu aldın (1/3)" });
         Inbound(new JObject { ["t"] = "kill", ["a"] = "Veli", ["ak"] = 0, ["b"] = "Ali", ["bk"] = 1 });
         Inbound(new JObject { ["t"] = "notice", ["m"] = "Bakım 5 dakika sonra" });
-        In(new JObject { ["t"] = "ann", ["m"] = "Etkinlik başladı" }, () => F<ScrollView>("sysLog").contentContainer.childCount == 6);
+        Inbound(new JObject { ["t"] = "ann", ["m"] = "Etkinlik başladı" }, () => F<ScrollView>("sysLog").contentContainer.childCount == 6);
         var sys = F<ScrollView>("sysLog").contentContainer.Children().Cast<Label>().ToList();
         Assert.Equal(new[] { "Sunucu ayakta", "Çok uzaktasın", "Kurt Postu aldın (1/3)" }, sys.Take(3).Select(l => l.text));
         Assert.Equal(UiKit.Hex("#9be37a"), sys[2].style.color.value);             // loot lines are green
@@ -277,7 +148,7 @@ public class HudTestsA : WorldTest
     [Fact]
     public void WhisperWindowTalksBothWaysAndReportsUnknownNames()
     {
-        using var veli = Veli();
+        using var veli = Join("Veli");
         Tap(Key.Enter); Type("/w Veli gel"); Tap(Key.Enter);
         var got = veli.Got("wh");
         Assert.Equal(("Kahraman", "gel"), ((string)got["from"], (string)got["m"]));
@@ -306,7 +177,7 @@ public class HudTestsA : WorldTest
         var win = (VisualElement)w["veli"].GetType().GetField("Element").GetValue(w["veli"]);
         Assert.Equal(DisplayStyle.None, win.style.display.value);
         var tab = (VisualElement)w["veli"].GetType().GetField("tab").GetValue(w["veli"]);
-        MouseAt(tab.worldBound.center);                                               // the tab brings it back
+        MouseAt(tab);                                                                // the tab brings it back
         Assert.Equal(DisplayStyle.Flex, win.style.display.value);
     }
 
@@ -321,17 +192,17 @@ public class HudTestsA : WorldTest
         Until(() => dots.Count(d => d.style.display != DisplayStyle.None) >= 1);       // the wolf
 
         var mm = F<VisualElement>("mmMap");
-        MouseAt(mm.worldBound.center);
-        Assert.True(Open("map"));
+        MouseAt(mm);
+        Assert.NotNull(Win("map"));
         Tap(Key.M);                                                                  // M closes it again
-        Assert.False(Open("map"));
+        Assert.Null(Win("map"));
     }
 
     [Fact]
     public void WorldMapSearchesAndWalks()
     {
         Tap(Key.M);
-        Assert.True(Open("map"));
+        Assert.NotNull(Win("map"));
         var q = F<TextField>("mapQ");
         var list = F<ScrollView>("mapList");
         q.Focus(); Type("t");                                                        // one letter does not search
@@ -344,13 +215,13 @@ public class HudTestsA : WorldTest
         Click("Tüccar Ayla");
         Assert.Equal("Tüccar Ayla", q.value);
         Click("Oraya git");                                                          // walks to the NPC and closes the map
-        Assert.False(Open("map"));
+        Assert.Null(Win("map"));
         Assert.Equal("n_merchant", G.npcGoal?.id);
 
         Tap(Key.M);
-        var map = F<VisualElement>("mapEl").worldBound;
-        MouseAt(new Vector2(map.x + map.width * 0.75f, map.y + map.height * 0.5f));      // a click on the map walks there
-        Assert.False(Open("map"));
+        var map = F<VisualElement>("mapEl");
+        MouseAt(map, at: new Vector2(map.worldBound.x + map.worldBound.width * 0.75f, map.worldBound.center.y));  // a click on the map walks there
+        Assert.Null(Win("map"));
         Assert.NotNull(G.moveGoal);
         Assert.Equal(50f, G.moveGoal.Value.x, 1f);
         Assert.Equal(0f, G.moveGoal.Value.y, 1f);
@@ -362,7 +233,7 @@ public class HudTestsA : WorldTest
     public void QuestTrackerAndJournalLeadToTheGoal()
     {
         Assert.Equal(DisplayStyle.None, F<VisualElement>("qtPnl").style.display.value);
-        In(new JObject { ["t"] = "quests", ["active"] = new JObject { ["id"] = "q2", ["n"] = 1 }, ["done"] = new JArray("q1") },
+        Inbound(new JObject { ["t"] = "quests", ["active"] = new JObject { ["id"] = "q2", ["n"] = 1 }, ["done"] = new JArray("q1") },
             () => F<VisualElement>("qtPnl").style.display == DisplayStyle.Flex);
         Assert.True(OnScreen("Kurt Avı"));
         Click("<color=#ffe08a><u>Kurt öldür</u></color>: <b>1/3</b>");             // the goal line leads to the wolves' camp
@@ -370,7 +241,7 @@ public class HudTestsA : WorldTest
         Assert.True(OnScreen("Kurt Yatağı bölgesine gidiliyor."));
 
         Tap(Key.L);                                                                   // the journal
-        Assert.True(Open("quest"));
+        Assert.NotNull(Win("quest"));
         Assert.True(OnScreen("1. Yaşlıyla Tanış") && OnScreen("2. Kurt Avı"));
         Assert.True(OnScreen("1 / 3") && OnScreen("5 × Küçük Can İksiri"));
         G.moveGoal = null;
@@ -381,7 +252,7 @@ public class HudTestsA : WorldTest
         Assert.True(OnScreen("<color=#7cf07a>Tamamlandı</color>"));
         Assert.False(OnScreen("Hedefe git"));
 
-        In(new JObject { ["t"] = "quests", ["active"] = new JObject { ["id"] = "q2", ["n"] = 3 }, ["done"] = new JArray("q1") },
+        Inbound(new JObject { ["t"] = "quests", ["active"] = new JObject { ["id"] = "q2", ["n"] = 3 }, ["done"] = new JArray("q1") },
             () => OnScreen("Tamamlandı — Yaşlı Oğuzhan'a dön"));                     // goal reached: back to the elder
     }
 
@@ -390,7 +261,7 @@ public class HudTestsA : WorldTest
     [Fact]
     public void TargetCardShowsMobsAndPlayerActions()
     {
-        using var veli = Veli();
+        using var veli = Join("Veli");
         var wolf = G.ents.Values.First(e => e.type == "mob");
         G.target = wolf; EngineHost.Frames(3);
         Assert.Equal(DisplayStyle.Flex, F<VisualElement>("TargetWindow").style.display.value);
@@ -412,27 +283,27 @@ public class HudTestsA : WorldTest
     [Fact]
     public void RightClickOnAPlayerOpensItsMenu()
     {
-        using var veli = Veli();
+        using var veli = Join("Veli");
         var e = G.ents[veli.Id];
-        Vector2 At() { var v = G.cam.WorldToViewportPoint(e.transform.position + Vector3.up); return new Vector2(v.x * UiKit.ScreenWidth, (1 - v.y) * UiKit.ScreenHeight); }
-        MouseAt(At(), 1);
+        void RightClick() => ClickAt(e.transform.position + Vector3.up, 1);
+        RightClick();
         Assert.True(OnScreen("Düelloya Davet"));
         Click("Ticaret");
         Assert.Equal("Kahraman", (string)veli.Got("treq")["name"]);
         Assert.False(OnScreen("Düelloya Davet"));                                     // an item closes the menu
 
-        MouseAt(At(), 1);
+        RightClick();
         Click("Arkadaş Ekle");
         veli.Got("freqin");
-        MouseAt(At(), 1);
+        RightClick();
         Click("Düelloya Davet");
         Assert.True(OnScreen("Veli düelloya davet edilsin mi?"));
         Click("Kabul");
         Assert.Equal(0, (int)veli.Got("dreq")["bet"]);
 
-        MouseAt(At(), 1);
+        RightClick();
         EngineHost.Frames(6);
-        MouseAt(F<ScrollView>("chatLog").worldBound.center);                         // a click on other HUD closes it
+        MouseAt(F<ScrollView>("chatLog"));                                           // a click on other HUD closes it
         Assert.False(OnScreen("Düelloya Davet"));
     }
 
@@ -467,12 +338,12 @@ public class HudTestsA : WorldTest
     {
         var dock = F<Dictionary<string, VisualElement>>("dockBtns");
         Assert.Equal(16, dock.Count);
-        MouseAt(dock["inv"].worldBound.center);
-        Assert.True(Open("inv"));
-        MouseAt(dock["inv"].worldBound.center);                                         // a second click closes it
-        Assert.False(Open("inv"));
-        MouseAt(dock["quest"].worldBound.center);
-        Assert.True(Open("quest"));
+        MouseAt(dock["inv"]);
+        Assert.NotNull(Win("inv"));
+        MouseAt(dock["inv"]);                                                        // a second click closes it
+        Assert.Null(Win("inv"));
+        MouseAt(dock["quest"]);
+        Assert.NotNull(Win("quest"));
 
         Me(new JObject { ["free"] = 3 });
         Assert.Equal("3", F<Label>("charB").text);

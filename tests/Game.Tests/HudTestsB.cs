@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -12,46 +11,15 @@ using Xunit;
 /// <summary>The HUD's second half in the world: inventory, stats, skills, social windows, NPC windows, settings, feedback, wiki and world labels.</summary>
 public class HudTestsB : WorldTest
 {
-    readonly StringWriter log = new StringWriter();
-    public HudTestsB()
-    {
-        lock (server.Log) server.Log = log;
-        // what the launcher's Play does before booting the menu: its window goes
-        ((VisualElement)typeof(KLauncher).GetField("root", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(KLauncher.Instance))?.RemoveFromHierarchy();
-        UiKit.SetRef(1600, 900);
-        // the server's snapshots stop: the ones typed here hold the player's state (level, silver ...)
-        ((System.Threading.Timer)typeof(StandInServer).GetField("tick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server)).Change(-1, -1);
-        System.Threading.Thread.Sleep(150);
-        Until(() => UiKit.Root.Q(null, "m-load") == null);     // the loading screen's fade no longer covers the HUD
-    }
+    // The server's snapshots stop: the ones typed here hold the player's state (level, silver ...).
+    public HudTestsB() => HoldTicks();
 
-    // ---- helpers: what the server got, server state typed on its console, windows, presses ----
-
-    List<JObject> Outbound(string t)
-    {
-        string s; lock (log) s = log.ToString();
-        return s.Split('\n').Where(l => l.StartsWith("WS p") && l.Contains(" {")).Select(l => JObject.Parse(l.Substring(l.IndexOf('{'))))
-            .Where(m => (string)m["t"] == t).ToList();
-    }
-
-    /// <summary>Waits for the n-th message of type t to reach the server.</summary>
-    JObject Sent(string t, int n = 1)
-    {
-        Until(() => Outbound(t).Count >= n, 5f);
-        return Outbound(t)[n - 1];
-    }
-
-    /// <summary>A snapshot holding the player's own row and these "me" fields.</summary>
-    void Me(JObject me) =>
-        Inbound(new JObject { ["t"] = "s", ["p"] = new JArray((object)new JArray(G.selfId, G.self.x, G.self.z, 0, 100, 100, 0, 0)), ["m"] = new JArray(), ["me"] = me });
+    // ---- helpers: server state typed on its console, windows, presses ----
 
     void Inv(params JObject[] items) =>
         Inbound(new JObject { ["t"] = "inv", ["inv"] = new JArray(items.Concat(Enumerable.Repeat<JObject>(null, 35 - items.Length)).Select(i => (JToken)i ?? JValue.CreateNull())), ["eq"] = new JObject(), ["akce"] = 500 });
 
     static JObject It(string id, int n = 1) => new JObject { ["id"] = id, ["n"] = n };
-
-    T F<T>(string name) => (T)typeof(GameHud).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(H);
-    VisualElement Win(string k) => F<Dictionary<string, VisualElement>>("wins").TryGetValue(k, out var w) && w.panel != null ? w : null;
 
     void Npc(string type)
     {
@@ -60,73 +28,36 @@ public class HudTestsB : WorldTest
         EngineHost.Frames(2);
     }
 
-    static bool Click(string text) { bool ok = UiKit.ClickText(text); EngineHost.Frames(2); return ok; }
-
     /// <summary>UiKit.ClickText within one element (the same text may show elsewhere).</summary>
     static void Click(VisualElement root, string text)
     {
         var l = root.Query<Label>().Where(x => x.text == text || x.text == UiKit.ToUpperTurkish(text)).Last();
         Assert.True(l != null, "no label " + text);
-        Click(l);
-    }
-
-    static void Click(VisualElement e)
-    {
-        using (var ev = ClickEvent.GetPooled())
-        {
-            typeof(ClickEvent).GetProperty("button").GetSetMethod(true).Invoke(ev, new object[] { 0 });
-            ev.target = e;
-            e.SendEvent(ev);
-        }
-        EngineHost.Frames(2);
+        Send<ClickEvent>(l);
     }
 
     /// <summary>The row (parent element) of the label starting with text.</summary>
     static VisualElement RowOf(VisualElement root, string text) => root.Query<Label>().Where(x => x.text.StartsWith(text)).First().parent;
 
-    void Dock(string key) => Click(F<Dictionary<string, VisualElement>>("dockBtns")[key]);
+    void Dock(string key) => Send<ClickEvent>(F<Dictionary<string, VisualElement>>("dockBtns")[key]);
 
-    // The mouse on an element's centre (screen coordinates are bottom-left).
-    static Vector2 Scr(VisualElement e)
-    {
-        var c = e.worldBound.center / RuntimePanelUtils.ScreenToPanel(e.panel, Vector2.one).x;
-        return new Vector2(c.x, Screen.height - c.y);
-    }
-    static void Point(VisualElement e, int button = -1)
-    {
-        Mouse.current.Move(Scr(e));
-        if (button >= 0) Mouse.current.Click(button);
-        EngineHost.Frames(3);
-    }
     static void Drag(VisualElement a, VisualElement b)
     {
-        var m = Mouse.current;
-        m.Move(Scr(a)); m.Press(0); EngineHost.Frames(2);
-        m.Move(Scr(b)); EngineHost.Frames(2);
-        m.Release(0); EngineHost.Frames(2);
+        MouseAt(a, -1);
+        Mouse.current.Press(0); EngineHost.Frames(2);
+        MouseAt(b, -1);
+        Mouse.current.Release(0); EngineHost.Frames(2);
     }
 
     /// <summary>A pointer press and release on the element itself (cells without a style sheet have no size to aim at).</summary>
-    static void Press(VisualElement e, int button = 0)
-    {
-        foreach (var ev in new EventBase[] { PointerDownEvent.GetPooled(), PointerUpEvent.GetPooled() })
-        {
-            foreach (var (p, v) in new[] { ("button", button), ("clickCount", 1) })
-                ev.GetType().GetProperty(p).GetSetMethod(true).Invoke(ev, new object[] { v });
-            ev.target = e;
-            e.SendEvent(ev);
-        }
-        EngineHost.Frames(2);
-    }
+    static void Press(VisualElement e, int button = 0) { Send<PointerDownEvent>(e, button); Send<PointerUpEvent>(e, button); }
 
     /// <summary>The item cell (under root) showing item id.</summary>
     static VisualElement Cell(VisualElement root, string id) =>
         root.Query<VisualElement>().Where(e => e.userData is JObject o && (string)o["id"] == id).First();
 
-    static void Shows(string text) => Until(() => Host.Screen().Contains(text));
+    static void Shows(string text) => Until(() => OnScreen(text));
     static List<string> Texts(VisualElement root) => root.Query<Label>().ToList().Select(l => l.text).ToList();
-    static void Type(string s) { Keyboard.current.Type(s); EngineHost.Frames(2); }
-    static void Tap(Key k) { Keyboard.current.Tap(k); EngineHost.Frames(3); }
 
     // ---- NPC windows ----
 
@@ -142,19 +73,19 @@ public class HudTestsB : WorldTest
         Press(Cell(npc, "hp_pot_1"));
         Type("0");
         Tap(Key.Enter);
-        Assert.Equal(1, (int)Sent("buy")["n"]);
+        Assert.Equal(1, (int)WaitSent("buy")["n"]);
         Press(Cell(npc, "mp_pot_1"));
         var q = F<VisualElement>("qtyEl");
         Click(q, "+"); Click(q, "+");
         Click(q, "Satın Al");
-        var b = Sent("buy", 2);
+        var b = WaitSent("buy", 2);
         Assert.Equal(("mp_pot_1", 3), ((string)b["id"], (int)b["n"]));
 
         // the sell tab offers the stack whole
         Click(npc, "Sat");
         Press(Cell(npc, "wolf_pelt"));
         Click(F<VisualElement>("qtyEl"), "Sat");
-        var s = Sent("sell");
+        var s = WaitSent("sell");
         Assert.Equal((0, 4), ((int)s["i"], (int)s["n"]));
     }
 
@@ -164,7 +95,7 @@ public class HudTestsB : WorldTest
         Me(new JObject { ["akce"] = 5000 });
         Inv(It("wolf_pelt", 4));
         Npc("bank");
-        Sent("bank");
+        WaitSent("bank");
         Inbound(new JObject { ["t"] = "bank", ["akce"] = 300, ["items"] = new JArray(It("hp_pot_1", 5), JValue.CreateNull()) });
         var npc = Win("npc");
         Shows("Depo <b>1 / 2</b>");
@@ -175,16 +106,16 @@ public class HudTestsB : WorldTest
         f.Focus(); Type("0"); Click(npc, "Yatır");
         f.value = ""; Type("1.500"); Click(npc, "Yatır");
         Click(npc, "Çek");
-        Assert.Equal(1500, (int)Sent("bakce")["n"]);
-        Assert.Equal(-1500, (int)Sent("bakce", 2)["n"]);
+        Assert.Equal(1500, (int)WaitSent("bakce")["n"]);
+        Assert.Equal(-1500, (int)WaitSent("bakce", 2)["n"]);
 
         // a bank stack asks how many to take; a bag stack how many to put
         Press(Cell(npc, "hp_pot_1"), 1);
         Click(F<VisualElement>("qtyEl"), "Al");
-        Assert.Equal((0, 5), ((int)Sent("bget")["j"], (int)Sent("bget")["n"]));
+        Assert.Equal((0, 5), ((int)WaitSent("bget")["j"], (int)WaitSent("bget")["n"]));
         Press(F<List<VisualElement>>("invSlots")[0]);
         Click(F<VisualElement>("qtyEl"), "Bankaya Koy");
-        Assert.Equal((0, 4), ((int)Sent("bput")["i"], (int)Sent("bput")["n"]));
+        Assert.Equal((0, 4), ((int)WaitSent("bput")["i"], (int)WaitSent("bput")["n"]));
     }
 
     [Fact]
@@ -198,7 +129,7 @@ public class HudTestsB : WorldTest
         Assert.Contains("Başarı şansı", Host.Screen());
         Click(npc, "Animasyonu atla");
         Click(npc, "Yükselt");
-        Assert.Equal("inv:0", (string)Sent("up")["loc"]);
+        Assert.Equal("inv:0", (string)WaitSent("up")["loc"]);
         Assert.Contains("Demirci çalışıyor...", Host.Screen());
         Inbound(new JObject { ["t"] = "upres", ["ok"] = true, ["plus"] = 1 });
         Shows("+1 BAŞARILI!");
@@ -206,7 +137,7 @@ public class HudTestsB : WorldTest
         // worn gear is listed for repair with its price
         Assert.Contains("Tamir 6 Gümüş", Host.Screen());
         Click(Win("npc"), "Tamir");
-        Assert.Equal("inv:0", (string)Sent("repair")["loc"]);
+        Assert.Equal("inv:0", (string)WaitSent("repair")["loc"]);
     }
 
     [Fact]
@@ -219,12 +150,12 @@ public class HudTestsB : WorldTest
         Click(npc, "Silah");
         Assert.Contains("Kısa Kılıç", Host.Screen());
         Assert.Contains("3/5", Host.Screen());
-        Click(npc, "Üret");                               // 3 of 5 logs: the button is off
+        Click(npc, "Üret");                                   // 3 of 5 logs: the button is off
         Inv(It("wood_oak", 5));
         Shows("5/5");
         Click(Win("npc"), "Üret");
-        Assert.Equal(("r_sword_1", "warrior"), ((string)Sent("craft")["id"], (string)Sent("craft")["cls"]));
-        Assert.Single(Outbound("craft"));
+        Assert.Equal(("r_sword_1", "warrior"), ((string)WaitSent("craft")["id"], (string)WaitSent("craft")["cls"]));
+        Assert.Single(Sent("craft"));
         Inbound(new JObject { ["t"] = "craftres", ["ok"] = true, ["name"] = "Kısa Kılıç" });
         Shows("Üretildi: Kısa Kılıç");
     }
@@ -234,9 +165,9 @@ public class HudTestsB : WorldTest
     {
         Npc("elder");
         Assert.Contains("YAŞLIYLA TANIŞ", Host.Screen());
-        Click(Win("npc"), "Söz veriyorum");               // a talk quest is taken and handed in at once
-        Assert.Equal("q1", (string)Sent("qaccept")["id"]);
-        Assert.Equal("q1", (string)Sent("qdone")["id"]);
+        Click(Win("npc"), "Söz veriyorum");                   // a talk quest is taken and handed in at once
+        Assert.Equal("q1", (string)WaitSent("qaccept")["id"]);
+        Assert.Equal("q1", (string)WaitSent("qdone")["id"]);
 
         Inbound(new JObject { ["t"] = "quests", ["done"] = new JArray("q1"), ["active"] = new JObject { ["id"] = "q2", ["n"] = 1 } });
         Me(new JObject());                                    // the next snapshot redraws the window
@@ -246,7 +177,7 @@ public class HudTestsB : WorldTest
         Me(new JObject());
         Shows("Ödülü Al");
         Click(Win("npc"), "Ödülü Al");
-        Assert.Equal("q2", (string)Sent("qdone", 2)["id"]);
+        Assert.Equal("q2", (string)WaitSent("qdone", 2)["id"]);
     }
 
     [Fact]
@@ -255,7 +186,7 @@ public class HudTestsB : WorldTest
         Me(new JObject { ["akce"] = 1000 });
         Inv(It("wolf_pelt", 2));
         Npc("market");
-        Sent("mlist");
+        WaitSent("mlist");
         JObject Offer(int id, int seller, string item, int price) =>
             new JObject { ["id"] = id, ["seller"] = seller, ["seller_name"] = "Ali", ["price"] = price, ["item"] = new JObject { ["id"] = item, ["n"] = 1, ["name"] = KData.Str(KData.Item(item)["name"]) } };
         var list = new JObject { ["t"] = "market", ["me"] = 1, ["earnings"] = 120,
@@ -266,23 +197,23 @@ public class HudTestsB : WorldTest
         // the sword is dearer than the purse: only the potion can be bought
         Click(Cell(Win("npc"), "warrior_weapon_1").parent, "Satın Al");
         Click(Cell(Win("npc"), "hp_pot_1").parent, "Satın Al");
-        Assert.Equal(7, (int)Sent("mbuy")["id"]);
+        Assert.Equal(7, (int)WaitSent("mbuy")["id"]);
         list["ok"] = true; list["paid"] = 55;
         Inbound(list);
         Shows("55 Gümüş düştü");
-        Assert.Single(Outbound("mbuy"));
+        Assert.Single(Sent("mbuy"));
 
         Click(Win("npc"), "Topla");
-        Sent("mcollect");
+        WaitSent("mcollect");
         Click(Win("npc"), "Geri Al");
-        Assert.Equal(9, (int)Sent("mcancel")["id"]);
+        Assert.Equal(9, (int)WaitSent("mcancel")["id"]);
 
         // a bag item picked, priced and listed
         Press(F<List<VisualElement>>("invSlots")[0]);
         var f = Win("npc").Query<TextField>().Where(t => t.ClassListContains("mk-pf")).First();
         f.Focus(); Type("75");
         Click(Win("npc"), "Koy");
-        var m = Sent("msell");
+        var m = WaitSent("msell");
         Assert.Equal((0, "75"), ((int)m["pos"], (string)m["price"]));
     }
 
@@ -293,27 +224,25 @@ public class HudTestsB : WorldTest
         H.OpenTeleport(G.ents["gate0"].gateId);
         EngineHost.Frames(20);
         Assert.Contains("Seviye 3+", Host.Screen());
-        Assert.True(Click("Işınlan*"));                   // locked below level 3
+        Click("Işınlan*");                                    // locked below level 3
         Me(new JObject { ["level"] = 3 });
         H.OpenTeleport(G.ents["gate0"].gateId);
         EngineHost.Frames(20);
-        Assert.True(Click("Işınlan · 80"));
-        Assert.Equal("vadi", (string)Sent("tp")["to"]);
-        Assert.Single(Outbound("tp"));
+        Click("Işınlan · 80");
+        Assert.Equal("vadi", (string)WaitSent("tp")["to"]);
+        Assert.Single(Sent("tp"));
         Assert.Null(Win("tp"));
     }
 
     [Fact]
     public void ChestTakesOneEntryAndAnEmptyOneCloses()
     {
-        var s = new JObject { ["t"] = "s", ["p"] = new JArray((object)new JArray(G.selfId, G.self.x, G.self.z, 0, 100, 100, 0, 0)), ["m"] = new JArray(),
-            ["g"] = new JArray((object)new JArray("b1", 1, G.self.x + 2, G.self.z, 1, 0)) };
-        Inbound(s);
+        Snap(boxes: Rows(new JArray("b1", 1, G.self.x + 2, G.self.z, 1, 0)));
         Inbound(new JObject { ["t"] = "box", ["id"] = "b1", ["gold"] = true,
             ["entries"] = new JArray(new JObject { ["akce"] = 40 }, new JObject { ["item"] = It("hp_pot_1", 2) }) });
         Assert.Contains("ALTIN SANDIK", Host.Screen());
         Press(Cell(Win("box"), "hp_pot_1").parent);
-        var t = Sent("take");
+        var t = WaitSent("take");
         Assert.Equal(("b1", 1), ((string)t["id"], (int)t["i"]));
         Inbound(new JObject { ["t"] = "box", ["id"] = "b1", ["entries"] = new JArray() });
         Assert.Null(Win("box"));
@@ -333,26 +262,26 @@ public class HudTestsB : WorldTest
         var slots = F<List<VisualElement>>("invSlots");
         var eq = F<Dictionary<string, VisualElement>>("eqSlots");
 
-        Point(slots[0], 1);                                   // right click: drink
-        Assert.Equal(0, (int)Sent("use")["i"]);
-        Point(eq["armor"], 1);                                // right click on worn gear: take off
-        Assert.Equal("armor", (string)Sent("unequip")["slot"]);
-        Assert.True(Click("⇅ Sırala"));
-        Sent("invsort");
+        MouseAt(slots[0], 1);                                 // right click: drink
+        Assert.Equal(0, (int)WaitSent("use")["i"]);
+        MouseAt(eq["armor"], 1);                              // right click on worn gear: take off
+        Assert.Equal("armor", (string)WaitSent("unequip")["slot"]);
+        Click("⇅ Sırala");
+        WaitSent("invsort");
         Drag(slots[2], slots[5]);                             // onto another bag slot: swap
-        Assert.Equal((2, 5), ((int)Sent("swap")["a"], (int)Sent("swap")["b"]));
+        Assert.Equal((2, 5), ((int)WaitSent("swap")["a"], (int)WaitSent("swap")["b"]));
         Drag(slots[1], eq["weapon"]);                         // onto the doll: wear
-        Assert.Equal(1, (int)Sent("use", 2)["i"]);
-        Assert.Single(Outbound("swap"));
+        Assert.Equal(1, (int)WaitSent("use", 2)["i"]);
+        Assert.Single(Sent("swap"));
 
-        Point(slots[1]);                                      // hover: the item card
+        MouseAt(slots[1], -1);                                // hover: the item card
         var tip = F<VisualElement>("itip");
         Assert.True(UIStandIn.IsShown(tip));
         var card = string.Join("|", tip.Query<Label>().ToList().Select(l => l.text));
         Assert.Contains("Kısa Kılıç|Silah · Kademe 1", card);
         Assert.Contains("Saldırı +12", card);
         Assert.Contains("Sağ tık: kuşan", card);
-        Point(slots[6]);
+        MouseAt(slots[6], -1);
         Assert.False(UIStandIn.IsShown(tip));
     }
 
@@ -366,10 +295,10 @@ public class HudTestsB : WorldTest
         Click(RowOf(w, "Güç"), "+1");
         Click(RowOf(w, "Zekâ"), "+5");
         Shows("0 / 6 boş");
-        Click(RowOf(w, "Dayanıklılık"), "+1");               // no points left: nothing happens
+        Click(RowOf(w, "Dayanıklılık"), "+1");                // no points left: nothing happens
         Click(RowOf(w, "Güç"), "−");
         Click(w, "Kaydet (5)");
-        var alloc = (JObject)Sent("stats")["alloc"];
+        var alloc = (JObject)WaitSent("stats")["alloc"];
         Assert.Equal(new JObject { ["int"] = 5 }, alloc);
         Shows("6 / 6 boş");                                   // pending points are cleared until the server says otherwise
     }
@@ -389,12 +318,12 @@ public class HudTestsB : WorldTest
 
         // the other path of the class, for silver by level: too dear at first
         Assert.Contains("Büyücü", Host.Screen());
-        Assert.True(Click("16.000 Gümüş ile Değiştir"));
+        Click("16.000 Gümüş ile Değiştir");
         Assert.Null(F<VisualElement>("askDialog"));
         Me(new JObject { ["akce"] = 20000 });
-        Assert.True(Click("16.000 Gümüş ile Değiştir"));
-        Assert.True(Click("Kabul"));
-        var m = Sent("jobchange");
+        Click("16.000 Gümüş ile Değiştir");
+        Click("Kabul");
+        var m = WaitSent("jobchange");
         Assert.Equal(("mage", "silver"), ((string)m["cls"], (string)m["pay"]));
     }
 
@@ -407,35 +336,35 @@ public class HudTestsB : WorldTest
     public void PartyWindowAndSearch()
     {
         Tap(Key.P);
-        Sent("seeklist");
+        WaitSent("seeklist");
         Assert.Contains("Bir partide değilsin", Host.Screen());
         var w = Win("party");
         w.Query<TextField>().First().Focus(); Type("Kurt avı");
         Click(w, "Üye Ara");
-        var sk = Sent("seek");
+        var sk = WaitSent("seek");
         Assert.Equal((true, "recruit", "Kurt avı"), ((bool)sk["on"], (string)sk["mode"], (string)sk["title"]));
         Inbound(new JObject { ["t"] = "seeklist", ["on"] = false, ["rows"] = new JArray(
             new JObject { ["id"] = "p7", ["mode"] = "recruit", ["title"] = "Ejder", ["name"] = "Veli", ["level"] = 5, ["cls"] = "warrior", ["party"] = 2 },
             new JObject { ["id"] = "p8", ["mode"] = "join", ["name"] = "Can", ["level"] = 2, ["cls"] = "mage" }) });
         Shows("Lider: Veli");
         Click(Win("party"), "Katıl");
-        Assert.Equal("p7", (string)Sent("pjoinreq")["id"]);
+        Assert.Equal("p7", (string)WaitSent("pjoinreq")["id"]);
 
         // as a leader: invite a seeker, kick a member, take a join request
         Inbound(new JObject { ["t"] = "party", ["leader"] = G.selfId, ["members"] = new JArray(Member(G.selfId, "Kahraman", "warrior", 1), Member("p9", "Ali", "mage", 3)) });
         Until(() => Texts(Win("party")).Contains("Çıkar"));
         Click(Win("party"), "Davet Et");
-        Assert.Equal("p8", (string)Sent("pinv")["id"]);
+        Assert.Equal("p8", (string)WaitSent("pinv")["id"]);
         Click(Win("party"), "Çıkar");
-        Assert.True(Click("Kabul"));
-        Assert.Equal("p9", (string)Sent("pkick")["id"]);
+        Click("Kabul");
+        Assert.Equal("p9", (string)WaitSent("pkick")["id"]);
         Inbound(new JObject { ["t"] = "pjoinreq", ["from"] = "p8", ["name"] = "Can", ["level"] = 2, ["cls"] = "mage" });
         Shows("partine katılmak istiyor");
-        Assert.True(Click("Kabul"));
-        Assert.Equal("p8", (string)Sent("pjoinok")["id"]);
+        Click("Kabul");
+        Assert.Equal("p8", (string)WaitSent("pjoinok")["id"]);
         Inbound(new JObject { ["t"] = "seek", ["on"] = true, ["mode"] = "recruit", ["title"] = "Ejder" });
-        Assert.True(Click("Üye Aranıyor · Kapat"));
-        Assert.False((bool)Sent("seek", 2)["on"]);
+        Click("Üye Aranıyor · Kapat");
+        Assert.False((bool)WaitSent("seek", 2)["on"]);
     }
 
     [Fact]
@@ -448,20 +377,20 @@ public class HudTestsB : WorldTest
         Shows("Parti <color=#b9a582>2</color>");
         Assert.Equal(2, F<System.Collections.IList>("pmRows").Count);
 
-        Point(RowOf(frame, "Ali"), 1);                       // right click on a member: the leader's menu
-        Assert.True(Click("Liderliği Devret"));
-        Assert.True(Click("Kabul"));
-        Assert.Equal("p9", (string)Sent("plead")["id"]);
+        MouseAt(RowOf(frame, "Ali"), 1);                      // right click on a member: the leader's menu
+        Click("Liderliği Devret");
+        Click("Kabul");
+        Assert.Equal("p9", (string)WaitSent("plead")["id"]);
 
         // the down arrow on the first row puts Ali first, and the order is kept
-        Point(frame.Query<VisualElement>().Where(e => e.tooltip == "Aşağı taşı").First(), 0);
+        MouseAt(frame.Query<VisualElement>().Where(e => e.tooltip == "Aşağı taşı").First());
         Assert.Equal("[\"p9\",\"" + G.selfId + "\"]", PlayerPrefs.GetString("kz_porder_Kahraman"));
         frame = F<VisualElement>("partyFrame");
         Assert.Equal("Ali", frame.Query<Label>().Where(l => l.text == "Ali" || l.text == "Kahraman").First().text);
 
-        Point(frame.Query<VisualElement>().Where(e => e.tooltip == "Partiden ayrıl").First(), 0);
-        Assert.True(Click("Kabul"));
-        Sent("pleave");
+        MouseAt(frame.Query<VisualElement>().Where(e => e.tooltip == "Partiden ayrıl").First());
+        Click("Kabul");
+        WaitSent("pleave");
         party["members"] = new JArray(Member(G.selfId, "Kahraman", "warrior", 1));
         Inbound(party);
         Assert.Null(F<VisualElement>("partyFrame"));
@@ -477,17 +406,17 @@ public class HudTestsB : WorldTest
             new JObject { ["cid"] = 6, ["name"] = "Veli", ["cls"] = "warrior", ["level"] = 2, ["online"] = false }) });
         Shows("1 / 2 çevrimiçi");
         Assert.Contains("Çevrimdışı", Host.Screen());
-        Click(Win("friends"), "Ekle");                         // an empty name sends nothing
+        Click(Win("friends"), "Ekle");                        // an empty name sends nothing
         Win("friends").Query<TextField>().First().Focus(); Type("Zeynep");
         Click(Win("friends"), "Ekle");
-        Assert.Equal("Zeynep", (string)Sent("freq")["name"]);
-        Assert.Single(Outbound("freq"));
+        Assert.Equal("Zeynep", (string)WaitSent("freq")["name"]);
+        Assert.Single(Sent("freq"));
         Click(RowOf(Win("friends"), "Ayse").parent, "Sil");
-        Assert.Equal(5, (int)Sent("friend_remove")["char_id"]);
+        Assert.Equal(5, (int)WaitSent("friend_remove")["char_id"]);
         Inbound(new JObject { ["t"] = "freqin", ["from"] = "p4", ["name"] = "Deniz" });
         Shows("Deniz seni arkadaş olarak eklemek istiyor.");
-        Assert.True(Click("Kabul"));
-        Assert.Equal("p4", (string)Sent("faccept")["from"]);
+        Click("Kabul");
+        Assert.Equal("p4", (string)WaitSent("faccept")["from"]);
     }
 
     [Fact]
@@ -497,7 +426,7 @@ public class HudTestsB : WorldTest
         Tap(Key.G);
         Win("guild").Query<TextField>().First().Focus(); Type("Kurtlar");
         Click(Win("guild"), "Kur");
-        Assert.Equal("Kurtlar", (string)Sent("gcreate")["name"]);
+        Assert.Equal("Kurtlar", (string)WaitSent("gcreate")["name"]);
 
         Inbound(new JObject { ["t"] = "guild", ["g"] = new JObject { ["name"] = "Kurtlar", ["rank"] = 2, ["level"] = 1, ["points"] = 100, ["race"] = 0, ["me"] = 1,
             ["members"] = new JArray(new JObject { ["cid"] = 1, ["name"] = "Kahraman", ["rank"] = 2, ["online"] = true, ["zone"] = "orta" },
@@ -506,35 +435,35 @@ public class HudTestsB : WorldTest
         var w = Win("guild");
         var df = w.Query<TextField>().First();
         df.Focus(); Type("otuz");
-        Click(w, "Bağışla");                                   // not a number: nothing given, the field empties
+        Click(w, "Bağışla");                                  // not a number: nothing given, the field empties
         Assert.Equal("", df.value);
         Type("30");
         Click(w, "Bağışla");
-        Assert.Equal(30, (int)Sent("gdonate")["n"]);
-        Assert.Single(Outbound("gdonate"));
+        Assert.Equal(30, (int)WaitSent("gdonate")["n"]);
+        Assert.Single(Sent("gdonate"));
         Click(w, "Düzenle");
         Type("Pazar akşamı ejder");
-        Assert.True(Click("Kaydet"));
-        Assert.Equal("Pazar akşamı ejder", (string)Sent("gnotice")["text"]);
+        Click("Kaydet");
+        Assert.Equal("Pazar akşamı ejder", (string)WaitSent("gnotice")["text"]);
         Click(RowOf(w, "Ali").parent, "Subay");
-        var r = Sent("guild_rank");
+        var r = WaitSent("guild_rank");
         Assert.Equal((2, 1), ((int)r["char_id"], (int)r["rank"]));
         Click(RowOf(w, "Ali").parent, "At");
-        Assert.Equal(2, (int)Sent("guild_kick")["char_id"]);
+        Assert.Equal(2, (int)WaitSent("guild_kick")["char_id"]);
 
         Inbound(new JObject { ["t"] = "glvl", ["level"] = 2 });
         Shows("KLAN 2. SEVİYE!");
         Inbound(new JObject { ["t"] = "ginvite", ["from"] = "p5", ["name"] = "Tuna", ["guild"] = "Ejderler" });
         Shows("«Ejderler» klanına davet ediyor");
-        Assert.True(Click("Kabul"));
-        Assert.Equal("p5", (string)Sent("gaccept")["from"]);
+        Click("Kabul");
+        Assert.Equal("p5", (string)WaitSent("gaccept")["from"]);
     }
 
     [Fact]
     public void LeaderboardPlayersAndClans()
     {
         Dock("lb");
-        Sent("lb");
+        WaitSent("lb");
         Until(() => Texts(Win("lb")).Contains("Kahraman"));   // the server's own list: us
         Assert.Contains("NİCK", Host.Screen());
         Inbound(new JObject { ["t"] = "lb", ["rows"] = new JArray(new JObject { ["name"] = "Tuna", ["race"] = 1, ["cls"] = "mage", ["level"] = 9, ["wk"] = 1200, ["pvp"] = 5000, ["kills"] = 40 }),
@@ -553,27 +482,27 @@ public class HudTestsB : WorldTest
         Inbound(new JObject { ["t"] = "mailn", ["n"] = 2, ["fresh"] = true });
         Shows("Yeni bir mektubun var");
         Assert.Equal("2", F<Label>("mailBadge").text);
-        Click(F<VisualElement>("mailB"));
-        Sent("mails");
+        Send<ClickEvent>(F<VisualElement>("mailB"));
+        WaitSent("mails");
         Shows("Mektubun yok.");
         var list = new JArray(
             new JObject { ["id"] = 1, ["title"] = "Hoş geldin", ["sender"] = "Sistem", ["at"] = 1700000000000, ["body"] = "Yolun açık olsun.", ["items"] = new JArray(It("hp_pot_1", 3)), ["akce"] = 50 },
             new JObject { ["id"] = 2, ["title"] = "Duyuru", ["sender"] = "Sistem", ["at"] = 1700000000000, ["body"] = "Bakım var.", ["read"] = true });
         Inbound(new JObject { ["t"] = "mails", ["list"] = list });
-        Assert.True(Click("Hoş geldin"));
-        Assert.Equal(1, (int)Sent("mailread")["id"]);
+        Click("Hoş geldin");
+        Assert.Equal(1, (int)WaitSent("mailread")["id"]);
         Assert.Contains("Yolun açık olsun.", Host.Screen());
-        Assert.True(Click("Mektubu Sil"));                   // not before the gift is taken
-        Assert.True(Click("Hediyeyi Al"));
-        Assert.Equal(1, (int)Sent("mailclaim")["id"]);
+        Click("Mektubu Sil");                                 // not before the gift is taken
+        Click("Hediyeyi Al");
+        Assert.Equal(1, (int)WaitSent("mailclaim")["id"]);
         list[0]["claimed"] = true;
         Inbound(new JObject { ["t"] = "mails", ["list"] = list });
         Shows("✓ Hediye alındı");
-        Assert.True(Click("Mektubu Sil"));
-        Assert.Equal(1, (int)Sent("maildel")["id"]);
-        Assert.Single(Outbound("maildel"));
-        Assert.True(Click("Duyuru"));                        // already read: no second read
-        Assert.Single(Outbound("mailread"));
+        Click("Mektubu Sil");
+        Assert.Equal(1, (int)WaitSent("maildel")["id"]);
+        Assert.Single(Sent("maildel"));
+        Click("Duyuru");                                      // already read: no second read
+        Assert.Single(Sent("mailread"));
     }
 
     [Fact]
@@ -582,8 +511,8 @@ public class HudTestsB : WorldTest
         Inv(It("wolf_pelt", 2), It("hp_pot_1", 1));
         Inbound(new JObject { ["t"] = "treq", ["from"] = "p9", ["name"] = "Ali" });
         Shows("Ali seninle ticaret yapmak istiyor.");
-        Assert.True(Click("Kabul"));
-        Assert.Equal("p9", (string)Sent("taccept")["from"]);
+        Click("Kabul");
+        Assert.Equal("p9", (string)WaitSent("taccept")["from"]);
         JObject Side(bool locked, bool ok = false) => new JObject { ["items"] = new JArray(), ["slots"] = new JArray(), ["akce"] = 0, ["locked"] = locked, ["ok"] = ok };
         var t = new JObject { ["t"] = "trade", ["with"] = "Ali", ["mine"] = Side(false), ["theirs"] = Side(false) };
         t["theirs"]["items"] = new JArray(It("mp_pot_1", 2)); t["theirs"]["akce"] = 30;
@@ -592,23 +521,23 @@ public class HudTestsB : WorldTest
         Assert.NotNull(Win("inv"));
 
         var slots = F<List<VisualElement>>("invSlots");
-        Point(slots[0], 0);                                   // a click offers the item
-        Point(slots[0], 0);                                   // already offered: not again
-        var o = Sent("toffer");
+        MouseAt(slots[0]);                                    // a click offers the item
+        MouseAt(slots[0]);                                    // already offered: not again
+        var o = WaitSent("toffer");
         Assert.Equal(new JArray(0), o["items"]);
         var f = Win("trade").Query<TextField>().Where(x => x.ClassListContains("tr-akce")).First();
         f.Focus(); Type("1.500");
         Tap(Key.Tab);                                         // leaving the field sends the silver
-        Assert.Equal(1500, (int)Sent("toffer", 2)["akce"]);
-        Assert.Equal(2, Outbound("toffer").Count);
-        Assert.True(Click("Onayla"));                        // not before both sides lock
-        Assert.True(Click("Kilitle"));
-        Sent("tlock");
+        Assert.Equal(1500, (int)WaitSent("toffer", 2)["akce"]);
+        Assert.Equal(2, Sent("toffer").Count);
+        Click("Onayla");                                      // not before both sides lock
+        Click("Kilitle");
+        WaitSent("tlock");
         t["mine"] = Side(true); t["theirs"]["locked"] = true;
         Inbound(t);
-        Assert.True(Click("Onayla"));
-        Sent("tconfirm");
-        Assert.Single(Outbound("tconfirm"));
+        Click("Onayla");
+        WaitSent("tconfirm");
+        Assert.Single(Sent("tconfirm"));
         Inbound(new JObject { ["t"] = "trade", ["done"] = true });
         Assert.Null(Win("trade"));
     }
@@ -623,12 +552,12 @@ public class HudTestsB : WorldTest
         Click(RowOf(Win("mall"), "Küçük Can İksiri"), "Sepette (1) +");
         Click(RowOf(Win("mall"), "Düşük Yükseltme Parşömeni"), "Sepete Ekle");
         Shows("Altının yetmiyor");                            // 2 x 5 + 20 = 30 gold, 25 held
-        Assert.True(Click("Satın Al"));
+        Click("Satın Al");
         Assert.Null(F<VisualElement>("askDialog"));
-        Click(Win("mall").Query<Label>().Where(l => l.text == "✕").Last());   // the scroll leaves the cart
-        Assert.True(Click("Satın Al"));
-        Assert.True(Click("Kabul"));
-        Assert.Equal(new JArray(new JObject { ["i"] = 0, ["q"] = 2 }), Sent("mallcart")["items"]);
+        Send<ClickEvent>(Win("mall").Query<Label>().Where(l => l.text == "✕").Last());  // the scroll leaves the cart
+        Click("Satın Al");
+        Click("Kabul");
+        Assert.Equal(new JArray(new JObject { ["i"] = 0, ["q"] = 2 }), WaitSent("mallcart")["items"]);
         Inbound(new JObject { ["t"] = "mallok" });
         Shows("Sepetin boş.");
     }
@@ -652,7 +581,7 @@ public class HudTestsB : WorldTest
         Click(w, "Arayüz");
         Click(Win("set"), "Kısayol Tuşlarını Düzenle");
         var keys = Win("keys");
-        Click(RowOf(keys, "Çanta").parent, "İ");           // shown upper-case the Turkish way
+        Click(RowOf(keys, "Çanta").parent, "İ");              // shown upper-case the Turkish way
         Shows("Bir tuşa bas...");
         Tap(Key.Enter);                                       // Enter stays the chat's
         Shows("Bu tuş atanamaz.");
@@ -674,7 +603,8 @@ public class HudTestsB : WorldTest
     {
         Dock("fb");
         Click(Win("fb"), "Oyun Görüntüsü Ekle");
-        Shows($"Oyun görüntüsü · {Screen.width}×{Screen.height}");   // the screen without the HUD
+        Assert.Equal((1920, 1080), (Screen.width, Screen.height));
+        Shows("Oyun görüntüsü · 1600×900");                  // the screen without the HUD, scaled to 1600 wide
         Click(Win("fb"), "Hata");                             // the subject, from the data's list
         Click(F<VisualElement>("selPop"), "Öneri");
         var text = Win("fb").Q<TextField>("fb-text");
@@ -683,7 +613,7 @@ public class HudTestsB : WorldTest
         Shows("Biraz daha ayrıntı yaz");                      // under 5 letters: not sent
         Type(" değil, haritada kayboldum");
         Click(Win("fb"), "Gönder");
-        var fb = Sent("fb");
+        var fb = WaitSent("fb");
         Assert.Equal(("oneri", "kısa değil, haritada kayboldum"), ((string)fb["cat"], (string)fb["text"]));
         Assert.False(string.IsNullOrEmpty((string)fb["img"]));   // uploaded first, sent by its id
         Shows("Gönderildi, teşekkürler!");                     // the server's fbok
@@ -728,8 +658,7 @@ public class HudTestsB : WorldTest
         // another player with a clan and a party search, and ourselves
         var other = new JArray("p99", G.self.x + 3, G.self.z + 3, 0, 60, 100, 0, 0,
             new JArray("Yabanci", "mage", 1, 5, "", "", "", 0, 0, 0, "m", 1, 1, "Kurtlar", 0, "", 4, 0, ""));
-        var rows = new JArray(); rows.Add(new JArray(G.selfId, G.self.x, G.self.z, 0, 100, 100, 0, 0)); rows.Add(other);
-        Inbound(new JObject { ["t"] = "s", ["p"] = rows, ["m"] = new JArray() });
+        Snap(Rows(other));
         EngineHost.Frames(5);
         var tags = F<VisualElement>("tagLayer");
         string Tag(string has) => tags.Query<Label>().Where(l => l.text.Contains(has) && UIStandIn.IsShown(l)).ToList().Select(l => l.text).FirstOrDefault();
@@ -758,13 +687,10 @@ public class HudTestsB : WorldTest
         var sign = G.ents["sign0"];
         G.yaw = Mathf.Atan2(G.self.x - sign.x, G.self.z - sign.z);
         EngineHost.Frames(30);
-        var v = G.cam.WorldToViewportPoint(sign.transform.position + Vector3.up * 2);
-        Mouse.current.Move(new Vector2(v.x * Screen.width, v.y * Screen.height));
-        Mouse.current.Click(0);
-        EngineHost.Frames(3);
+        ClickAt(sign.transform.position + Vector3.up * 2);
         Assert.NotNull(Win("sign"));
         Assert.Contains("Kuzeydoğu: Kurt Yatağı", Host.Screen());
-        Assert.True(Click("Kapat"));
+        Click("Kapat");
         Assert.Null(Win("sign"));
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -16,27 +15,21 @@ using Xunit;
 
 /// <summary>
 /// Each test launches the program anew (SytatoBoot opens the launcher) against its own stand-in
-/// server, which serves the update files under Files and the news in Srv/news.json. The server is
-/// named through KApp's cached server.json (Point); KApp's and GraphicsSettings' run state starts
-/// fresh for each launch and is given back afterwards.
+/// server, which serves the update files under Files and the news in Srv/news.json.
 /// </summary>
-public abstract class LauncherTest : HostTest
+public abstract class LauncherTest : ServerTest
 {
-    static readonly FieldInfo[] RunState = new[] { "cfg", "lang", "langChosen", "siteOnQuit", "playBlocked", "inGame" }
-        .Select(n => typeof(KApp).GetField(n, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-        .Append(typeof(GraphicsSettings).GetField("s", BindingFlags.NonPublic | BindingFlags.Static)).ToArray();
-    readonly object[] saved = RunState.Select(f => f.GetValue(null)).ToArray();
-    protected readonly StandInServer server = new StandInServer { Build = "1.0.1", Log = new StringWriter() };
     protected readonly string Srv = Path.Combine(Path.GetTempPath(), "lt-" + Guid.NewGuid().ToString("N"));
     // The update files of a test go to <ExeDir>/<Mine>/ (the test output folder) and are removed afterwards.
     protected readonly string Mine = "lt-" + Guid.NewGuid().ToString("N").Substring(0, 8);
     protected string Files => Path.Combine(Srv, "files");
-    protected string Url => "http://127.0.0.1:" + server.Port;
 
-    protected LauncherTest()
+    protected override string ServerUrl()
     {
         Directory.CreateDirectory(Files);
+        server.Build = "1.0.1";
         server.Start(0, Path.Combine(Srv, "shared.json"), Files);
+        return Url;
     }
 
     protected override void Boot() { }   // each test launches with its own setup
@@ -46,19 +39,12 @@ public abstract class LauncherTest : HostTest
     {
         EngineHost.DevelopmentBuild = dev;
         if (lang != null) File.WriteAllText(Path.Combine(UserDir, "lang.json"), "{\"lang\":\"" + lang + "\"}");
-        foreach (var (f, v) in RunState.Zip(new object[] { null, null, true, true, false, false, null })) f.SetValue(null, v);
-        Point(url ?? Url);
+        if (url != null) Point(url);
         Host.Boot(null, UserDir);
         Until(() => { if (statuses != null) statuses.Add(Status); return Row("Durum") is string s && s != "Kontrol" || Row("Status") is string e && e != "Checking"; });
     }
 
-    /// <summary>server.json as KApp read it: url and updateUrl.</summary>
-    protected static void Point(string url) => RunState[0].SetValue(null, new JObject { ["url"] = url, ["updateUrl"] = url });
-
-    protected static string Row(string k) =>
-        UiKit.Root?.Query<Label>(className: "l-k").Where(l => l.text == k).First()?.parent.Q<Label>(className: "l-v").text;
     protected static string Status => UiKit.Root?.Q<Label>(className: "l-status")?.text;
-    protected string Log { get { lock (server.Log) return server.Log.ToString(); } }
     protected string Target(string rel) => Path.Combine(KApp.ExeDir, Mine, rel);
 
     protected string Serve(string rel, string text)
@@ -69,28 +55,12 @@ public abstract class LauncherTest : HostTest
         return f;
     }
 
-    protected static string FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return p.ToString();
-    }
-
     protected static KApp.UpdateResult Update(Action<string, int> send = null)
     {
         KApp.UpdateResult r = null;
         UiKit.Instance.StartCoroutine(KApp.RunUpdate(send ?? ((_, _) => { }), x => r = x));
         Until(() => r != null);
         return r;
-    }
-
-    protected static void Press<T>(VisualElement e) where T : EventBase<T>, new()
-    {
-        using var ev = EventBase<T>.GetPooled();
-        ev.target = e;
-        e.SendEvent(ev);
     }
 
     /// <summary>What the engine logs as exceptions while act runs (handlers' exceptions are logged, not thrown).</summary>
@@ -105,9 +75,7 @@ public abstract class LauncherTest : HostTest
 
     public override void Dispose()
     {
-        server.Stop();
         base.Dispose();
-        foreach (var (f, v) in RunState.Zip(saved)) f.SetValue(null, v);
         foreach (var d in new[] { Srv, Path.Combine(KApp.ExeDir, Mine) }) if (Directory.Exists(d)) Directory.Delete(d, true);
         string tmp = Path.Combine(Application.temporaryCachePath, "ejder-update");
         if (Directory.Exists(tmp)) foreach (var f in Directory.GetFiles(tmp, "*" + Mine + "*")) File.Delete(f);
@@ -221,7 +189,7 @@ public class LauncherTests : LauncherTest
         Assert.DoesNotContain("beşinci", s);
         Assert.Equal(new[] { ("Denge", UiKit.Hex("#3a6fb0")), ("HARİTA", UiKit.Hex("#2f8a8a")), ("Bilgi", UiKit.Hex("#4a4f5c")) }, Tags());
 
-        Press<ClickEvent>(UiKit.Root.Query(className: "l-lg").ToList()[1]);   // the English flag
+        Send<ClickEvent>(UiKit.Root.Query(className: "l-lg").ToList()[1]);   // the English flag
         Until(() => Row("Status") == "Up to date");
         s = Host.Screen();
         Assert.Contains("Patch 2", s);
@@ -241,13 +209,12 @@ public class LauncherTests : LauncherTest
         Assert.DoesNotContain("Dil · Language", Host.Screen());
         Assert.Equal("tr", Saved());
 
-        Press<ClickEvent>(UiKit.Root.Query(className: "l-lg").ToList()[1]);
+        Send<ClickEvent>(UiKit.Root.Query(className: "l-lg").ToList()[1]);
         Until(() => Row("Status") == "Up to date");
         Assert.Equal(("1.0.1", "Connected"), (Row("Version"), Row("Server")));
         Assert.Contains("PLAY", Host.Screen());
         Assert.Equal("en", Saved());
-        // The next run reads the saved choice.
-        typeof(KApp).GetField("lang", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        Restart();   // the next run reads the saved choice
         Assert.Equal(("en", true), (KApp.Lang, KApp.langChosen));
     }
 
@@ -261,7 +228,7 @@ public class LauncherTests : LauncherTest
         Assert.Equal("", Exceptions(() =>
         {
             Assert.True(UiKit.ClickText("–"));
-            Press<PointerDownEvent>(UiKit.Root.Q(className: "l-bar"));
+            Send<PointerDownEvent>(UiKit.Root.Q(className: "l-bar"));
             EngineHost.Frames(2);
         }));
         Assert.False(EngineHost.QuitRequested);
@@ -371,7 +338,7 @@ public class LauncherTests : LauncherTest
         var tone = Camera.main.GetComponent<SytatoTonemap>();
         GraphicsSettings.Set("bright", "1.4");
         typeof(SytatoTonemap).GetMethod("OnRenderImage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tone, new object[] { null, null });
-        var mat = (Material)typeof(SytatoTonemap).GetField("mat", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tone);
+        var mat = F<Material>(tone, "mat");
         Assert.Equal(0.85f * 1.4f, mat.GetFloat("_Exposure"), 4);
 
         // Grass near the camera is drawn in chunks of the instancing limit; far grass is skipped.
@@ -391,7 +358,6 @@ public class LauncherRuleTests : LauncherTest
         using (new Mutex(true, "Local\\SytatoSingle", out bool first))   // the copy already running
         {
             Assert.True(first);
-            Point(Url);
             Host.Boot(null, UserDir);
             EngineHost.Frames(3);
         }

@@ -11,7 +11,6 @@ using Xunit;
 public class MenuTests : ServerTest
 {
     static SytatoGame G => SytatoGame.Instance;
-    static bool Shows(string text) => Host.Screen().Contains(text);
     static VisualElement Intro => UiKit.Root.Q(className: "m-intro");
     static JObject Rem => PlayerPrefs.GetString("kz_rem", "") is var s && s.Length > 0 ? JObject.Parse(s) : null;
     static TextField NameField => UiKit.Root.Query<TextField>().ToList().Last();
@@ -30,28 +29,25 @@ public class MenuTests : ServerTest
         Until(() => Intro != null);
         EngineHost.Frames(5);
         Keyboard.current.Tap(Key.Space);
-        Until(() => Shows("HESAP GİRİŞİ") || Shows("SUNUCU SEÇ"));
+        Until(() => OnScreen("HESAP GİRİŞİ") || OnScreen("SUNUCU SEÇ"));
         EngineHost.Frames(5);
     }
-
-    static void Type(string text) { Keyboard.current.Type(text); EngineHost.Frames(2); }
-    static void Tap(Key k) { Keyboard.current.Tap(k); EngineHost.Frames(2); }
 
     /// <summary>Types the account into the login form (focus starts in the name, Tab moves on) and submits.</summary>
     static void LogIn(string user, bool remember = false)
     {
         Type(user); Tap(Key.Tab); Type("pw");
-        if (remember) Press("Beni hatırla");
-        Press("Giriş Yap");
-        Until(() => Shows("SUNUCU SEÇ"));
+        if (remember) Click("Beni hatırla");
+        Click("Giriş Yap");
+        Until(() => OnScreen("SUNUCU SEÇ"));
     }
 
     static void Characters(string user)
     {
         Start();
         LogIn(user);
-        Press(ServerName);
-        Until(() => Shows("KARAKTERLER"));
+        Click(ServerName);
+        Until(() => OnScreen("KARAKTERLER"));
     }
     const string ServerName = "Yerel";
 
@@ -62,21 +58,9 @@ public class MenuTests : ServerTest
         Host.Command(FormattableString.Invariant($"point {e.worldBound.center.x * s} {e.worldBound.center.y * s}"));
         EngineHost.Frames(3);
     }
-    /// <summary>A click on an element as UiKit.ClickText gives one (for pieces without text).</summary>
-    static void ClickOn(VisualElement e)
-    {
-        using (var c = ClickEvent.GetPooled()) { c.target = e; e.SendEvent(c); }
-        EngineHost.Frames(2);
-    }
-    static void Press(string text)
-    {
-        EngineHost.Frames(2);
-        Assert.True(UiKit.ClickText(text));
-        EngineHost.Frames(2);
-    }
     static VisualElement Row(string title) => UiKit.Root.Query<Label>(className: "m-lt").ToList().Last(l => l.text == title).parent;
-    static void Step(string row, string arrow) => ClickOn(Row(row).Query<Label>(className: "m-ar").ToList().First(l => l.text == arrow));
-    static void Swatch(string row, int i) => ClickOn(Row(row).Query(className: "m-sw").ToList()[i]);
+    static void Step(string row, string arrow) => Send<ClickEvent>(Row(row).Query<Label>(className: "m-ar").ToList().First(l => l.text == arrow));
+    static void Swatch(string row, int i) => Send<ClickEvent>(Row(row).Query(className: "m-sw").ToList()[i]);
 
     static JObject Char(string name) =>
         Call("GET", "/api/characters?server=1").ok.OfType<JObject>().First(c => (string)c["name"] == name);
@@ -91,7 +75,7 @@ public class MenuTests : ServerTest
     public void BootShowsTheLoadingBarThenAnIntroThatAClickOrAKeySkips(bool click)
     {
         KMenu.Instance.Boot();
-        Until(() => Shows("Dünya inşa ediliyor..."));
+        Until(() => OnScreen("Dünya inşa ediliyor..."));
         Assert.True(KMenu.LoadingOpen);
         Assert.NotNull(UiKit.Root.Q(className: "m-runbar"));
         Until(() => Intro != null);
@@ -99,7 +83,7 @@ public class MenuTests : ServerTest
         EngineHost.Frames(10);
         if (click) MouseClick(Intro); else Keyboard.current.Tap(Key.Space);
         // Left alone the intro lasts 4.2 s and fades for .9 s.
-        Assert.True(Within(70, () => Shows("HESAP GİRİŞİ")));
+        Assert.True(Within(70, () => OnScreen("HESAP GİRİŞİ")));
         Assert.Null(Intro);
     }
 
@@ -109,13 +93,13 @@ public class MenuTests : ServerTest
         Login("ali");
         Start();
         Type("ali"); Tap(Key.Tab); Type("xx"); Tap(Key.Enter);
-        Until(() => Shows("Kullanıcı adı ya da şifre hatalı."));
+        Until(() => OnScreen("Kullanıcı adı ya da şifre hatalı."));
         Tap(Key.Backspace); Tap(Key.Backspace); Tap(Key.Enter);
-        Until(() => Shows("Eksik alan: password"));
-        Assert.True(Shows("HESAP GİRİŞİ"));
+        Until(() => OnScreen("Eksik alan: password"));
+        Assert.True(OnScreen("HESAP GİRİŞİ"));
         Type("pw");
-        Press("Giriş Yap");
-        Until(() => Shows("SUNUCU SEÇ"));
+        Click("Giriş Yap");
+        Until(() => OnScreen("SUNUCU SEÇ"));
         Assert.Null(Rem);
     }
 
@@ -124,15 +108,15 @@ public class MenuTests : ServerTest
     {
         server.Register("ayse", "pw", "ayse@posta.example");
         Start();
-        Assert.False(Shows("Onay mailini tekrar gönder"));
+        Assert.False(OnScreen("Onay mailini tekrar gönder"));
         Type("ayse"); Tap(Key.Tab); Type("pw");
-        Press("Giriş Yap");
-        Until(() => Shows("Onay mailini tekrar gönder"));
-        Press("Onay mailini tekrar gönder");
-        Until(() => Shows("ayse@posta.example"));
-        Assert.False(Shows("Onay mailini tekrar gönder"));
-        Press("Giriş Yap");
-        Until(() => Shows("SUNUCU SEÇ"));
+        Click("Giriş Yap");
+        Until(() => OnScreen("Onay mailini tekrar gönder"));
+        Click("Onay mailini tekrar gönder");
+        Until(() => OnScreen("ayse@posta.example"));
+        Assert.False(OnScreen("Onay mailini tekrar gönder"));
+        Click("Giriş Yap");
+        Until(() => OnScreen("SUNUCU SEÇ"));
     }
 
     [Fact]
@@ -143,25 +127,18 @@ public class MenuTests : ServerTest
         string token = SytatoApi.Token;
         Assert.Equal(("veli", token), ((string)Rem["u"], (string)Rem["token"]));
 
-        // A new run of the program: the remembered login skips the form.
-        EngineHost.Reset();
-        var single = typeof(KApp).GetField("single", BindingFlags.NonPublic | BindingFlags.Static);
-        (single.GetValue(null) as System.Threading.Mutex)?.Dispose();
-        single.SetValue(null, null);
-        Boot();
-        EngineHost.Frames(2);
-        SytatoApi.Base = "http://127.0.0.1:" + server.Port;
+        Restart();   // a new run of the program: the remembered login skips the form
         Start();
-        Assert.True(Shows("SUNUCU SEÇ"));
+        Assert.True(OnScreen("SUNUCU SEÇ"));
         Assert.Equal(token, SytatoApi.Token);
 
-        Press("Farklı Hesap");
-        Until(() => Shows("HESAP GİRİŞİ"));
+        Click("Farklı Hesap");
+        Until(() => OnScreen("HESAP GİRİŞİ"));
         Assert.Null(Rem);
         Assert.Null(SytatoApi.Token);
         EngineHost.Frames(5);
         LogIn("can");
-        Assert.True(Shows("<b><color=#f6dc9c>can</color></b>"));
+        Assert.True(OnScreen("<b><color=#f6dc9c>can</color></b>"));
         Assert.Null(Rem);
     }
 
@@ -170,16 +147,16 @@ public class MenuTests : ServerTest
     {
         Start();
         LogIn("deniz", remember: true);
-        Press("Çıkış");
-        Until(() => Shows("HESAP GİRİŞİ"));
+        Click("Çıkış");
+        Until(() => OnScreen("HESAP GİRİŞİ"));
         Assert.Null(SytatoApi.Token);
         Assert.Equal(new JObject { ["u"] = "deniz" }.ToString(), Rem.ToString());
-        Assert.True(Shows("[deniz]"));
+        Assert.True(OnScreen("[deniz]"));
 
-        Press("Farklı hesapla giriş yap");
+        Click("Farklı hesapla giriş yap");
         Assert.Null(Rem);
-        Assert.False(Shows("[deniz]"));
-        Assert.False(Shows("Farklı hesapla giriş yap"));
+        Assert.False(OnScreen("[deniz]"));
+        Assert.False(OnScreen("Farklı hesapla giriş yap"));
     }
 
     [Theory, InlineData(true), InlineData(false)]
@@ -191,14 +168,12 @@ public class MenuTests : ServerTest
         SytatoApi.Token = null;
         if (local) SytatoApi.Base = "http://localhost:" + server.Port;
         else SytatoApi.Base = "https://sytato.example";
-        Environment.SetEnvironmentVariable("KZ_AUTO", "ece:pw:Ikinci");
-        try
+        AutoLogin("ece:pw:Ikinci", () =>
         {
             KMenu.Instance.Boot();
             if (local) InWorld("Ikinci");
             else Until(() => Intro != null);
-        }
-        finally { Environment.SetEnvironmentVariable("KZ_AUTO", null); }
+        });
     }
 
     [Fact]
@@ -209,8 +184,8 @@ public class MenuTests : ServerTest
         CreateChar("Efes");
         Start();
         LogIn("efe");
-        Assert.True(Shows(ServerName) && Shows("2 karakter") && Shows("Normal"));
-        Assert.True(Shows("<b><color=#f6dc9c>efe</color></b>"));
+        Assert.True(OnScreen(ServerName) && OnScreen("2 karakter") && OnScreen("Normal"));
+        Assert.True(OnScreen("<b><color=#f6dc9c>efe</color></b>"));
         var status = typeof(KMenu).GetMethod("ServerStatus", BindingFlags.NonPublic | BindingFlags.Static);
         Assert.Equal(new[] { "Normal", "Yoğun", "Yoğun", "Dolu" },
             new[] { 119, 120, 299, 300 }.Select(n => (((string, string))status.Invoke(null, new object[] { n })).Item1));
@@ -223,15 +198,15 @@ public class MenuTests : ServerTest
         CreateChar("Kaan", "warrior", 1);
         CreateChar("Kaya", "mage", 1);
         Characters("kaan");
-        Assert.True(Shows("Kaan") && Shows("Savaşçı · Kıpçak · Erkek") && Shows("Büyücü · Kıpçak · Erkek") && Shows("Lv 1"));
-        Press("Kaya");
+        Assert.True(OnScreen("Kaan") && OnScreen("Savaşçı · Kıpçak · Erkek") && OnScreen("Büyücü · Kıpçak · Erkek") && OnScreen("Lv 1"));
+        Click("Kaya");
         if (doubleClick)
         {
             var card = UiKit.Root.Query<Label>(className: "m-ci-nt").ToList().First(l => l.text == "Kaya");
             MouseClick(card);
             MouseClick(card);
         }
-        else Press("Oyuna Gir");
+        else Click("Oyuna Gir");
         InWorld("Kaya");
     }
 
@@ -241,22 +216,22 @@ public class MenuTests : ServerTest
         Login("mert");
         CreateChar("Mert", "warrior", 1);
         Characters("mert");
-        Press("+ Yeni Karakter");
+        Click("+ Yeni Karakter");
         // The race is locked to the account's first character: the other one does not answer.
-        Assert.True(Shows("Hesabın Kıpçak Hanlığı ırkına bağlı"));
-        Press("Oğuz Beyliği");
-        Press("Büyücü");
-        Press("Kadın");
-        Assert.False(Shows("Sakal"));
-        Assert.True(Shows("Canavarların teni yeşildir."));
+        Assert.True(OnScreen("Hesabın Kıpçak Hanlığı ırkına bağlı"));
+        Click("Oğuz Beyliği");
+        Click("Büyücü");
+        Click("Kadın");
+        Assert.False(OnScreen("Sakal"));
+        Assert.True(OnScreen("Canavarların teni yeşildir."));
         Step("Yüz", "‹");           // 3 -> 1: face 2 is for men
         Step("Saç", "‹");           // 3 -> 2
         Swatch("Saç rengi", 1);
         Swatch("Göz rengi", 0);
         MouseClick(NameField);
         Type("Selin");
-        Press("Oluştur");
-        Until(() => Shows("Oyuna Gir"));
+        Click("Oluştur");
+        Until(() => OnScreen("Oyuna Gir"));
         EngineHost.Frames(2);
 
         var c = Char("Selin");
@@ -275,8 +250,8 @@ public class MenuTests : ServerTest
         Type(new string('a', max + 4));
         Assert.Equal(max, NameField.value.Length);
         for (int i = 2; i < max; i++) Tap(Key.Backspace);
-        Press("Oluştur");
-        Until(() => Shows($"İsim 3-{max} karakter olmalı."));
+        Click("Oluştur");
+        Until(() => OnScreen($"İsim 3-{max} karakter olmalı."));
         Assert.Empty(Call("GET", "/api/characters?server=1").ok);
     }
 
@@ -286,29 +261,29 @@ public class MenuTests : ServerTest
         Login("irem");
         CreateChar("Irem");     // face 1, below LOOK_FLAG: an older character with one free edit
         Characters("irem");
-        Press("Görünümü Düzenle (ücretsiz)");
-        Until(() => Shows("Eski karakterler bir kez ücretsiz düzenler."));
+        Click("Görünümü Düzenle (ücretsiz)");
+        Until(() => OnScreen("Eski karakterler bir kez ücretsiz düzenler."));
         Step("Yüz", "›");
         Swatch("Saç rengi", 2);
-        Press("Kaydet");
-        Until(() => !Shows("Eski karakterler"));
+        Click("Kaydet");
+        Until(() => !OnScreen("Eski karakterler"));
         EngineHost.Frames(2);
 
         var c = Char("Irem");
         Assert.Equal((KAvatar.Pack(new KAvatar.LookSel { face = 2 }), 2), ((int)c["face"], (int)c["hair"]));
-        Assert.False(Shows("Görünümü Düzenle"));
+        Assert.False(OnScreen("Görünümü Düzenle"));
     }
 
     [Fact]
     public void CreditsListTheSourcesAndQuitEndsTheProgram()
     {
         Start();
-        Press("Kaynaklar");
+        Click("Kaynaklar");
         var credit = (JArray)KData.Shared["CREDITS"][0];
-        Assert.True(Shows("KAYNAKLAR") && Shows((string)credit[0]) && Shows((string)credit[2]));
-        Press("×");
-        Assert.False(Shows((string)credit[0]));
-        Press("Oyundan Çık");
+        Assert.True(OnScreen("KAYNAKLAR") && OnScreen((string)credit[0]) && OnScreen((string)credit[2]));
+        Click("×");
+        Assert.False(OnScreen((string)credit[0]));
+        Click("Oyundan Çık");
         Assert.True(EngineHost.QuitRequested);
     }
 
@@ -317,12 +292,12 @@ public class MenuTests : ServerTest
     public void ANewAccountGoesFromLoginToACreatedCharacterInTheWorld()
     {
         Characters("yeni");
-        Assert.True(Shows("Henüz karakterin yok."));
+        Assert.True(OnScreen("Henüz karakterin yok."));
         MouseClick(NameField);
         Type("Ilk");
-        Press("Oluştur");
-        Until(() => Shows("Oyuna Gir"));
-        Press("Oyuna Gir");
+        Click("Oluştur");
+        Until(() => OnScreen("Oyuna Gir"));
+        Click("Oyuna Gir");
         InWorld("Ilk");
     }
 

@@ -12,12 +12,10 @@ public class WebHudTests : WorldTest
 {
     internal static WebBrowserClient Page => KChrome.I.view.Client;
     internal static void Say(string json) { Page.Console("@@u" + json); EngineHost.Frames(2); }
-    internal static string[] Sent(string prefix) => Page.Scripts.Where(s => s.StartsWith(prefix)).ToArray();
+    internal static string[] Ran(string prefix) => Page.Scripts.Where(s => s.StartsWith(prefix)).ToArray();
 
     // The page started, with the scripts so far cleared.
     void Ready() { Say("{\"t\":\"@ready\"}"); Assert.True(KWebHud.On); Page.Scripts.Clear(); }
-
-    public override void Dispose() { KWebHud.End(); base.Dispose(); }
 
     [Fact]
     public void StartSentOnceOnReadyWithCharacterSettingsAndVolumes()
@@ -31,12 +29,12 @@ public class WebHudTests : WorldTest
         Assert.Equal("", Host.Command("page @@u{\"t\":\"@ready\"}"));
         EngineHost.Frames(2);
         Say("{\"t\":\"@ready\"}");
-        var start = Assert.Single(Sent("ul.start("));
+        var start = Assert.Single(Ran("ul.start("));
         var a = JObject.Parse(start.Substring(9, start.Length - 10));
         Assert.Equal(("Kahraman", "warrior", SytatoApi.Token, 0.25f), ((string)a["name"], (string)a["cls"], (string)a["token"], (float)a["vol"]["sfx"]));
         Assert.Equal(GraphicsSettings.ForPage().ToString(), a["settings"].ToString());
         // What the server sent before then reaches the page in the first batch; the Unity HUD hides.
-        Assert.Contains("{\"t\":\"init\"", Sent("ul.msgs(")[0]);
+        Assert.Contains("{\"t\":\"init\"", Ran("ul.msgs(")[0]);
         Assert.DoesNotContain("Güvenli bölge", Host.Screen());
     }
 
@@ -47,7 +45,7 @@ public class WebHudTests : WorldTest
         EngineHost.Frames(3);
         Assert.Equal(3, Page.Scripts.Count(s => s.Contains("ul.tick({x:0,z:0,r:0,target:null,attacking:false,route:false})")));
         Assert.True(server.Broadcast("{\"t\":\"notice\",\"m\":\"Duyuru\"}"));
-        Until(() => Sent("ul.msgs([").Any(s => s.Contains("{\"t\":\"notice\",\"m\":\"Duyuru\"}")));
+        Until(() => Ran("ul.msgs([").Any(s => s.Contains("{\"t\":\"notice\",\"m\":\"Duyuru\"}")));
         EngineHost.Frames(3);
         Assert.Single(Page.Scripts, s => s.Contains("Duyuru"));
         Assert.Equal(!KMenu.LoadingVisible, KChrome.I.Visible);   // hidden while the loading screen shows
@@ -57,15 +55,15 @@ public class WebHudTests : WorldTest
     public void KeysGoToThePageOnlyWhileItTypes()
     {
         Ready();
-        Keyboard.current.Tap(Key.I); EngineHost.Frames(2);
-        Assert.Equal(new[] { "ul.key('i')" }, Sent("ul.key("));
+        Tap(Key.I);
+        Assert.Equal(new[] { "ul.key('i')" }, Ran("ul.key("));
         Assert.False(KWeb.KeysToPage());
 
         Say("{\"t\":\"@typing\",\"on\":true}");
         Assert.True(KWeb.KeysToPage() && KChrome.I.view.Focused && H.typing);
         Page.Scripts.Clear();
         Keyboard.current.Tap(Key.I); Keyboard.current.Press(Key.W); EngineHost.Frames(20); Keyboard.current.Release(Key.W);
-        Assert.Empty(Sent("ul.key("));
+        Assert.Empty(Ran("ul.key("));
         Assert.Equal((0f, 0f), (G.self.x, G.self.z));   // the game does not walk on the page's typing
 
         Say("{\"t\":\"@typing\",\"on\":false}");
@@ -77,7 +75,7 @@ public class WebHudTests : WorldTest
     {
         Ready();
         Say("{\"t\":\"@net\",\"m\":{\"t\":\"chat\",\"m\":\"merhaba\"}}");   // the server echoes chat to all
-        Until(() => Sent("ul.msgs(").Any(s => s.Contains("\"m\":\"merhaba\"")));
+        Until(() => Ran("ul.msgs(").Any(s => s.Contains("\"m\":\"merhaba\"")));
         Say("{\"t\":\"@go\",\"x\":10,\"z\":5}");
         Assert.Equal(new Vector2(10, 5), G.moveGoal);
         Say("{\"t\":\"@go\",\"npc\":\"n_merchant\",\"x\":10,\"z\":5}");   // a live NPC wins over the point
@@ -88,14 +86,14 @@ public class WebHudTests : WorldTest
         Until(() => H.inv?["eq"]?["weapon"] != null);
         G.MyState["mp"] = 100;
         Say("{\"t\":\"@skill\",\"i\":0}");
-        Until(() => Sent("ul.msgs(").Any(s => s.Contains("\"k\":\"skill\"")));
+        Until(() => Ran("ul.msgs(").Any(s => s.Contains("\"k\":\"skill\"")));
         // Esc takes one layer: the target first, then the page's settings.
         G.target = G.ents["m1"];
         Say("{\"t\":\"@esc\"}");
         Assert.Null(G.target);
-        Assert.Empty(Sent("ul.key('settings')"));
+        Assert.Empty(Ran("ul.key('settings')"));
         Say("{\"t\":\"@esc\"}");
-        Assert.Single(Sent("ul.key('settings')"));
+        Assert.Single(Ran("ul.key('settings')"));
 
         Say("{\"t\":\"@exit\",\"mode\":\"char\"}");
         Assert.False(G.playing || KWebHud.On || KChrome.I.Visible);
@@ -126,11 +124,11 @@ public class WebHudTests : WorldTest
     public void PortraitsGoToThePageAsPics()
     {
         Ready();
-        Until(() => Sent("ul.pic('face',").Length > 0);
-        Assert.Empty(Sent("ul.pic('body',"));   // the body only while the page shows the doll
+        Until(() => Ran("ul.pic('face',").Length > 0);
+        Assert.Empty(Ran("ul.pic('body',"));   // the body only while the page shows the doll
         Say("{\"t\":\"@doll\"}");
-        Until(() => Sent("ul.pic('body',").Length > 0);
-        string pic = Sent("ul.pic('body',")[0];
+        Until(() => Ran("ul.pic('body',").Length > 0);
+        string pic = Ran("ul.pic('body',")[0];
         var png = Convert.FromBase64String(pic.Substring(37, pic.Length - 39));
         Assert.Equal((320, 400), (png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19], png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]));
     }
@@ -144,7 +142,7 @@ public class WebHudTests : WorldTest
         Say("{\"t\":\"@net\",\"m\":\"{\\\"t\\\":\\\"chat\\\",\\\"m\\\":\\\"bir\\\"}\"}");   // m must be an object
         Say("{\"t\":\"@net\",\"m\":{\"t\":\"chat\",\"m\":\"iki\"}}");
         Say("{\"t\":\"@ready\"}");
-        Until(() => Sent("ul.msgs(").Any(s => s.Contains("\"m\":\"iki\"")));
+        Until(() => Ran("ul.msgs(").Any(s => s.Contains("\"m\":\"iki\"")));
         Assert.DoesNotContain(Page.Scripts, s => s.Contains("\"m\":\"bir\""));
     }
 
@@ -152,28 +150,20 @@ public class WebHudTests : WorldTest
     public void KeyTableNamesThePageKeys()
     {
         Ready();
-        foreach (var k in new[] { Key.Digit1, Key.Digit0, Key.F12, Key.NumpadEnter, Key.Tab, Key.LeftArrow, Key.Backspace })
-        { Keyboard.current.Tap(k); EngineHost.Frames(2); }
-        Assert.Equal(new[] { "ul.key('1')", "ul.key('0')", "ul.key('f12')", "ul.key('enter')", "ul.key('tab')" }, Sent("ul.key("));
+        foreach (var k in new[] { Key.Digit1, Key.Digit0, Key.F12, Key.NumpadEnter, Key.Tab, Key.LeftArrow, Key.Backspace }) Tap(k);
+        Assert.Equal(new[] { "ul.key('1')", "ul.key('0')", "ul.key('f12')", "ul.key('enter')", "ul.key('tab')" }, Ran("ul.key("));
     }
 }
 
 /// <summary>Before the world: the view opened early, then pointed at the page with the session's token.</summary>
 public class WebHudBootTests : ServerTest
 {
-    public override void Dispose() { KWebHud.End(); base.Dispose(); }
-
     [Fact]
     public void ViewPrewarmedBlankThenPointedAtThePageAfterLogin()
     {
-        string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        Login(user);
-        CreateChar("Kahraman");
-        SytatoApi.Token = null;
-        Environment.SetEnvironmentVariable("KZ_AUTO", user + ":pw");
-        try
+        AutoLogin(NewAccount() + ":pw", () =>
         {
-            KMenu.Instance.Boot();
+            Play();
             Assert.Equal("about:blank", WebHudTests.Page.Url);
             Assert.False(KChrome.I.Visible);
             Until(() => SytatoApi.Token != null);
@@ -183,18 +173,15 @@ public class WebHudBootTests : ServerTest
             WebHudTests.Say("{\"t\":\"@ready\"}");
             Until(() => KWebHud.On, 30f);
             WebHudTests.Say("{\"t\":\"@ready\"}");
-            Assert.Single(WebHudTests.Sent("ul.start("));
-        }
-        finally { Environment.SetEnvironmentVariable("KZ_AUTO", null); }
+            Assert.Single(WebHudTests.Ran("ul.start("));
+        });
     }
 }
 
 /// <summary>No browser view at all: the Unity HUD runs the game.</summary>
 public class WebHudOffTests : WorldTest
 {
-    public WebHudOffTests() : base(Off()) { }
-    static string Off() { KWebHud.Enabled = false; return "warrior"; }
-    public override void Dispose() { KWebHud.Enabled = true; base.Dispose(); }
+    protected override void Boot() { KWebHud.Enabled = false; base.Boot(); }
 
     [Fact]
     public void WithNoViewTheUnityHudRuns()
@@ -202,7 +189,7 @@ public class WebHudOffTests : WorldTest
         Assert.Null(KWeb.Current);
         Assert.False(KWebHud.On);
         Assert.Contains("Güvenli bölge", Host.Screen());
-        Keyboard.current.Tap(Key.Enter); EngineHost.Frames(3);
+        Tap(Key.Enter);
         Assert.True(H.typing);   // Enter opened the Unity HUD's chat
     }
 }

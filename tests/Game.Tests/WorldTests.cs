@@ -1,98 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Key = UnityEngine.InputSystem.Key;
 using Xunit;
 
-/// <summary>
-/// The world's helpers: what the client sent (read from the stand-in server's log), server
-/// snapshots held while a test sends its own, and screen points of world points.
-/// </summary>
-public abstract class WorldCase : WorldTest
-{
-    readonly StringWriter log = new StringWriter();
-
-    protected WorldCase(string cls = "warrior") : base(cls)
-    {
-        server.Log = log;
-        // WorldTest boots the menu alone; the rest of the launcher's Play (launcher off the screen,
-        // the game's UI scale and window) runs here, without booting the menu twice.
-        var l = KLauncher.Instance; var boot = l.onPlay; l.onPlay = null;
-        typeof(KLauncher).GetMethod("Play", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(l, null);
-        l.onPlay = boot;
-        EngineHost.Frames(2);
-    }
-
-    /// <summary>The requests of type t the client sent.</summary>
-    protected IEnumerable<JObject> Sent(string t)
-    {
-        string all; lock (log) all = log.ToString();
-        return all.Split('\n').Where(l => l.StartsWith("WS p") && l.Contains("{")).Select(l => JObject.Parse(l.Substring(l.IndexOf('{'))))
-            .Where(m => (string)m["t"] == t).ToList();
-    }
-
-    /// <summary>Stops the server's own snapshots, so the ones a test sends stay in force.</summary>
-    protected void HoldTicks(bool hold = true)
-    {
-        ((System.Threading.Timer)typeof(StandInServer).GetField("tick", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server)).Change(hold ? -1 : 0, 100);
-        if (hold) Snap();                                    // after any snapshot still on its way
-    }
-
-    int seq;
-
-    /// <summary>A message from the server's console, then frames until the client shows it took it.</summary>
-    protected void Inbound(JObject m, Func<bool> taken) { Inbound(m); Until(taken); }
-
-    /// <summary>A snapshot with self, the given players, the live mobs (or the given ones), boxes and nodes.</summary>
-    protected void Snap(JArray players = null, JArray mobs = null, JArray boxes = null, JArray nodes = null, JObject me = null)
-    {
-        var p = Rows(new JArray(G.selfId, G.self.x, G.self.z, G.self.r, 100, 100, 0, 0));
-        foreach (var r in players ?? new JArray()) p.Add(r);
-        mobs ??= Rows(G.ents.Values.Where(e => e.type == "mob" && !e.dying).Select(e => new JArray(e.id, e.tx, e.tz, e.tr, e.hp, 0, 0)).ToArray());
-        var m = new JObject { ["t"] = "s", ["p"] = p, ["m"] = mobs };
-        if (boxes != null) m["g"] = boxes;
-        if (nodes != null) m["n"] = nodes;
-        // "seq" in "me" tells when the client has taken this snapshot.
-        m["me"] = me ?? new JObject();
-        m["me"]["seq"] = ++seq;
-        Inbound(m);
-        Until(() => (int?)G.MyState["seq"] == seq);
-    }
-
-    // An array of rows (new JArray(JArray) would copy the row instead).
-    protected static JArray Rows(params JArray[] rows) { var a = new JArray(); foreach (var r in rows) a.Add(r); return a; }
-
-    // A player row seen for the first time: [id,x,z,r,hp,maxHp,dead,mate,[name,cls,race,level,...]].
-    protected static JArray Player(string id, string name, int race, float x, float z, int dead = 0) =>
-        new JArray(id, x, z, 0, 100, 100, dead, 0, new JArray(name, "warrior", race, 5, "warrior_weapon_1", "", "", 0, 0, 0, "m", 1, 1, "", 0, "", 0, 0, ""));
-
-    protected Vector2 ScreenOf(Vector3 w)
-    {
-        var v = G.cam.WorldToViewportPoint(w);
-        Assert.True(v.z > 0 && v.x > 0 && v.x < 1 && v.y > 0 && v.y < 1, "off screen: " + v);
-        return new Vector2(v.x * Screen.width, v.y * Screen.height);
-    }
-
-    protected void ClickAt(Vector3 w)
-    {
-        Mouse.current.Move(ScreenOf(w));
-        Mouse.current.Click(0);
-        EngineHost.Frames(3);
-    }
-
-    protected static void Tap(Key k) { Keyboard.current.Tap(k); EngineHost.Frames(2); }
-    protected static void Hold(Key k, int frames) { Keyboard.current.Press(k); EngineHost.Frames(frames); Keyboard.current.Release(k); EngineHost.Frames(2); }
-
-    protected Entity Ent(string id) => G.ents.TryGetValue(id, out var e) ? e : null;
-}
-
 /// <summary>The jobs of the game world, each from the start against the stand-in server.</summary>
-public class WorldTests : WorldCase
+public class WorldTests : WorldTest
 {
     [Fact]
     public void ConnectLoadsTheZoneUntilTheLoadingScreenHides()
@@ -154,7 +70,7 @@ public class WorldTests : WorldCase
         bool inWall = false;
         Until(() => { inWall |= !G.nav.Walkable(G.self.x, G.self.z); return G.nodeGoal == null; }, 20);
         Assert.False(inWall);
-        Until(() => Sent("gather").Any());
+        WaitSent("gather");
         Assert.Equal("n1", (string)Sent("gather").Single()["id"]);
     }
 
@@ -213,15 +129,14 @@ public class WorldTests : WorldCase
         Tap(Key.Space);
         Assert.Equal(wolf, G.target);
         Assert.True(G.attacking);
-        var sentAt = typeof(SytatoGame).GetField("lastAtkReq", BindingFlags.NonPublic | BindingFlags.Instance);
-        Until(() => (float)sentAt.GetValue(G) > 0, 20);     // the frame the first swing goes out
+        Until(() => F<float>(G, "lastAtkReq") > 0, 20);     // the frame the first swing goes out
         Assert.InRange(wolf.Dist(G.self), 0f, 2.5f + 0.6f);
         EngineHost.Frames(55);
-        Until(() => Sent("atk").Any());
-        System.Threading.Thread.Sleep(200);
+        WaitSent("atk");
         Assert.Equal(wolf.id, (string)Sent("atk").Single()["id"]);   // atkCd 1000 ms
         EngineHost.Frames(10);
-        Until(() => Sent("atk").Count() == 2);
+        WaitSent("atk", 2);
+        Assert.Equal(2, Sent("atk").Count);
     }
 
     [Fact]
@@ -240,12 +155,11 @@ public class WorldTests : WorldCase
         Snap(me: new JObject { ["cds"] = new JObject() });
         Tap(Key.Digit1);
         Assert.Contains("yalnızca kılıç ile saldırabilir", Host.Screen());
-        System.Threading.Thread.Sleep(200);
         Assert.Empty(Sent("skill"));
 
         Inbound(new JObject { ["t"] = "inv", ["eq"] = new JObject { ["weapon"] = new JObject { ["id"] = "warrior_weapon_1" } }, ["inv"] = new JArray() }, () => H.inv["eq"]["weapon"] != null);
         Tap(Key.Digit1);
-        Until(() => Sent("skill").Any());
+        WaitSent("skill");
         Assert.Equal(0, (int)Sent("skill").Single()["s"]);
     }
 
@@ -310,12 +224,12 @@ public class WorldTests : WorldCase
         Snap(boxes: Rows(new JArray("b0", 1, 1, 1, 0, 0), new JArray("b1", 0, 3, 4, 1, 0)));   // b0 is nearer, not ours
         Tap(Key.Z);
         Assert.Equal(Ent("b1"), G.pickGoal);
-        Until(() => Sent("open").Any());
+        WaitSent("open");
         Assert.Equal("b1", (string)Sent("open").Single()["id"]);
         Inbound(new JObject { ["t"] = "box", ["id"] = "b1", ["entries"] = new JArray(new JObject { ["akce"] = 40 }) }, () => H.boxId == "b1");
         EngineHost.Frames(5);
         Assert.True(UiKit.ClickText("Hepsini Al"));
-        Until(() => Sent("take").Any());
+        WaitSent("take");
         Assert.Equal(-1, (int)Sent("take").Single()["i"]);
         Snap(boxes: Rows(new JArray("b0", 1, 1, 1, 0, 0)));
         Assert.Null(H.boxId);
@@ -334,7 +248,6 @@ public class WorldTests : WorldCase
         ClickAt(Ent("n2").transform.position + Vector3.up);
         Until(() => G.nodeGoal == null);
         Assert.Contains("Meşe kesildi", Host.Screen());
-        System.Threading.Thread.Sleep(200);
         Assert.Empty(Sent("gather"));
     }
 
@@ -397,7 +310,7 @@ public class WorldTests : WorldCase
 }
 
 /// <summary>A mage's ground skill, aimed with the mouse.</summary>
-public class WorldMageTests : WorldCase
+public class WorldMageTests : WorldTest
 {
     public WorldMageTests() : base("mage") { }
 
@@ -409,11 +322,11 @@ public class WorldMageTests : WorldCase
         EngineHost.Frames(60);                               // the camera settles
         Tap(Key.Digit4);
         Assert.Contains("Göktaşı: alanı seç", Host.Screen());
-        Mouse.current.Move(ScreenOf(G.ToWorld(4, 8))); EngineHost.Frames(2);
+        MouseAt(ScreenOf(G.ToWorld(4, 8)), -1);
         Assert.Contains(" nisan", Host.Screen());
         Mouse.current.Click(0); EngineHost.Frames(3);
         Assert.DoesNotContain(" nisan", Host.Screen());
-        Until(() => Sent("skill").Any());
+        WaitSent("skill");
         var cast = Sent("skill").Single();
         Assert.Equal((3, 4f, 8f), ((int)cast["s"], (float)Math.Round((float)cast["x"], 1), (float)Math.Round((float)cast["z"], 1)));
 
@@ -421,15 +334,16 @@ public class WorldMageTests : WorldCase
         Tap(Key.Digit4);                                    // the same key again puts the aim away
         Assert.DoesNotContain(" nisan", Host.Screen());
         Tap(Key.Digit4);
-        Mouse.current.Move(ScreenOf(G.ToWorld(24, 14))); EngineHost.Frames(2);
+        MouseAt(ScreenOf(G.ToWorld(24, 14)), -1);
         Mouse.current.Click(0);                              // 27.8 m away, range 18: walk first
-        Until(() => Sent("skill").Count() == 2, 20);
+        WaitSent("skill", 2, 20);
+        Assert.Equal(2, Sent("skill").Count);
         Assert.InRange(G.self.Dist(24, 14), 0f, 18f);
     }
 }
 
 /// <summary>The rules the jobs rest on.</summary>
-public class WorldRuleTests : WorldCase
+public class WorldRuleTests : WorldTest
 {
     [Fact]
     public void IsEnemyByKindKingdomZoneAndSafety()

@@ -28,10 +28,14 @@ namespace UnityEngine
         internal static readonly List<Coroutine> routines = new List<Coroutine>();
         internal static readonly List<(Object obj, float at)> doomed = new List<(Object, float)>();
         static readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
-        static readonly MainContext ctx = new MainContext();
+        // A run ends at Reset; work started in an earlier run (a request, an await) is dropped when it comes back.
+        static int run;
+        static MainContext ctx = new MainContext();
         static Thread main;
 
         public static void Post(Action a) => posted.Enqueue(a);
+        internal static int Run => run;
+        internal static void Post(int from, Action a) => posted.Enqueue(() => { if (from == run) a(); });
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
         public static bool RunUntil(Func<bool> done, float maxSeconds = 10f)
         {
@@ -72,6 +76,7 @@ namespace UnityEngine
             foreach (var go in objects.ToArray()) if (go && !go.transform.parent) Kill(go);
             objects.Clear(); behaviours.Clear(); routines.Clear(); doomed.Clear();
             while (posted.TryDequeue(out _)) { }
+            run++; ctx = new MainContext();
             Time.Advance(0f, true);
             QuitRequested = false; DevelopmentBuild = false;
             OpenedUrls.Clear();
@@ -179,12 +184,13 @@ namespace UnityEngine
         // await continuations come back to the loop through this context.
         sealed class MainContext : SynchronizationContext
         {
-            public override void Post(SendOrPostCallback d, object state) => EngineHost.Post(() => d(state));
+            readonly int born = run;
+            public override void Post(SendOrPostCallback d, object state) => EngineHost.Post(born, () => d(state));
             public override void Send(SendOrPostCallback d, object state)
             {
                 if (Thread.CurrentThread == main || main == null) { d(state); return; }
                 using var ev = new ManualResetEventSlim();
-                EngineHost.Post(() => { try { d(state); } finally { ev.Set(); } });
+                EngineHost.Post(born, () => { try { d(state); } finally { ev.Set(); } });
                 ev.Wait();
             }
             public override SynchronizationContext CreateCopy() => this;

@@ -39,11 +39,12 @@ namespace UnityEngine.Networking
             var op = new UnityWebRequestAsyncOperation(this);
             cts = new CancellationTokenSource();
             if (timeout > 0) cts.CancelAfter(timeout * 1000);
-            Task.Run(() => Run(op));
+            int born = EngineHost.Run;
+            Task.Run(() => Run(op, born));
             return op;
         }
 
-        async Task Run(UnityWebRequestAsyncOperation op)
+        async Task Run(UnityWebRequestAsyncOperation op, int born)
         {
             long code = 0; byte[] body = null; string err = null; var res = Result.ConnectionError;
             try
@@ -62,7 +63,7 @@ namespace UnityEngine.Networking
             }
             catch (OperationCanceledException) { err = "Request timeout"; }
             catch (Exception e) { err = e.Message; }
-            EngineHost.Post(() =>
+            EngineHost.Post(born, () =>
             {
                 responseCode = res == Result.ConnectionError ? 0 : code;
                 result = res; error = err; isDone = true;
