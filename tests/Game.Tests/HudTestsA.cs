@@ -88,6 +88,17 @@ public class HudTestsA : WorldTest
     // ---- chat, system log, notices, whispers ----
 
     [Fact]
+    public void ANearbyPlayersChatShowsAsASpeechBubble()
+    {
+        using var veli = Join("Veli");
+        veli.Send(new JObject { ["t"] = "chat", ["m"] = "selam millet" });
+        var bubbles = F<VisualElement>("tagLayer").Query<Label>(className: "h-bub-t");
+        Until(() => bubbles.ToList().Any(l => l.text == "selam millet" && UIStandIn.IsShown(l)));
+        EngineHost.Frames(6 * 60);                                                   // the bubble lasts 5 s
+        Assert.DoesNotContain(bubbles.ToList(), l => l.text == "selam millet" && UIStandIn.IsShown(l));
+    }
+
+    [Fact]
     public void ChatSendsTypedLinesAndTabsFilterChannels()
     {
         Tap(Key.Enter);                                  // Enter opens the chat

@@ -85,6 +85,11 @@ public class MenuTests : ServerTest
         // Left alone the intro lasts 4.2 s and fades for .9 s.
         Assert.True(Within(70, () => OnScreen("HESAP GİRİŞİ")));
         Assert.Null(Intro);
+        // The 3D showcase stands behind the menu: the hero on the altar and the dragon.
+        var show = F<GameObject>(KMenu.Instance, "show");
+        Assert.True(show && show.activeSelf);
+        Assert.NotNull(show.GetComponentInChildren<KAvatar>());
+        Assert.Equal(show.transform, F<GameObject>(KMenu.Instance, "dragon").transform.parent);
     }
 
     [Fact]

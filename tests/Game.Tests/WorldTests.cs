@@ -24,6 +24,17 @@ public class WorldTests : WorldTest
         Assert.False(KMenu.LoadingOpen);
         Until(() => !Host.Screen().Contains("yükleniyor"));   // the faded screen's text is gone
         Assert.Contains("Orta Diyar", Host.Screen());
+        Assert.False(F<GameObject>(KMenu.Instance, "show").activeSelf);   // the menu's showcase is off in the world
+    }
+
+    [Fact]
+    public void ALostConnectionShowsTheDialogAndGoesBackToTheMenu()
+    {
+        server.Stop();
+        Until(() => Host.Screen().Contains("SUNUCU BAĞLANTISI KOPTU"));
+        Assert.True(UiKit.ClickText("Karakter Seçimine Dön"));
+        Until(() => !G.playing);
+        Assert.Null(G.self);
     }
 
     [Fact]
