@@ -110,7 +110,6 @@ public static class KData
     public static bool IsBroken(JToken item) => item is JObject && HasDur(Str(item["id"])) && ToolDur(item) <= 0;
 
     public static JToken Zone(string z) => Shared["ZONES"][z];
-    /// <summary>Map coordinates (0..size from the zone's corner) to world coordinates (centred on 0).</summary>
     public static JToken PerZone(string z) => Shared["perZone"][z];
 
     public static bool InSafeZone(string zone, float x, float z)
