@@ -298,7 +298,8 @@ namespace UnityEngine
         };
         public static bool TryParseHtmlString(string s, out Color color)
         {
-            color = new Color(0, 0, 0, 1);
+            // A failed parse leaves transparent black, as UiKit.Hex and KData.Hex expect.
+            color = default;
             if (string.IsNullOrEmpty(s)) return false;
             uint v;
             if (s[0] != '#') { if (!Named.TryGetValue(s.ToLowerInvariant(), out v)) return false; }
