@@ -67,14 +67,7 @@ public static class KStyle
     {
         s = s.Trim().ToLowerInvariant();
         if (NAMED.TryGetValue(s, out var n)) s = "#" + n;
-        if (s.StartsWith("#"))
-        {
-            var h = s.Substring(1);
-            if (h.Length <= 4) { var sb = new System.Text.StringBuilder(); foreach (var c in h) sb.Append(c).Append(c); h = sb.ToString(); }
-            uint v = Convert.ToUInt32(h, 16);
-            if (h.Length == 6) v = (v << 8) | 0xff;
-            return new Color((v >> 24) / 255f, ((v >> 16) & 255) / 255f, ((v >> 8) & 255) / 255f, (v & 255) / 255f);
-        }
+        if (s.StartsWith("#")) { ColorUtility.TryParseHtmlString(s, out var hc); return hc; }
         if (!s.StartsWith("rgb") && !s.StartsWith("hsl")) return new Color(0, 0, 0, 0);
         int o = s.IndexOf('('), e = s.IndexOf(')');
         var p = s.Substring(o + 1, (e < 0 ? s.Length : e) - o - 1).Split(new[] { ',', ' ', '/' }, StringSplitOptions.RemoveEmptyEntries);
