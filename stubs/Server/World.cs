@@ -43,7 +43,7 @@ public partial class StandInServer
         }
     }
 
-    class Mob { public string Id, Kind, Zone; public float X, Z, R, Hp, MaxHp; public int Level; public bool Dead; public DateTime DeadAt; }
+    class Mob { public string Id, Kind, Zone; public float X, Z, Hp, MaxHp; public int Level; public bool Dead; public DateTime DeadAt; }
 
     readonly List<Session> sessions = new List<Session>();
     readonly Dictionary<string, List<Mob>> mobs = new Dictionary<string, List<Mob>>();
@@ -277,7 +277,7 @@ public partial class StandInServer
                 }
                 foreach (var b in Mobs(s.Zone).Where(b => !b.Dead))
                 {
-                    var row = new JArray(b.Id, b.X, b.Z, b.R, b.Hp, 0, 0);
+                    var row = new JArray(b.Id, b.X, b.Z, 0, b.Hp, 0, 0);
                     if (!s.Seen.Contains(b.Id)) row.Add(new JArray(b.Kind, b.MaxHp, b.Level));
                     m.Add(row); seen.Add(b.Id);
                 }
