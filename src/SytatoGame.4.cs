@@ -229,7 +229,7 @@ public partial class SytatoGame : MonoBehaviour
         var o = new JObject { ["t"] = t };
         // Arguments come in key/value pairs. A key left without a value is ignored, and a null
         // value is sent as a JSON null.
-        for (int i = 0; i + 1 < kv.Length; i += 2) o[(string)kv[i]] = kv[i + 1] == null ? JValue.CreateNull() : JToken.FromObject(kv[i + 1]);
+        o.Merge(KData.O(kv));
         Send(o);
     }
 
