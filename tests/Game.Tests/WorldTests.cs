@@ -76,7 +76,8 @@ public class WorldTests : WorldTest
         Snap(nodes: Rows(new JArray("n1", "oak", 18, 30, 1)));
         ClickAt(Ent("n1").transform.position + Vector3.up * 2);
         Assert.Equal(Ent("n1"), G.nodeGoal);
-        Until(() => G.route != null);
+        // A* runs on a worker while the player walks: frames at the game's 60 a second give it the time it has in play.
+        Until(() => { System.Threading.Thread.Sleep(16); return G.route != null; });
         Assert.Contains(G.route, c => c.y > 25);            // round the wall's end
         bool inWall = false;
         Until(() => { inWall |= !G.nav.Walkable(G.self.x, G.self.z); return G.nodeGoal == null; }, 20);
