@@ -676,7 +676,7 @@ public class HudTestsB : WorldTest
         Assert.Equal(new[] { "37", "90", "12" }, nums.Select(l => l.text));
         Assert.Equal((22f, 30f), (nums[0].style.fontSize.value.value, nums[1].style.fontSize.value.value));
         Assert.Equal(KData.Hex("#ff5a4a"), nums[2].style.color.value);
-        EngineHost.RunUntil(() => false, 1.2f);
+        EngineHost.Frames(72);                               // 1.2 s
         Assert.Empty(tags.Query<Label>().Where(l => l.ClassListContains("h-num")).ToList());
 
         // announcements toast; no more than four stay

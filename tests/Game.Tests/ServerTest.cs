@@ -140,9 +140,10 @@ public abstract class WorldTest : ServerTest
     /// <summary>A line typed on the server's console, reaching every client.</summary>
     protected void Inbound(JObject m)
     {
-        Assert.True(server.Broadcast(m.ToString(Newtonsoft.Json.Formatting.None)));
-        // The line crosses the socket on other threads; the game's time stands still meanwhile.
-        System.Threading.Thread.Sleep(100);
+        string line = m.ToString(Newtonsoft.Json.Formatting.None);
+        Assert.True(server.Broadcast(line));
+        // The line crosses the socket on other threads; the game's time stands still until it is in the inbox.
+        System.Threading.SpinWait.SpinUntil(() => G.sock == null || G.sock.Inbox.Contains(line), 5000);
         Until(() => G.sock == null || G.sock.Inbox.IsEmpty);
         EngineHost.Frames(2);
     }

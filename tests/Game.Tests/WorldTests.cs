@@ -223,6 +223,7 @@ public class WorldTests : WorldTest
         Assert.InRange(gate.Dist(G.self), 0f, KData.GATE_RANGE - 1.9f);
         Assert.Contains("Bereket Vadisi", Host.Screen());
 
+        Sent("move");                                        // the walk's last move is in before the server moves us
         Inbound(new JObject { ["t"] = "zone", ["zone"] = "vadi", ["x"] = 0, ["z"] = -35 });
         Until(() => G.zone == "vadi" && G.self && !KMenu.LoadingOpen, 20);
         Assert.Equal(new Vector2(0, -35), G.self.Position);
