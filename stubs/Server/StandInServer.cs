@@ -114,6 +114,7 @@ public partial class StandInServer
         }
         if (m == "POST" && path == "/api/login") return Login(Body(q), false);
         if (m == "POST" && path == "/api/resend") return Login(Body(q), true);
+        if (m == "POST" && path == "/api/register") { var b = Body(q); Register(((string)Need(b, "username")).Trim(), (string)Need(b, "password"), (string)Need(b, "email")); return new JObject(); }
         if (m == "POST" && path == "/api/fb-img")
         {
             Account(q);

@@ -1,6 +1,7 @@
 // Stands in for the game's WebSocket server (/ws): one world in memory holding the connected
 // players and a few mobs per zone taken from the data's MOBS. It sends init and snapshots, applies
-// move/atk/skill, and answers only from this state (chat, whispers, invites, friends, lb, inv).
+// move/atk/skill, drops a dead mob's loot in a box, and answers only from this state (chat by channel,
+// whispers, invites, friends, lb, inv, pinfo, open/take).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -73,7 +74,7 @@ public partial class StandInServer
             Mobs(s.Zone);
             s.Send(new JObject { ["t"] = "init", ["id"] = s.Id, ["zone"] = s.Zone, ["x"] = s.X, ["z"] = s.Z, ["server"] = ServerName });
             var it = Items(ch);
-            s.Send(new JObject { ["t"] = "inv", ["eq"] = it["eq"] ?? new JObject(), ["inv"] = it["inv"] ?? new JArray(), ["akce"] = it["akce"] ?? 0 });
+            s.Send(Inv(it));
             FriendsAround(s.Cid);
         }
         s.Writer = s.Write();
@@ -100,6 +101,9 @@ public partial class StandInServer
         lock (gate) { sessions.Remove(s); FriendsAround(s.Cid); }
         Print($"WS - {s.Id} {s.Name}");
     }
+
+    // The chat lines' channel prefixes (the client's CHAT_PREFIX).
+    static readonly Dictionary<char, string> Channels = new Dictionary<char, string> { ['!'] = "party", ['%'] = "guild", ['#'] = "zone", ['$'] = "shout" };
 
     void OnMsg(Session s, JObject m)
     {
@@ -139,10 +143,22 @@ public partial class StandInServer
             case "emote":
                 ToZone(s.Zone, new JObject { ["t"] = "fx", ["k"] = "emote", ["id"] = s.Id, ["em"] = m["k"] });
                 break;
+            case "open": case "take":
+            {
+                var x = boxes.FirstOrDefault(b => b.Id == (string)m["id"] && b.Zone == s.Zone);
+                if (x == null) break;
+                if (t == "take") Take(s, x, (int)m["i"]); else x.Opened = true;
+                s.Send(new JObject { ["t"] = "box", ["id"] = x.Id, ["entries"] = x.Entries });
+                break;
+            }
             case "chat":
             {
-                string text = ((string)m["m"] ?? "").Trim();
-                if (text.Length > 0) foreach (var o in sessions) o.Send(new JObject { ["t"] = "chat", ["n"] = s.Name, ["k"] = s.Race, ["m"] = text });
+                // A leading !, %, # or $ names the party, guild, zone or shout channel. This server holds no party
+                // or guild: their lines go back to the sender alone; zone lines go to that zone, the rest to all.
+                string text = ((string)m["m"] ?? "").Trim(), ch = text.Length > 0 ? Channels.GetValueOrDefault(text[0], "gen") : "gen";
+                if (ch != "gen") text = text.Substring(1).Trim();
+                IEnumerable<Session> to = ch == "zone" ? sessions.Where(o => o.Zone == s.Zone) : ch is "party" or "guild" ? new[] { s } : sessions;
+                if (text.Length > 0) foreach (var o in to) o.Send(new JObject { ["t"] = "chat", ["n"] = s.Name, ["k"] = s.Race, ["m"] = text, ["ch"] = ch });
                 break;
             }
             case "wh":
@@ -151,6 +167,15 @@ public partial class StandInServer
                 var o = sessions.FirstOrDefault(x => string.Equals(x.Name, to, StringComparison.OrdinalIgnoreCase));
                 if (o == null) s.Send(new JObject { ["t"] = "wh", ["to"] = to, ["err"] = chars.Any(c => string.Equals((string)c["name"], to, StringComparison.OrdinalIgnoreCase)) ? "off" : "nouser" });
                 else { o.Send(new JObject { ["t"] = "wh", ["from"] = s.Name, ["m"] = m["m"] }); s.Send(new JObject { ["t"] = "wh", ["to"] = o.Name, ["m"] = m["m"] }); }
+                break;
+            }
+            case "pinfo":
+            {
+                // The fields of the player info window that this server holds.
+                var o = sessions.FirstOrDefault(x => x.Id == (string)m["id"]);
+                if (o == null) { s.Send(new JObject { ["t"] = "warn", ["m"] = "Oyuncu çevrimiçi değil." }); break; }
+                s.Send(new JObject { ["t"] = "pinfo", ["name"] = o.Name, ["cls"] = o.Ch["cls"], ["race"] = o.Race, ["level"] = o.Ch["level"], ["pvp"] = o.Ch["pvp"],
+                    ["eq"] = Items(o.Ch)["eq"] ?? new JObject(), ["hp"] = o.Hp, ["maxHp"] = o.MaxHp, ["mp"] = o.Mp, ["maxMp"] = o.MaxMp });
                 break;
             }
             case "lb":
@@ -231,7 +256,38 @@ public partial class StandInServer
         if (b.Hp > 0) return;
         b.Dead = true; b.DeadAt = DateTime.UtcNow;
         ToZone(b.Zone, new JObject { ["t"] = "fx", ["k"] = "die", ["id"] = b.Id });
+        Drop(s, b);
     }
+
+    // A loot box where a mob died, holding the items of its MOBS loot list, the killer's own (mine in the rows).
+    class Box { public string Id, Zone; public int Owner; public float X, Z; public bool Opened; public JArray Entries; }
+    readonly List<Box> boxes = new List<Box>();
+    int nextBox = 1;
+
+    void Drop(Session s, Mob b)
+    {
+        var loot = new JArray((data["MOBS"][b.Kind]["loot"] as JArray ?? new JArray()).Select(id => new JObject { ["item"] = new JObject { ["id"] = id } }));
+        if (loot.Count > 0) boxes.Add(new Box { Id = "b" + nextBox++, Zone = b.Zone, Owner = s.Cid, X = b.X, Z = b.Z, Entries = loot });
+    }
+
+    // Hands entry i of the box (-1: all) to the player's bag, in its first empty slot or after its last; an emptied box is gone.
+    void Take(Session s, Box x, int i)
+    {
+        var it = Items(s.Ch);
+        var bag = it["inv"] as JArray ?? new JArray();
+        foreach (var e in x.Entries.Where((_, k) => i < 0 || k == i).ToList())
+        {
+            int free = bag.ToList().FindIndex(v => v.Type == JTokenType.Null);
+            if (free >= 0) bag[free] = e["item"]; else bag.Add(e["item"]);
+            e.Remove();
+        }
+        it["inv"] = bag;
+        s.Ch["items"] = it.ToString(Formatting.None);
+        s.Send(Inv(it));
+        if (x.Entries.Count == 0) boxes.Remove(x);
+    }
+
+    static JObject Inv(JObject it) => new JObject { ["t"] = "inv", ["eq"] = it["eq"] ?? new JObject(), ["inv"] = it["inv"] ?? new JArray(), ["akce"] = it["akce"] ?? 0 };
 
     void ToZone(string zone, JObject m) { foreach (var o in sessions) if (o.Zone == zone) o.Send(m); }
 
@@ -285,6 +341,7 @@ public partial class StandInServer
                 s.Send(new JObject
                 {
                     ["t"] = "s", ["p"] = p, ["m"] = m,
+                    ["g"] = new JArray(boxes.Where(b => b.Zone == s.Zone).Select(b => new JArray(b.Id, 0, b.X, b.Z, b.Owner == s.Cid ? 1 : 0, b.Opened ? 1 : 0))),
                     ["me"] = new JObject { ["hp"] = s.Hp, ["maxHp"] = s.MaxHp, ["mp"] = s.Mp, ["maxMp"] = s.MaxMp, ["level"] = s.Ch["level"], ["dead"] = false, ["safe"] = Safe(s), ["zone"] = s.Zone },
                 });
             }

@@ -123,6 +123,10 @@ public class HudTestsA : WorldTest
         Assert.Equal("!geliyorum", (string)WaitSent("chat", 2)["m"]);
         Tap(Key.Enter); Type("#bölgeye"); Tap(Key.Enter);      // a typed prefix wins
         Assert.Equal("#bölgeye", (string)WaitSent("chat", 3)["m"]);
+        Click("Bölge");                                  // it comes back on the zone channel, without its prefix
+        Until(() => OnScreen("[Bölge]</color> <color=#4A8AD8><b>Kahraman</b></color>: bölgeye"));
+        Click("Genel");
+        Assert.False(OnScreen(": bölgeye"));
         Click("Tümü");
         Assert.True(OnScreen(": merhaba"));
     }
@@ -290,6 +294,7 @@ public class HudTestsA : WorldTest
         Assert.Equal("Kahraman", (string)veli.Got("pinvite")["name"]);
         Click("Bilgi");
         Assert.Equal(veli.Id, (string)WaitSent("pinfo")["id"]);
+        Until(() => OnScreen("Seviye 1 Savaşçı · Oğuz Beyliği"));   // the info window, from Veli's session
         G.target = null; EngineHost.Frames(2);
         Assert.Equal(DisplayStyle.None, F<VisualElement>("TargetWindow").style.display.value);
     }

@@ -109,9 +109,9 @@ public class MenuTests : ServerTest
     }
 
     [Fact]
-    public void AnUnverifiedAccountIsOfferedTheMailAgain()
+    public void AnAccountSignedUpOnTheSiteIsOfferedTheMailAgain()
     {
-        server.Register("ayse", "pw", "ayse@posta.example");
+        Assert.Null(Call("POST", "/api/register", new JObject { ["username"] = "ayse", ["password"] = "pw", ["email"] = "ayse@posta.example" }).err);   // the site's sign-up form
         Start();
         Assert.False(OnScreen("Onay mailini tekrar gönder"));
         Type("ayse"); Tap(Key.Tab); Type("pw");

@@ -4,6 +4,7 @@ using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.UIElements;
 using Key = UnityEngine.InputSystem.Key;
 using Xunit;
 
@@ -247,6 +248,24 @@ public class WorldTests : WorldTest
         Snap(boxes: Rows(new JArray("b0", 1, 1, 1, 0, 0)));
         Assert.Null(H.boxId);
         Assert.DoesNotContain("Hepsini Al", Host.Screen());
+    }
+
+    [Fact]
+    public void AKilledWolfLeavesOurBoxWhoseEntriesGoToTheBagUntilItIsGone()
+    {
+        G.WalkTo(new Vector2(38, 30));
+        Until(() => G.moveGoal == null && G.route == null, 20);
+        Tap(Key.Space);                                     // attack the wolf until it falls
+        Until(() => G.ents.Values.Any(e => e.type == "ground" && e.mine), 30);
+        Tap(Key.Z);                                         // walk to our box and open it
+        Until(() => Win("box") != null);
+        MouseAt(Win("box").Query<Label>().Where(l => l.text.Contains("Kurt Postu")).First());
+        Until(() => !OnScreen("Kurt Postu"));               // the box again, with the entry left
+        Assert.True(OnScreen("Küçük Can İksiri"));
+        Assert.Equal("wolf_pelt", (string)H.InvList.Single()["id"]);
+        Click("Hepsini Al");
+        Until(() => Win("box") == null && !G.ents.Values.Any(e => e.type == "ground"));
+        Assert.Equal(new[] { "wolf_pelt", "hp_pot_1" }, H.InvList.Select(i => (string)i["id"]));
     }
 
     [Fact]
