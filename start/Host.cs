@@ -93,12 +93,24 @@ public static class Host
                 Mouse.current.Click(cmd == "point" ? 0 : 1);
                 return "";
             }
+            case "drag":
+            {
+                var p = arg.Split(' ');
+                if (p.Length < 4) return "usage: drag x1 y1 x2 y2\n";
+                Vector2 At(int i) => new Vector2(float.Parse(p[i], CultureInfo.InvariantCulture), UnityEngine.Screen.height - float.Parse(p[i + 1], CultureInfo.InvariantCulture));
+                // Down at the first point, five moves two frames apart towards the second, then up there.
+                Mouse.current.Move(At(0));
+                Mouse.current.Press(0);
+                for (int i = 1; i <= 5; i++) { var to = Vector2.Lerp(At(0), At(2), i / 5f); Later(i / 30f, () => Mouse.current.Move(to)); }
+                Later(6 / 30f, () => Mouse.current.Release(0));
+                return "";
+            }
             case "wait": waitUntil = Time.unscaledTime + float.Parse(arg, CultureInfo.InvariantCulture); return "";
             case "screen": return Screen();
             case "quit": Application.Quit(); return "";
             // The page side of the web HUD: a line on the browser view's console ("@@u{...}" is a message to the game).
             case "page": if (!KChrome.I) return "no page view\n"; KChrome.I.view.Client.Console(arg); return "";
-            default: return "commands: click <text> | type <text> | key <Key> | hold <Key> [s] | point x y | rpoint x y | wait <s> | page <console line> | screen | quit\n";
+            default: return "commands: click <text> | type <text> | key <Key> | hold <Key> [s] | point x y | rpoint x y | drag x1 y1 x2 y2 | wait <s> | page <console line> | screen | quit\n";
         }
     }
 
