@@ -179,7 +179,8 @@ public static class Host
         {
             // One command a frame, so that keys and typed text reach the UI in the order given.
             if (Time.unscaledTime >= waitUntil && input.TryDequeue(out var line))
-                Console.Write(Command(line));
+                // A command's exception is logged and the program goes on, as a script's in the engine.
+                try { Console.Write(Command(line)); } catch (Exception e) { UnityEngine.Debug.LogException(e); }
             Frame();
             frame++;
             long due = frame * 1000 / EngineHost.Fps - clock.ElapsedMilliseconds;
