@@ -1,6 +1,6 @@
 // Stands in for the game's WebSocket server (/ws): one world in memory holding the connected
 // players and a few mobs per zone taken from the data's MOBS. It sends init and snapshots, applies
-// move/atk/skill, and answers only from this state (chat, whispers, invites, friends, lb, inv).
+// move/atk/skill, and answers only from this state (chat, whispers, invites, friends, lb, inv, pen doors).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,6 +48,7 @@ public partial class StandInServer
     readonly List<Session> sessions = new List<Session>();
     readonly Dictionary<string, List<Mob>> mobs = new Dictionary<string, List<Mob>>();
     readonly Dictionary<int, HashSet<int>> friends = new Dictionary<int, HashSet<int>>();
+    readonly Dictionary<string, bool> doors = new Dictionary<string, bool>();   // pen id -> its door is open
     int nextMob = 1;
     Timer tick;
 
@@ -138,6 +139,17 @@ public partial class StandInServer
             }
             case "emote":
                 ToZone(s.Zone, new JObject { ["t"] = "fx", ["k"] = "emote", ["id"] = s.Id, ["em"] = m["k"] });
+                break;
+            case "door":
+            {
+                // The pens (PENS) stand in vadi: a door request toggles its door for everyone there.
+                string id = (string)m["id"];
+                doors[id] = !doors.GetValueOrDefault(id);
+                ToZone("vadi", new JObject { ["t"] = "door", ["id"] = id, ["open"] = doors[id] });
+                break;
+            }
+            case "doors":
+                s.Send(new JObject { ["t"] = "doors", ["s"] = JObject.FromObject(doors) });
                 break;
             case "chat":
             {

@@ -231,6 +231,24 @@ public class WorldTests : WorldTest
     }
 
     [Fact]
+    public void ADoorClickInVadiOpensThePenAndASecondClickClosesItForEveryoneThere()
+    {
+        using var peer = Join("Komsu");
+        Inbound(new JObject { ["t"] = "zone", ["zone"] = "vadi", ["x"] = 0, ["z"] = 0 });   // both players
+        Until(() => G.zone == "vadi" && G.self && !KMenu.LoadingOpen, 20);
+        EngineHost.Frames(30);                               // the camera settles behind us
+        var door = Ent("door_p1");
+        var open = F<Dictionary<string, bool>>(G, "doorState");
+        ClickAt(door.transform.position + Vector3.up);
+        Until(() => open.GetValueOrDefault("p1"));
+        Assert.True((bool)peer.Got("door")["open"]);
+        ClickAt(door.transform.position + Vector3.up);
+        Until(() => !open["p1"]);
+        peer.Send(new JObject { ["t"] = "doors" });
+        Assert.False((bool)peer.Got("doors")["s"]["p1"]);
+    }
+
+    [Fact]
     public void NearestKeyWalksToOurBoxWhichOpensAndGoesWithTheSnapshot()
     {
         HoldTicks();
