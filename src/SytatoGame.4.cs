@@ -557,8 +557,9 @@ public partial class SytatoGame : MonoBehaviour
     {
         ClearEntities();
         Effects.Instance.ClearAll();
+        GameHud.Instance.CloseWindows();
         self = null; target = null; attacking = false;
-        moveGoal = null; npcGoal = null; pickGoal = null; gateGoal = null; doorGoal = null; nodeGoal = null;
+        moveGoal = null; npcGoal = null; pickGoal = null; gateGoal = null; doorGoal = null; nodeGoal = null; npcOpen = null;
         route = null; huntKind = null;
         zone = z;
 

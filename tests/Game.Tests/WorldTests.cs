@@ -231,6 +231,17 @@ public class WorldTests : WorldTest
     }
 
     [Fact]
+    public void AZoneChangeClosesTheNpcWindow()
+    {
+        Assert.True(G.GoToNpc("elder"));
+        Until(() => G.npcOpen != null && Win("npc") != null);
+        Inbound(new JObject { ["t"] = "zone", ["zone"] = "vadi", ["x"] = 0, ["z"] = 0 });
+        Until(() => G.zone == "vadi" && G.self);
+        Assert.Null(G.npcOpen);
+        Assert.Null(Win("npc"));
+    }
+
+    [Fact]
     public void ADoorClickInVadiOpensThePenAndASecondClickClosesItForEveryoneThere()
     {
         using var peer = Join("Komsu");
