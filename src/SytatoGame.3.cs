@@ -29,7 +29,7 @@ public partial class SytatoGame : MonoBehaviour {
 
         if (k != 0 || mz != 0) {
             // Manual movement cancels every queued goal, attack and pending skill.
-            attacking = false; moveGoal = null; pendingSkill = null; npcGoal = null; pickGoal = null; gateGoal = null; doorGoal = null; nodeGoal = null;
+            attacking = false; moveGoal = null; pendingSkill = null; npcGoal = null; pickGoal = null; gateGoal = null; doorGoal = null; nodeGoal = null; groundCast = null;
             float fx = -Mathf.Sin(yaw), fz = -Mathf.Cos(yaw), rx = -fz, rz = fx;
             vel = new Vector2(fx * mz - rx * k, fz * mz - rz * k);
         } else if (npcGoal) {

@@ -382,6 +382,22 @@ public class WorldMageTests : WorldTest
         Assert.Equal(2, Sent("skill").Count);
         Assert.InRange(G.self.Dist(24, 14), 0f, 18f);
     }
+
+    [Fact]
+    public void WalkingDropsAGroundCastParkedOutOfRange()
+    {
+        HoldTicks();
+        Snap(me: new JObject { ["level"] = 6, ["mp"] = 50, ["maxMp"] = 50 });
+        EngineHost.Frames(60);
+        Tap(Key.Digit4);
+        MouseAt(ScreenOf(G.ToWorld(24, 14)), -1);
+        Mouse.current.Click(0); EngineHost.Frames(3);        // out of range: it walks there first
+        Hold(Key.S, 10);
+        var at = G.self.Position;
+        EngineHost.Frames(60);
+        Assert.Equal(at, G.self.Position);                   // no walking back to the aim point
+        Assert.Empty(Sent("skill"));
+    }
 }
 
 /// <summary>The rules the jobs rest on.</summary>
