@@ -1,7 +1,7 @@
 // Stands in for the game's WebSocket server (/ws): one world in memory holding the connected
 // players and a few mobs per zone taken from the data's MOBS. It sends init and snapshots, applies
 // move/atk/skill, drops a dead mob's loot in a box, and answers only from this state (chat by channel,
-// whispers, invites, friends, lb, inv, pinfo, open/take).
+// whispers, invites, friends, lb, inv, pinfo, open/take, pen doors).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,6 +49,7 @@ public partial class StandInServer
     readonly List<Session> sessions = new List<Session>();
     readonly Dictionary<string, List<Mob>> mobs = new Dictionary<string, List<Mob>>();
     readonly Dictionary<int, HashSet<int>> friends = new Dictionary<int, HashSet<int>>();
+    readonly Dictionary<string, bool> doors = new Dictionary<string, bool>();   // pen id -> its door is open
     int nextMob = 1;
     Timer tick;
 
@@ -151,6 +152,17 @@ public partial class StandInServer
                 s.Send(new JObject { ["t"] = "box", ["id"] = x.Id, ["entries"] = x.Entries });
                 break;
             }
+            case "door":
+            {
+                // The pens (PENS) stand in vadi: a door request toggles its door for everyone there.
+                string id = (string)m["id"];
+                doors[id] = !doors.GetValueOrDefault(id);
+                ToZone("vadi", new JObject { ["t"] = "door", ["id"] = id, ["open"] = doors[id] });
+                break;
+            }
+            case "doors":
+                s.Send(new JObject { ["t"] = "doors", ["s"] = JObject.FromObject(doors) });
+                break;
             case "chat":
             {
                 // A leading !, %, # or $ names the party, guild, zone or shout channel. This server holds no party

@@ -232,6 +232,35 @@ public class WorldTests : WorldTest
     }
 
     [Fact]
+    public void AZoneChangeClosesTheNpcWindow()
+    {
+        Assert.True(G.GoToNpc("elder"));
+        Until(() => G.npcOpen != null && Win("npc") != null);
+        Inbound(new JObject { ["t"] = "zone", ["zone"] = "vadi", ["x"] = 0, ["z"] = 0 });
+        Until(() => G.zone == "vadi" && G.self);
+        Assert.Null(G.npcOpen);
+        Assert.Null(Win("npc"));
+    }
+
+    [Fact]
+    public void ADoorClickInVadiOpensThePenAndASecondClickClosesItForEveryoneThere()
+    {
+        using var peer = Join("Komsu");
+        Inbound(new JObject { ["t"] = "zone", ["zone"] = "vadi", ["x"] = 0, ["z"] = 0 });   // both players
+        Until(() => G.zone == "vadi" && G.self && !KMenu.LoadingOpen, 20);
+        EngineHost.Frames(30);                               // the camera settles behind us
+        var door = Ent("door_p1");
+        var open = F<Dictionary<string, bool>>(G, "doorState");
+        ClickAt(door.transform.position + Vector3.up);
+        Until(() => open.GetValueOrDefault("p1"));
+        Assert.True((bool)peer.Got("door")["open"]);
+        ClickAt(door.transform.position + Vector3.up);
+        Until(() => !open["p1"]);
+        peer.Send(new JObject { ["t"] = "doors" });
+        Assert.False((bool)peer.Got("doors")["s"]["p1"]);
+    }
+
+    [Fact]
     public void NearestKeyWalksToOurBoxWhichOpensAndGoesWithTheSnapshot()
     {
         HoldTicks();
@@ -371,6 +400,22 @@ public class WorldMageTests : WorldTest
         WaitSent("skill", 2, 20);
         Assert.Equal(2, Sent("skill").Count);
         Assert.InRange(G.self.Dist(24, 14), 0f, 18f);
+    }
+
+    [Fact]
+    public void WalkingDropsAGroundCastParkedOutOfRange()
+    {
+        HoldTicks();
+        Snap(me: new JObject { ["level"] = 6, ["mp"] = 50, ["maxMp"] = 50 });
+        EngineHost.Frames(60);
+        Tap(Key.Digit4);
+        MouseAt(ScreenOf(G.ToWorld(24, 14)), -1);
+        Mouse.current.Click(0); EngineHost.Frames(3);        // out of range: it walks there first
+        Hold(Key.S, 10);
+        var at = G.self.Position;
+        EngineHost.Frames(60);
+        Assert.Equal(at, G.self.Position);                   // no walking back to the aim point
+        Assert.Empty(Sent("skill"));
     }
 }
 
