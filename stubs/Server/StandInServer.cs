@@ -202,9 +202,12 @@ public partial class StandInServer
         };
         if (name.Length < 3 || name.Length > max) throw new Err(400, $"İsim 3-{max} karakter olmalı.");
         if (data["CLASSES"] is JObject cl && cl[cls] == null) throw new Err(400, "Geçersiz sınıf.");
-        // A new character holds its class's starting weapon: the first ITEMS weapon whose users name the class.
+        // A new character holds its class's starting weapon: the first ITEMS weapon whose users name the class,
+        // and one page (INV_PAGE) of empty bag slots; the client draws the slots past the bag as locked.
         var w = (data["ITEMS"] as JObject)?.Properties().FirstOrDefault(p => (string)p.Value["slot"] == "weapon" && p.Value["users"] is JArray u && u.Any(x => (string)x == cls));
-        if (w != null) c["items"] = new JObject { ["eq"] = new JObject { ["weapon"] = new JObject { ["id"] = w.Name, ["plus"] = 0 } } }.ToString(Formatting.None);
+        var items = new JObject { ["inv"] = new JArray(Enumerable.Repeat(JValue.CreateNull(), (int?)data["INV_PAGE"] ?? 35)) };
+        if (w != null) items["eq"] = new JObject { ["weapon"] = new JObject { ["id"] = w.Name, ["plus"] = 0 } };
+        c["items"] = items.ToString(Formatting.None);
         lock (gate)
         {
             if (chars.Any(x => string.Equals((string)x["name"], name, StringComparison.OrdinalIgnoreCase))) throw new Err(400, "Bu isim alınmış.");

@@ -359,6 +359,7 @@ public class HudTestsA : WorldTest
         Assert.Equal(16, dock.Count);
         MouseAt(dock["inv"]);
         Assert.NotNull(Win("inv"));
+        Assert.False(OnScreen("Kilitli yuvalar"));                                   // a new character's bag page is open
         MouseAt(dock["inv"]);                                                        // a second click closes it
         Assert.Null(Win("inv"));
         MouseAt(dock["quest"]);

@@ -291,10 +291,10 @@ public class WorldTests : WorldTest
         MouseAt(Win("box").Query<Label>().Where(l => l.text.Contains("Kurt Postu")).First());
         Until(() => !OnScreen("Kurt Postu"));               // the box again, with the entry left
         Assert.True(OnScreen("Küçük Can İksiri"));
-        Assert.Equal("wolf_pelt", (string)H.InvList.Single()["id"]);
+        Assert.Equal("wolf_pelt", (string)H.InvList.OfType<JObject>().Single()["id"]);
         Click("Hepsini Al");
         Until(() => Win("box") == null && !G.ents.Values.Any(e => e.type == "ground"));
-        Assert.Equal(new[] { "wolf_pelt", "hp_pot_1" }, H.InvList.Select(i => (string)i["id"]));
+        Assert.Equal(new[] { "wolf_pelt", "hp_pot_1" }, H.InvList.OfType<JObject>().Select(i => (string)i["id"]));
     }
 
     [Fact]
