@@ -994,6 +994,8 @@ public class KMenu : MonoBehaviour
             void OnReloaded(JToken l)
             {
                 chars = l as JArray ?? new JArray();
+                // The reloaded list's first character locks the race, as when the list opened.
+                lockRace = (int?)chars.FirstOrDefault()?["race"];
                 // After a reload the newly created character becomes the selection, using the id
                 // returned by the create call.
                 SelectedId = (int)response["id"];

@@ -247,6 +247,19 @@ public class MenuTests : ServerTest
     }
 
     [Fact]
+    public void TheFirstCharacterCreatedLocksTheRaceOfTheNextForm()
+    {
+        Characters("sena");
+        Click("Kıpçak Hanlığı");
+        MouseClick(NameField);
+        Type("Sena");
+        Click("Oluştur");
+        Until(() => OnScreen("Oyuna Gir"));
+        Click("+ Yeni Karakter");
+        Assert.True(OnScreen("Hesabın Kıpçak Hanlığı ırkına bağlı"));
+    }
+
+    [Fact]
     public void CreatingCapsTheNameAtNAME_MAXAndShowsTheServersError()
     {
         Characters("nur");
