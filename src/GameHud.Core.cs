@@ -102,7 +102,8 @@ public partial class GameHud : MonoBehaviour
         }, TrickleDown.TrickleDown);
     }
 
-    // "/w nick text" whispers, "/cmd" of an emote plays it; other lines go to the open tab's channel.
+    // "/w nick text" whispers, "/w nick" opens that whisper window, "/cmd" of an emote plays it;
+    // other lines go to the open tab's channel.
     void SendChat(string text)
     {
         string t = (text ?? "").Trim();
@@ -111,6 +112,7 @@ public partial class GameHud : MonoBehaviour
         {
             var p = t.Substring(1).Split(new[] { ' ' }, 3);
             if (p[0] == "w" && p.Length == 3) { Game.Send("wh", "to", p[1], "m", p[2]); return; }
+            if (p[0] == "w" && p.Length == 2) { OpenWhisper(p[1], true); return; }
             var em = (StaticData["EMOTES"] as JObject)?.Properties().FirstOrDefault(e => KData.Strs(e.Value["cmd"]).Contains(p[0]));
             if (em != null) { Game.Emote(em.Name); return; }
         }

@@ -195,6 +195,17 @@ public class HudTestsA : WorldTest
         Assert.Equal(DisplayStyle.Flex, win.style.display.value);
     }
 
+    [Fact]
+    public void WhisperCommandWithoutTextOpensTheWindowToWriteIn()
+    {
+        Tap(Key.Enter); Type("/w Veli"); Tap(Key.Enter);
+        Until(() => OnScreen("✉ Veli"));
+        Type("gel"); Tap(Key.Enter);                                                 // the window's field has the focus
+        var sent = WaitSent("wh");
+        Assert.Equal(("Veli", "gel"), ((string)sent["to"], (string)sent["m"]));
+        Assert.Empty(Sent("chat"));
+    }
+
     // ---- minimap, world map ----
 
     [Fact]
