@@ -240,11 +240,18 @@ public partial class GameHud : MonoBehaviour
         long ReadAmount() { long.TryParse(new string((AmountField.value ?? "").Where(char.IsDigit).ToArray()), out long n); return n; }
     }
 
-    // Inventory slot: right click or double click acts, a left drag moves, a plain click goes to the trade or NPC window.
+    // Inventory slot: right click or double click acts, a left drag moves, a plain click goes to the trade or NPC window;
+    // Ctrl + click on a stack asks how many to split off.
     sealed partial class SlotDragHandler
     {
         internal void OnSlotPointerDown(PointerDownEvent ev)
         {
+            if (ev.button == 0 && ev.ctrlKey && Hud.ItemAt(Slot) is JObject st && KData.Num(st["n"], 1) > 1)
+            {
+                int i = ((SlotRef)Slot.userData).Index, n = (int)KData.Num(st["n"], 1);
+                Hud.QtyDialog(st, ItemName(st), null, n - 1, n / 2, "Böl", $"Elinde {n} tane. Ayrılacak adet:", long.MaxValue, "En çok", k => Hud.Game.Send("split", "i", i, "n", k));
+                ev.StopPropagation(); return;
+            }
             if (ev.button == 1 || ev.clickCount == 2) { Hud.HideTip(); Hud.Act(Slot); ev.StopPropagation(); return; }
             if (ev.button != 0 || Hud.ItemAt(Slot) == null) return;
             Hud.drag = (Slot, ev.position, false);

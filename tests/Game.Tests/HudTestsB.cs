@@ -286,6 +286,19 @@ public class HudTestsB : WorldTest
     }
 
     [Fact]
+    public void CtrlClickSplitsAStack()
+    {
+        Inv(It("wolf_pelt", 4));
+        Tap(Key.I);
+        Keyboard.current.Press(Key.LeftCtrl);
+        MouseAt(F<List<VisualElement>>("invSlots")[0]);
+        Keyboard.current.Release(Key.LeftCtrl);
+        Type("3"); Tap(Key.Enter);                            // the amount dialog
+        var s = WaitSent("split");
+        Assert.Equal((0, 3), ((int)s["i"], (int)s["n"]));
+    }
+
+    [Fact]
     public void StatPointsAreSpentThenSaved()
     {
         Me(new JObject { ["level"] = 3, ["free"] = 6, ["alloc"] = new JObject { ["str"] = 2 } });
