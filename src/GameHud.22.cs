@@ -654,7 +654,7 @@ public partial class GameHud : MonoBehaviour
 
         internal void RemoveFriend()
         {
-            Panel.Hud.Game.Send("fdel", new object[] { "cid", CharacterId });
+            Panel.Hud.Game.Send("friend_remove", new object[] { "char_id", CharacterId });
         }
     }
 
@@ -686,7 +686,7 @@ public partial class GameHud : MonoBehaviour
 
         internal void Disband()
         {
-            Hud.Game.Send("gdisband", Array.Empty<object>());
+            Hud.Game.Send("guild_disband", Array.Empty<object>());
         }
 
         internal void ConfirmLeave()
@@ -696,7 +696,7 @@ public partial class GameHud : MonoBehaviour
 
         internal void Leave()
         {
-            Hud.Game.Send("gleave", Array.Empty<object>());
+            Hud.Game.Send("guild_leave", Array.Empty<object>());
         }
     }
 
@@ -763,7 +763,7 @@ public partial class GameHud : MonoBehaviour
 
         internal void TransferLead()
         {
-            SendManage("lead");
+            Panel.Hud.Game.Send("guild_leader", new object[] { "char_id", CharacterId });
         }
 
         internal void ConfirmKick()
@@ -773,7 +773,7 @@ public partial class GameHud : MonoBehaviour
 
         internal void Kick()
         {
-            SendManage("kick");
+            Panel.Hud.Game.Send("guild_kick", new object[] { "char_id", CharacterId });
         }
     }
 

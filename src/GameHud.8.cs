@@ -128,7 +128,7 @@ public partial class GameHud : MonoBehaviour {
             UiKit.Txt(EscapeText(nm) + " <color=#9c917c>Lv" + KData.Num(f2["level"],0) + " " + ClassName(KData.Str(f2["cls"], "")) + "</color>", "n-row-n", t, "nunito", 800);
             UiKit.Txt(on ? KData.ZoneName(KData.Str(f2["zone"], "")) : "Çevrimdışı", "n-row-s", t, "nunito", 700);
             UiKit.Btn("Fısılda", "btn_gh", () => OpenWhisper(nm, true), row, "sm n-row-b");
-            UiKit.Btn("Sil", "btn_red", () => Game?.NetSend(KData.O("type", "friend_remove", "char_id", cid)), row, "sm n-row-b");
+            UiKit.Btn("Sil", "btn_red", new FriendEntry { Name = nm, CharacterId = cid, Panel = new FriendRequest { Hud = this } }.ConfirmRemove, row, "sm n-row-b");
         }
         if (order.Count == 0) UiKit.Txt("Arkadaş listen boş.", "note", sc, null, 0);
     }
@@ -191,13 +191,15 @@ public partial class GameHud : MonoBehaviour {
         // Duyuru
         var rn = UiKit.Div("n-row", sc);
         UiKit.Txt(KData.Str(g["notice"],"").Length > 0 ? EscapeText(KData.Str(g["notice"],"")) : "<color=#9c917c>Duyuru yok.</color>", "n-say", rn, "nunito", 700).style.flexGrow = 1;
-        if (canInvite) UiKit.Btn("Düzenle", "btn_gh", new ClanPanel { Hud = this, Data = g }.EditNotice, rn, "sm n-row-b");
+        var cp = new ClanPanel { Hud = this, Data = g };
+        if (canInvite) UiKit.Btn("Düzenle", "btn_gh", cp.EditNotice, rn, "sm n-row-b");
         UiKit.Txt(string.Format("{0} / {1} üye çevrimiçi · Klan sohbeti için mesajın başına % koy", members.Count(m=>KData.Bool(m["online"])), members.Count), "n-info", sc, "nunito", 700);
         foreach (var m in members) {
             bool on = KData.Bool(m["online"]); int r = (int)KData.Num(m["rank"], 0);
             // DeepEquals compares the ids by value, so this works whatever numeric or string token
             // type the server sends.
             string mname = KData.Str(m["name"], ""); var mcid = m["cid"]; bool self = JToken.DeepEquals(mcid, g["me"]);
+            var cm = new ClanMember { Name = mname, CharacterId = mcid, Panel = cp };
             var row = UiKit.Div("n-row" + (on ? "" : " off"), sc);
             IgnorePicking(UiKit.Div("s-dot", row)).style.backgroundColor = KData.Hex(on ? "#7cf07a" : "#5a5448");
             ClassIcon(row, KData.Str(m["cls"], ""), "s-ci");
@@ -210,14 +212,14 @@ public partial class GameHud : MonoBehaviour {
             if (isLeader && !self) {
                 if (r == 0) UiKit.Btn("Subay", "btn_gh", () => Game?.NetSend(KData.O("type", "guild_rank", "char_id", mcid, "rank", 1)), row, "sm n-row-b");
                 else        UiKit.Btn("Üye yap", "btn_gh", () => Game?.NetSend(KData.O("type", "guild_rank", "char_id", mcid, "rank", 0)), row, "sm n-row-b");
-                UiKit.Btn("Lider", "btn_gh", () => Game?.NetSend(KData.O("type", "guild_leader", "char_id", mcid)), row, "sm n-row-b");
+                UiKit.Btn("Lider", "btn_gh", cm.ConfirmTransferLead, row, "sm n-row-b");
             }
             // A member can kick only members of a lower rank, and never themselves.
-            if (rank > r && !self) UiKit.Btn("At", "btn_red", () => Game?.NetSend(KData.O("type", "guild_kick", "char_id", mcid)), row, "sm n-row-b");
+            if (rank > r && !self) UiKit.Btn("At", "btn_red", cm.ConfirmKick, row, "sm n-row-b");
         }
         var bar = UiKit.Div("h-btns", sc); bar.style.marginTop = 10;
-        if (isLeader) UiKit.Btn("Klanı Dağıt", "btn_red", () => Game?.NetSend(KData.O("type", "guild_disband")), bar);
-        else          UiKit.Btn("Klandan Ayrıl", "btn_gh", () => Game?.NetSend(KData.O("type", "guild_leave")), bar);
+        if (isLeader) UiKit.Btn("Klanı Dağıt", "btn_red", cp.ConfirmDisband, bar);
+        else          UiKit.Btn("Klandan Ayrıl", "btn_gh", cp.ConfirmLeave, bar);
     }
 
     /// <summary>

@@ -158,7 +158,7 @@ public partial class GameHud : MonoBehaviour
             if (i < mems.Count - 1) AddMoveButton(1, "");
             DrawBar(hpR, "pm_hp", "pm_hp_f", KData.Num(Entry["hp"], 0) / Mathf.Max(1, KData.Num(Entry["maxHp"], 1)));
             DrawBar(mpR, "pm_mp", "pm_mp_f", KData.Num(Entry["mp"], 0) / Mathf.Max(1, KData.Num(Entry["maxMp"], 1)));
-            Row6.RegisterCallback<PointerDownEvent>(e => { if (e.button == 1) { e.StopPropagation(); PartyMenu(Entry, e.position); } });
+            Row6.RegisterCallback<PointerDownEvent>(new PartyMemberContext { Row6 = Row6, ItemId = ItemId, Entry = Entry, Layout = new DragWindow { Hud = this } }.HandlePointerDown);
             pmRows.Add((ItemId, Row6));
         }
         PartySel();

@@ -67,7 +67,8 @@ void RenderSmith(VisualElement b) {
       else if (Akce < cost) UiKit.Txt($"Yeterli {Cur} yok.", "u-warn", info, "nunito", 700);
     }
   }
-  UiKit.Btn(upBusy ? "Demirci çalışıyor..." : "Yükselt", "btn", () => StartUpgrade(barF, anvil), anvilCol, "u-go").SetEnabled(canUp && !upBusy);
+  ctl.barF = barF; ctl.anvil = anvil;
+  UiKit.Btn(upBusy ? "Demirci çalışıyor..." : "Yükselt", "btn", ctl.TryUpgrade, anvilCol, "u-go").SetEnabled(canUp && !upBusy);
   UiKit.Check(anvilCol, "Animasyonu atla", upSkip, v => upSkip = v).AddToClassList("u-skip");
   // tamir
   if (repairable.Count > 0) {

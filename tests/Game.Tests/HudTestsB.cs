@@ -141,6 +141,20 @@ public class HudTestsB : WorldTest
     }
 
     [Fact]
+    public void SmithAsksBeforeAnUpgradeThatCanBurnTheItem()
+    {
+        Me(new JObject { ["akce"] = 2000 });
+        Inv(new JObject { ["id"] = "warrior_weapon_1", ["plus"] = 4 }, It("scroll_mid"));
+        Npc("smith");
+        Press(Cell(Win("npc"), "warrior_weapon_1"));
+        Click(Win("npc"), "Yükselt");
+        Shows("+5 için ateşe verilsin mi?");
+        Assert.Empty(Sent("up"));
+        Click("Kabul");
+        Assert.Equal("inv:0", (string)WaitSent("up")["loc"]);
+    }
+
+    [Fact]
     public void CrafterMakesWhatTheMaterialsAllow()
     {
         Me(new JObject { ["akce"] = 1000 });
@@ -425,6 +439,7 @@ public class HudTestsB : WorldTest
         Assert.Equal("Zeynep", (string)WaitSent("freq")["name"]);
         Assert.Single(Sent("freq"));
         Click(RowOf(Win("friends"), "Ayse").parent, "Sil");
+        Click("Kabul");
         Assert.Equal(5, (int)WaitSent("friend_remove")["char_id"]);
         Inbound(new JObject { ["t"] = "freqin", ["from"] = "p4", ["name"] = "Deniz" });
         Shows("Deniz seni arkadaş olarak eklemek istiyor.");
@@ -462,6 +477,7 @@ public class HudTestsB : WorldTest
         var r = WaitSent("guild_rank");
         Assert.Equal((2, 1), ((int)r["char_id"], (int)r["rank"]));
         Click(RowOf(w, "Ali").parent, "At");
+        Click("Kabul");
         Assert.Equal(2, (int)WaitSent("guild_kick")["char_id"]);
 
         Inbound(new JObject { ["t"] = "glvl", ["level"] = 2 });
@@ -470,6 +486,19 @@ public class HudTestsB : WorldTest
         Shows("«Ejderler» klanına davet ediyor");
         Click("Kabul");
         Assert.Equal("p5", (string)WaitSent("gaccept")["from"]);
+    }
+
+    [Fact]
+    public void DisbandingTheGuildAsksFirst()
+    {
+        Tap(Key.G);
+        Inbound(new JObject { ["t"] = "guild", ["g"] = new JObject { ["name"] = "Kurtlar", ["rank"] = 2, ["level"] = 1, ["me"] = 1,
+            ["members"] = new JArray(new JObject { ["cid"] = 1, ["name"] = "Kahraman", ["rank"] = 2, ["online"] = true }) } });
+        Click(Win("guild"), "Klanı Dağıt");
+        Shows("«Kurtlar» klanı kalıcı olarak dağıtılsın mı?");
+        Assert.Empty(Sent("guild_disband"));
+        Click("Kabul");
+        WaitSent("guild_disband");
     }
 
     [Fact]
