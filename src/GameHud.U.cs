@@ -19,7 +19,7 @@ public partial class GameHud : MonoBehaviour
       var ci = new System.Globalization.CultureInfo("tr-TR");
       // Timestamps are Unix milliseconds shown in local time. A value that cannot be converted
       // shows the current time instead of throwing.
-      Func<JToken,DateTime> at = a=>{ try{ return System.DateTimeOffset.FromUnixTimeMilliseconds((long)KData.Num(a)).LocalDateTime; }catch{ return DateTime.Now; } };
+      Func<JToken,DateTime> at = a=>{ try{ return System.DateTimeOffset.FromUnixTimeMilliseconds((long?)a ?? 0).LocalDateTime; }catch{ return DateTime.Now; } };
       // A mail counts as having a gift if it has any items, or a positive akce or premium amount.
       // An empty items array with both amounts at zero is no gift.
       Func<JToken,bool> gift = bg=> (bg["items"] as JArray)?.Count>0 || KData.Num(bg["akce"])>0 || KData.Num(bg["premium"])>0;

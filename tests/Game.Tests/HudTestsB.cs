@@ -528,12 +528,14 @@ public class HudTestsB : WorldTest
         WaitSent("mails");
         Shows("Mektubun yok.");
         var list = new JArray(
-            new JObject { ["id"] = 1, ["title"] = "Hoş geldin", ["sender"] = "Sistem", ["at"] = 1700000000000, ["body"] = "Yolun açık olsun.", ["items"] = new JArray(It("hp_pot_1", 3)), ["akce"] = 50 },
+            new JObject { ["id"] = 1, ["title"] = "Hoş geldin", ["sender"] = "Sistem", ["at"] = 1735678800000, ["body"] = "Yolun açık olsun.", ["items"] = new JArray(It("hp_pot_1", 3)), ["akce"] = 50 },
             new JObject { ["id"] = 2, ["title"] = "Duyuru", ["sender"] = "Sistem", ["at"] = 1700000000000, ["body"] = "Bakım var.", ["read"] = true });
         Inbound(new JObject { ["t"] = "mails", ["list"] = list });
         Click("Hoş geldin");
         Assert.Equal(1, (int)WaitSent("mailread")["id"]);
         Assert.Contains("Yolun açık olsun.", Host.Screen());
+        // 1 Ocak 2025 00:00 in Türkiye: a float would round it to the minute before
+        Assert.Contains("Sistem · " + DateTimeOffset.FromUnixTimeMilliseconds(1735678800000).LocalDateTime.ToString("d MMMM HH:mm", new System.Globalization.CultureInfo("tr-TR")), Host.Screen());
         Click("Mektubu Sil");                                 // not before the gift is taken
         Click("Hediyeyi Al");
         Assert.Equal(1, (int)WaitSent("mailclaim")["id"]);
