@@ -102,7 +102,8 @@ public partial class GameHud : MonoBehaviour
         }, TrickleDown.TrickleDown);
     }
 
-    // "/w nick text" whispers, "/cmd" of an emote plays it; other lines go to the open tab's channel.
+    // "/w nick text" whispers, "/w nick" opens that whisper window, "/cmd" of an emote plays it;
+    // other lines go to the open tab's channel.
     void SendChat(string text)
     {
         string t = (text ?? "").Trim();
@@ -111,6 +112,7 @@ public partial class GameHud : MonoBehaviour
         {
             var p = t.Substring(1).Split(new[] { ' ' }, 3);
             if (p[0] == "w" && p.Length == 3) { Game.Send("wh", "to", p[1], "m", p[2]); return; }
+            if (p[0] == "w" && p.Length == 2) { OpenWhisper(p[1], true); return; }
             var em = (StaticData["EMOTES"] as JObject)?.Properties().FirstOrDefault(e => KData.Strs(e.Value["cmd"]).Contains(p[0]));
             if (em != null) { Game.Emote(em.Name); return; }
         }
@@ -238,11 +240,18 @@ public partial class GameHud : MonoBehaviour
         long ReadAmount() { long.TryParse(new string((AmountField.value ?? "").Where(char.IsDigit).ToArray()), out long n); return n; }
     }
 
-    // Inventory slot: right click or double click acts, a left drag moves, a plain click goes to the trade or NPC window.
+    // Inventory slot: right click or double click acts, a left drag moves, a plain click goes to the trade or NPC window;
+    // Ctrl + click on a stack asks how many to split off.
     sealed partial class SlotDragHandler
     {
         internal void OnSlotPointerDown(PointerDownEvent ev)
         {
+            if (ev.button == 0 && ev.ctrlKey && Hud.ItemAt(Slot) is JObject st && KData.Num(st["n"], 1) > 1)
+            {
+                int i = ((SlotRef)Slot.userData).Index, n = (int)KData.Num(st["n"], 1);
+                Hud.QtyDialog(st, ItemName(st), null, n - 1, n / 2, "Böl", $"Elinde {n} tane. Ayrılacak adet:", long.MaxValue, "En çok", k => Hud.Game.Send("split", "i", i, "n", k));
+                ev.StopPropagation(); return;
+            }
             if (ev.button == 1 || ev.clickCount == 2) { Hud.HideTip(); Hud.Act(Slot); ev.StopPropagation(); return; }
             if (ev.button != 0 || Hud.ItemAt(Slot) == null) return;
             Hud.drag = (Slot, ev.position, false);

@@ -141,6 +141,20 @@ public class HudTestsB : WorldTest
     }
 
     [Fact]
+    public void SmithAsksBeforeAnUpgradeThatCanBurnTheItem()
+    {
+        Me(new JObject { ["akce"] = 2000 });
+        Inv(new JObject { ["id"] = "warrior_weapon_1", ["plus"] = 4 }, It("scroll_mid"));
+        Npc("smith");
+        Press(Cell(Win("npc"), "warrior_weapon_1"));
+        Click(Win("npc"), "Yükselt");
+        Shows("+5 için ateşe verilsin mi?");
+        Assert.Empty(Sent("up"));
+        Click("Kabul");
+        Assert.Equal("inv:0", (string)WaitSent("up")["loc"]);
+    }
+
+    [Fact]
     public void CrafterMakesWhatTheMaterialsAllow()
     {
         Me(new JObject { ["akce"] = 1000 });
@@ -286,6 +300,19 @@ public class HudTestsB : WorldTest
     }
 
     [Fact]
+    public void CtrlClickSplitsAStack()
+    {
+        Inv(It("wolf_pelt", 4));
+        Tap(Key.I);
+        Keyboard.current.Press(Key.LeftCtrl);
+        MouseAt(F<List<VisualElement>>("invSlots")[0]);
+        Keyboard.current.Release(Key.LeftCtrl);
+        Type("3"); Tap(Key.Enter);                            // the amount dialog
+        var s = WaitSent("split");
+        Assert.Equal((0, 3), ((int)s["i"], (int)s["n"]));
+    }
+
+    [Fact]
     public void StatPointsAreSpentThenSaved()
     {
         Me(new JObject { ["level"] = 3, ["free"] = 6, ["alloc"] = new JObject { ["str"] = 2 } });
@@ -412,6 +439,7 @@ public class HudTestsB : WorldTest
         Assert.Equal("Zeynep", (string)WaitSent("freq")["name"]);
         Assert.Single(Sent("freq"));
         Click(RowOf(Win("friends"), "Ayse").parent, "Sil");
+        Click("Kabul");
         Assert.Equal(5, (int)WaitSent("friend_remove")["char_id"]);
         Inbound(new JObject { ["t"] = "freqin", ["from"] = "p4", ["name"] = "Deniz" });
         Shows("Deniz seni arkadaş olarak eklemek istiyor.");
@@ -449,6 +477,7 @@ public class HudTestsB : WorldTest
         var r = WaitSent("guild_rank");
         Assert.Equal((2, 1), ((int)r["char_id"], (int)r["rank"]));
         Click(RowOf(w, "Ali").parent, "At");
+        Click("Kabul");
         Assert.Equal(2, (int)WaitSent("guild_kick")["char_id"]);
 
         Inbound(new JObject { ["t"] = "glvl", ["level"] = 2 });
@@ -457,6 +486,19 @@ public class HudTestsB : WorldTest
         Shows("«Ejderler» klanına davet ediyor");
         Click("Kabul");
         Assert.Equal("p5", (string)WaitSent("gaccept")["from"]);
+    }
+
+    [Fact]
+    public void DisbandingTheGuildAsksFirst()
+    {
+        Tap(Key.G);
+        Inbound(new JObject { ["t"] = "guild", ["g"] = new JObject { ["name"] = "Kurtlar", ["rank"] = 2, ["level"] = 1, ["me"] = 1,
+            ["members"] = new JArray(new JObject { ["cid"] = 1, ["name"] = "Kahraman", ["rank"] = 2, ["online"] = true }) } });
+        Click(Win("guild"), "Klanı Dağıt");
+        Shows("«Kurtlar» klanı kalıcı olarak dağıtılsın mı?");
+        Assert.Empty(Sent("guild_disband"));
+        Click("Kabul");
+        WaitSent("guild_disband");
     }
 
     [Fact]
@@ -486,12 +528,14 @@ public class HudTestsB : WorldTest
         WaitSent("mails");
         Shows("Mektubun yok.");
         var list = new JArray(
-            new JObject { ["id"] = 1, ["title"] = "Hoş geldin", ["sender"] = "Sistem", ["at"] = 1700000000000, ["body"] = "Yolun açık olsun.", ["items"] = new JArray(It("hp_pot_1", 3)), ["akce"] = 50 },
+            new JObject { ["id"] = 1, ["title"] = "Hoş geldin", ["sender"] = "Sistem", ["at"] = 1735678800000, ["body"] = "Yolun açık olsun.", ["items"] = new JArray(It("hp_pot_1", 3)), ["akce"] = 50 },
             new JObject { ["id"] = 2, ["title"] = "Duyuru", ["sender"] = "Sistem", ["at"] = 1700000000000, ["body"] = "Bakım var.", ["read"] = true });
         Inbound(new JObject { ["t"] = "mails", ["list"] = list });
         Click("Hoş geldin");
         Assert.Equal(1, (int)WaitSent("mailread")["id"]);
         Assert.Contains("Yolun açık olsun.", Host.Screen());
+        // 1 Ocak 2025 00:00 in Türkiye: a float would round it to the minute before
+        Assert.Contains("Sistem · " + DateTimeOffset.FromUnixTimeMilliseconds(1735678800000).LocalDateTime.ToString("d MMMM HH:mm", new System.Globalization.CultureInfo("tr-TR")), Host.Screen());
         Click("Mektubu Sil");                                 // not before the gift is taken
         Click("Hediyeyi Al");
         Assert.Equal(1, (int)WaitSent("mailclaim")["id"]);
