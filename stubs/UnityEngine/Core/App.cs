@@ -119,6 +119,7 @@ namespace UnityEngine
                 else if (ImageExt.Contains(ext) && type.IsAssignableFrom(typeof(Texture2D))) { var t = new Texture2D(2, 2); t.LoadImage(File.ReadAllBytes(f)); o = t; }
                 else if (AudioExt.Contains(ext) && type.IsAssignableFrom(typeof(AudioClip))) o = new AudioClip();
                 else if (FontExt.Contains(ext) && type.IsAssignableFrom(typeof(Font))) o = new Font { path = f };
+                else if (ext == ".uss" && type.IsAssignableFrom(typeof(UIElements.StyleSheet))) o = UIElements.StyleSheet.Parse(File.ReadAllText(f));
                 else if (ext != ".meta" && type != typeof(Object) && !type.IsAbstract && type != typeof(TextAsset) && type != typeof(Texture2D) && type != typeof(AudioClip) && type != typeof(Font))
                     o = (Object)Activator.CreateInstance(type, true);   // any other asset type (shader, style sheet ...): an empty holder
                 if (o == null) continue;

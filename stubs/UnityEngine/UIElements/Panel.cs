@@ -219,10 +219,10 @@ namespace UnityEngine.UIElements
         static VisualElement Pick(VisualElement e, Vector2 p, bool hidden)
         {
             if (IsNone(e)) return null;
-            var vis = e.style.visibility;
+            var vis = e.computed.visibility;
             if (vis.keyword == StyleKeyword.Undefined) hidden = vis.value == Visibility.Hidden;
             bool inside = e.worldBound.Contains(p);
-            if (!inside && e.style.overflow == Overflow.Hidden) return null;
+            if (!inside && e.computed.overflow == Overflow.Hidden) return null;
             for (int i = e.kids.Count - 1; i >= 0; i--)
             {
                 var r = Pick(e.kids[i], p, hidden);
@@ -432,6 +432,7 @@ namespace UnityEngine.UIElements
         // The root fills the screen / scale. Absolute children sit at left/top (or right/bottom);
         // relative ones flow in the parent's flexDirection with grow/shrink, justify, align and row wrap.
         // A text element measures 0.55 * fontSize per character by 1.3 * fontSize per line.
+        // Each element's style here is its computed one: the inline value, else its sheets'.
 
         readonly List<(VisualElement e, Rect old)> changed = new List<(VisualElement, Rect)>();
 
@@ -451,24 +452,24 @@ namespace UnityEngine.UIElements
             }
         }
 
-        internal static bool IsNone(VisualElement e) => e.style.display == DisplayStyle.None;
-        static bool IsAbs(VisualElement e) => e.style.position == Position.Absolute;
+        internal static bool IsNone(VisualElement e) => e.computed.display == DisplayStyle.None;
+        static bool IsAbs(VisualElement e) => e.computed.position == Position.Absolute;
         static bool Has(StyleLength l) => l.keyword == StyleKeyword.Undefined;
         static float Len(StyleLength l, float basis) => Has(l) ? l.value.Px(basis) : float.NaN;
         static float Flt(StyleFloat f, float d) => f.keyword == StyleKeyword.Undefined ? f.value : d;
-        static bool IsRow(VisualElement e) { var d = e.style.flexDirection; return d.keyword == StyleKeyword.Undefined && (d.value == FlexDirection.Row || d.value == FlexDirection.RowReverse); }
+        static bool IsRow(VisualElement e) { var d = e.computed.flexDirection; return d.keyword == StyleKeyword.Undefined && (d.value == FlexDirection.Row || d.value == FlexDirection.RowReverse); }
         static float Z(float v) => float.IsNaN(v) ? 0f : v;
 
         // left, top, right, bottom of padding + border (pad) or margins
         static Vector4 Pad(VisualElement e, float basis)
         {
-            var s = e.style;
+            var s = e.computed;
             return new Vector4(Z(Len(s.paddingLeft, basis)) + Flt(s.borderLeftWidth, 0f), Z(Len(s.paddingTop, basis)) + Flt(s.borderTopWidth, 0f),
                 Z(Len(s.paddingRight, basis)) + Flt(s.borderRightWidth, 0f), Z(Len(s.paddingBottom, basis)) + Flt(s.borderBottomWidth, 0f));
         }
         static Vector4 Margin(VisualElement e, float basis)
         {
-            var s = e.style;
+            var s = e.computed;
             return new Vector4(Z(Len(s.marginLeft, basis)), Z(Len(s.marginTop, basis)), Z(Len(s.marginRight, basis)), Z(Len(s.marginBottom, basis)));
         }
 
@@ -485,7 +486,7 @@ namespace UnityEngine.UIElements
         // border-box size from explicit sizes or content; aw/ah: the containing content size (NaN = unknown)
         static Vector2 Measure(VisualElement e, float aw, float ah)
         {
-            var s = e.style;
+            var s = e.computed;
             float w = Len(s.width, aw), h = Len(s.height, ah);
             if (float.IsNaN(w) || float.IsNaN(h))
             {
@@ -509,7 +510,7 @@ namespace UnityEngine.UIElements
                 ch = lines.Length * 1.3f * fs;
             }
             if (e is Image im && im.image != null) { cw = Mathf.Max(cw, im.image.width); ch = Mathf.Max(ch, im.image.height); }
-            bool row = IsRow(e), wrap = row && e.style.flexWrap == Wrap.Wrap && !float.IsNaN(iw);
+            bool row = IsRow(e), wrap = row && e.computed.flexWrap == Wrap.Wrap && !float.IsNaN(iw);
             float main = 0f, cross = 0f, lineMain = 0f, lineCross = 0f;
             foreach (var k in e.kids)
             {
@@ -529,7 +530,7 @@ namespace UnityEngine.UIElements
         {
             var old = e.m_layout;
             if (!(old.x == r.x && old.y == r.y && old.width == r.width && old.height == r.height)) { e.m_layout = r; e.repaint = true; changed.Add((e, old)); }
-            var s = e.style;
+            var s = e.computed;
             Vector2 sc = s.scale.keyword == StyleKeyword.Undefined ? (Vector2)s.scale.value.value : Vector2.one;
             var tr = s.translate.keyword == StyleKeyword.Undefined ? new Vector2(s.translate.value.x.Px(r.width), s.translate.value.y.Px(r.height)) : Vector2.zero;
             var half = r.size / 2f;
@@ -549,7 +550,7 @@ namespace UnityEngine.UIElements
         {
             if (IsNone(e)) { Hide(e, parent); return; }
             SetRect(e, r, parent.wPos, parent.wScale);
-            var s = e.style;
+            var s = e.computed;
             var pad = Pad(e, r.width);
             float iw = Mathf.Max(0f, r.width - pad.x - pad.z), ih = Mathf.Max(0f, r.height - pad.y - pad.w);
             bool row = IsRow(e);
@@ -561,7 +562,7 @@ namespace UnityEngine.UIElements
                 if (IsAbs(k)) { ArrangeAbs(k, e, r.width, r.height); continue; }
                 var m = Margin(k, iw);
                 var size = Measure(k, iw, ih);
-                var ks = k.style;
+                var ks = k.computed;
                 var al = ks.alignSelf.keyword == StyleKeyword.Undefined && ks.alignSelf.value != Align.Auto ? ks.alignSelf.value
                     : s.alignItems.keyword == StyleKeyword.Undefined ? s.alignItems.value : Align.Stretch;
                 if (al == Align.Stretch && !row && !Has(ks.width)) size.x = Clamp(iw - m.x - m.z, ks.minWidth, ks.maxWidth, iw);
@@ -593,21 +594,21 @@ namespace UnityEngine.UIElements
                 float free = innerMain - used;
                 if (!wrap && free > 0f)
                 {
-                    float grow = line.Sum(i => Mathf.Max(0f, Flt(flow[i].k.style.flexGrow, 0f)));
+                    float grow = line.Sum(i => Mathf.Max(0f, Flt(flow[i].k.computed.flexGrow, 0f)));
                     if (grow > 0f)
                     {
-                        foreach (int i in line) { var f = flow[i]; float g = Mathf.Max(0f, Flt(f.k.style.flexGrow, 0f)); if (row) f.size.x += free * g / grow; else f.size.y += free * g / grow; flow[i] = f; }
+                        foreach (int i in line) { var f = flow[i]; float g = Mathf.Max(0f, Flt(f.k.computed.flexGrow, 0f)); if (row) f.size.x += free * g / grow; else f.size.y += free * g / grow; flow[i] = f; }
                         free = 0f;
                     }
                 }
                 else if (!wrap && free < 0f)
                 {
-                    float weight = line.Sum(i => Mathf.Max(0f, Flt(flow[i].k.style.flexShrink, 1f)) * Main(flow[i].size));
+                    float weight = line.Sum(i => Mathf.Max(0f, Flt(flow[i].k.computed.flexShrink, 1f)) * Main(flow[i].size));
                     if (weight > 0f)
                     {
                         foreach (int i in line)
                         {
-                            var f = flow[i]; float w = Mathf.Max(0f, Flt(f.k.style.flexShrink, 1f)) * Main(f.size);
+                            var f = flow[i]; float w = Mathf.Max(0f, Flt(f.k.computed.flexShrink, 1f)) * Main(f.size);
                             float cut = -free * w / weight;
                             if (row) f.size.x = Mathf.Max(0f, f.size.x - cut); else f.size.y = Mathf.Max(0f, f.size.y - cut);
                             flow[i] = f;
@@ -628,7 +629,7 @@ namespace UnityEngine.UIElements
                 foreach (int i in line)
                 {
                     var (k, size, m) = flow[i];
-                    var ks = k.style;
+                    var ks = k.computed;
                     var al = ks.alignSelf.keyword == StyleKeyword.Undefined && ks.alignSelf.value != Align.Auto ? ks.alignSelf.value
                         : s.alignItems.keyword == StyleKeyword.Undefined ? s.alignItems.value : Align.Stretch;
                     float kc = row ? size.y : size.x, mS = row ? m.y : m.x, mE = row ? m.w : m.z;
@@ -646,7 +647,7 @@ namespace UnityEngine.UIElements
         // absolute child k of p (p's size w x h): inside p's border, at left/top or right/bottom
         void ArrangeAbs(VisualElement k, VisualElement p, float w, float h)
         {
-            var ps = p.style; var s = k.style;
+            var ps = p.computed; var s = k.computed;
             float bl = Flt(ps.borderLeftWidth, 0f), bt = Flt(ps.borderTopWidth, 0f);
             float pw = w - bl - Flt(ps.borderRightWidth, 0f), ph = h - bt - Flt(ps.borderBottomWidth, 0f);
             var m = Margin(k, pw);

@@ -1,7 +1,10 @@
-// Stand-in for the Unity engine (UnityEngine.UIElements): inline style values (IStyle, Style* wrappers, Length, Angle, transforms, filters), their read-back and the resolved style. Not Unity; plain holder/logic for this program.
+// Stand-in for the Unity engine (UnityEngine.UIElements): inline style values (IStyle, Style* wrappers, Length, Angle, transforms, filters), their read-back, style sheets (.uss class rules) and the resolved style. Not Unity; plain holder/logic for this program.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using UnityEngine.TextCore.Text;
 
 namespace UnityEngine.UIElements
@@ -322,13 +325,16 @@ namespace UnityEngine.UIElements
     }
 
     // The inline style of one element: values kept by property name; a keyword value clears it.
+    // With an owner it is the owner's computed style: the inline value, else its sheets' (what the layout reads).
     internal partial class InlineStyle : IStyle
     {
         readonly Dictionary<string, object> v = new Dictionary<string, object>();
+        readonly VisualElement owner;
+        internal InlineStyle(VisualElement owner = null) { this.owner = owner; }
 
         T G<T>([CallerMemberName] string n = null) where T : struct
         {
-            return v.TryGetValue(n, out var o) ? (T)o : NullOf<T>.V;
+            return (owner?.inline ?? this).v.TryGetValue(n, out var o) || owner != null && owner.Matched().TryGetValue(n, out o) ? (T)o : NullOf<T>.V;
         }
 
         static class NullOf<T>
@@ -446,12 +452,12 @@ namespace UnityEngine.UIElements
         float width { get; }
     }
 
-    // What was set inline, else the default; sizes and positions from the last layout.
+    // What was set inline or by a sheet, else the default; sizes and positions from the last layout.
     internal partial class ResolvedStyle : IResolvedStyle
     {
         readonly VisualElement e;
         internal ResolvedStyle(VisualElement e) { this.e = e; }
-        IStyle s => e.style;
+        IStyle s => e.computed;
         static Color C(StyleColor c, Color d) => c.keyword == StyleKeyword.Undefined ? c.value : d;
         static float F(StyleFloat f, float d) => f.keyword == StyleKeyword.Undefined ? f.value : d;
         float L(StyleLength l) => l.keyword == StyleKeyword.Undefined ? l.value.Px(e.hierarchy.parent?.layout.width ?? 0f) : 0f;
@@ -484,15 +490,46 @@ namespace UnityEngine.UIElements
         // inherited ones: the nearest ancestor that sets them
         public Color color
         {
-            get { for (var p = e; p != null; p = p.hierarchy.parent) if (p.style.color.keyword == StyleKeyword.Undefined) return p.style.color.value; return Color.black; }
+            get { for (var p = e; p != null; p = p.hierarchy.parent) if (p.computed.color.keyword == StyleKeyword.Undefined) return p.computed.color.value; return Color.black; }
         }
         public float fontSize
         {
-            get { for (var p = e; p != null; p = p.hierarchy.parent) { var f = p.style.fontSize; if (f.keyword == StyleKeyword.Undefined && f.value.unit == LengthUnit.Pixel) return f.value.value; } return 14f; }
+            get { for (var p = e; p != null; p = p.hierarchy.parent) { var f = p.computed.fontSize; if (f.keyword == StyleKeyword.Undefined && f.value.unit == LengthUnit.Pixel) return f.value.value; } return 14f; }
         }
         public Visibility visibility
         {
-            get { for (var p = e; p != null; p = p.hierarchy.parent) if (p.style.visibility.keyword == StyleKeyword.Undefined) return p.style.visibility.value; return Visibility.Visible; }
+            get { for (var p = e; p != null; p = p.hierarchy.parent) if (p.computed.visibility.keyword == StyleKeyword.Undefined) return p.computed.visibility.value; return Visibility.Visible; }
+        }
+    }
+
+    // A .uss file as Unity's importer gives it: rules of plain class selectors (".a", ".a.b") with
+    // longhand length, number and keyword properties. The rules apply to the element the sheet is
+    // added to and the elements under it; a rule of more classes wins, then the later one.
+    public partial class StyleSheet
+    {
+        internal static int version;   // classes, sheets or the tree changed: the matched values are read again
+        internal List<(string[] sel, Dictionary<string, object> props)> rules = new List<(string[], Dictionary<string, object>)>();
+
+        internal static StyleSheet Parse(string uss)
+        {
+            var sheet = CreateInstance<StyleSheet>();
+            foreach (Match m in Regex.Matches(Regex.Replace(uss, @"/\*.*?\*/", "", RegexOptions.Singleline), @"([^{}]+)\{([^}]*)\}"))
+            {
+                var props = new Dictionary<string, object>();
+                foreach (var d in m.Groups[2].Value.Split(';').Where(d => d.Contains(':')))
+                {
+                    string n = Regex.Replace(d.Split(':')[0].Trim(), "-([a-z])", x => x.Groups[1].Value.ToUpperInvariant()), val = d.Split(':')[1].Trim();
+                    var t = typeof(IStyle).GetProperty(n).PropertyType;
+                    float F(string f) => float.Parse(f.Replace("px", "").TrimEnd('%'), CultureInfo.InvariantCulture);
+                    props[n] = t == typeof(StyleLength) ? new StyleLength(val.EndsWith("%") ? Length.Percent(F(val)) : new Length(F(val)))
+                        : t == typeof(StyleFloat) ? new StyleFloat(F(val))
+                        : Activator.CreateInstance(t, Enum.Parse(t.GetGenericArguments()[0], val.Replace("-", ""), true));   // flex-end: FlexEnd
+                }
+                foreach (var sel in m.Groups[1].Value.Split(','))
+                    sheet.rules.Add((sel.Trim().Split('.', StringSplitOptions.RemoveEmptyEntries), props));
+            }
+            sheet.rules = sheet.rules.OrderBy(r => r.sel.Length).ToList();
+            return sheet;
         }
     }
 }

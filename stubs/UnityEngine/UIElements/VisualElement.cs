@@ -1,6 +1,7 @@
-// Stand-in for the Unity engine (UnityEngine.UIElements): the VisualElement tree (hierarchy vs contentContainer), classes, enabled state, coordinates, the scheduler and style sheet holders. Not Unity; plain holder/logic for this program.
+// Stand-in for the Unity engine (UnityEngine.UIElements): the VisualElement tree (hierarchy vs contentContainer), classes, enabled state, coordinates, the scheduler and the style sheets added to an element. Not Unity; plain holder/logic for this program.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.UIElements
 {
@@ -9,14 +10,14 @@ namespace UnityEngine.UIElements
     public partial class StyleSheet : ScriptableObject { }
     public partial class ThemeStyleSheet : StyleSheet { }
 
-    // The sheets added to an element: kept in a list, not applied (no USS cascade here).
+    // The sheets added to an element: their rules apply to it and the elements under it (Styles.cs).
     public partial struct VisualElementStyleSheetSet
     {
         readonly VisualElement e;
         internal VisualElementStyleSheetSet(VisualElement e) { this.e = e; }
         List<StyleSheet> L => e.sheets ??= new List<StyleSheet>();
-        public void Add(StyleSheet s) { if (!L.Contains(s)) L.Add(s); }
-        public bool Remove(StyleSheet s) => L.Remove(s);
+        public void Add(StyleSheet s) { if (!L.Contains(s)) L.Add(s); VisualElement.Restyle(); }
+        public bool Remove(StyleSheet s) { VisualElement.Restyle(); return L.Remove(s); }
     }
 
     public partial class Focusable : CallbackEventHandler
@@ -46,6 +47,9 @@ namespace UnityEngine.UIElements
         internal List<StyleSheet> sheets;
         internal IPanel m_panel;
         internal readonly InlineStyle inline = new InlineStyle();
+        InlineStyle m_computed;
+        Dictionary<string, object> matched;
+        int matchedAt = -1;
         ResolvedStyle resolved;
         bool m_enabled = true;
         VisualElementScheduler sched;
@@ -61,6 +65,7 @@ namespace UnityEngine.UIElements
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
 
         public IStyle style => inline;
+        internal IStyle computed => m_computed ??= new InlineStyle(this);   // inline, else the sheets' values
         public IResolvedStyle resolvedStyle => resolved ??= new ResolvedStyle(this);
         public VisualElementStyleSheetSet styleSheets => new VisualElementStyleSheetSet(this);
         public IVisualElementScheduler schedule => sched ??= new VisualElementScheduler(this);
@@ -107,11 +112,28 @@ namespace UnityEngine.UIElements
         }
 
         // ---- classes ----
-        public void AddToClassList(string c) { if (!classes.Contains(c)) classes.Add(c); }
-        public void RemoveFromClassList(string c) => classes.Remove(c);
+        public void AddToClassList(string c) { if (!classes.Contains(c)) { classes.Add(c); Restyle(); } }
+        public void RemoveFromClassList(string c) { if (classes.Remove(c)) Restyle(); }
         public bool ClassListContains(string c) => classes.Contains(c);
         public void EnableInClassList(string c, bool enable) { if (enable) AddToClassList(c); else RemoveFromClassList(c); }
         public IEnumerable<string> GetClasses() => classes.ToArray();
+
+        internal static void Restyle() { StyleSheet.version++; UIPanel.Dirty(); }
+
+        // the values of the sheets' rules that match this element: the sheets on it and its ancestors, the nearer ones later
+        internal Dictionary<string, object> Matched()
+        {
+            if (matchedAt == StyleSheet.version) return matched;
+            matchedAt = StyleSheet.version;
+            matched = new Dictionary<string, object>();
+            var up = new List<VisualElement>();
+            for (var p = this; p != null && classes.Count > 0; p = p.m_parent) if (p.sheets != null) up.Insert(0, p);
+            foreach (var p in up)
+                foreach (var sh in p.sheets)
+                    foreach (var (sel, props) in sh.rules)
+                        if (sel.All(classes.Contains)) foreach (var kv in props) matched[kv.Key] = kv.Value;
+            return matched;
+        }
 
         // ---- enabled state ----
         public bool enabledSelf => m_enabled;
@@ -181,7 +203,7 @@ namespace UnityEngine.UIElements
                 child.m_parent?.hierarchy.Remove(child);
                 owner.kids.Insert(index, child);
                 child.m_parent = owner;
-                UIPanel.Dirty();
+                Restyle();
                 child.SetPanel(owner.m_panel);
             }
 
@@ -190,7 +212,7 @@ namespace UnityEngine.UIElements
                 if (child == null || child.m_parent != owner) return;
                 owner.kids.Remove(child);
                 child.m_parent = null;
-                UIPanel.Dirty();
+                Restyle();
                 child.SetPanel(null);
             }
 
