@@ -188,9 +188,6 @@ public class HudTestsA : WorldTest
         var win = (VisualElement)w["veli"].GetType().GetField("Element").GetValue(w["veli"]);
         Assert.Equal(DisplayStyle.None, win.style.display.value);
         var tab = (VisualElement)w["veli"].GetType().GetField("tab").GetValue(w["veli"]);
-        // Without the style sheets the toasts sit in the HUD layer's flow and the bar hangs from its
-        // bottom: the "not found" toast's end would move the tab under the pointer.
-        Until(() => F<System.Collections.IList>("toastEls").Count == 0);
         MouseAt(tab);                                                                // the tab brings it back
         Assert.Equal(DisplayStyle.Flex, win.style.display.value);
     }

@@ -49,7 +49,7 @@ public class HudTestsB : WorldTest
         Mouse.current.Release(0); EngineHost.Frames(2);
     }
 
-    /// <summary>A pointer press and release on the element itself (cells without a style sheet have no size to aim at).</summary>
+    /// <summary>A pointer press and release sent to the element itself, not aimed at a screen point.</summary>
     static void Press(VisualElement e, int button = 0) { Send<PointerDownEvent>(e, button); Send<PointerUpEvent>(e, button); }
 
     /// <summary>The item cell (under root) showing item id.</summary>
@@ -69,12 +69,12 @@ public class HudTestsB : WorldTest
         Npc("merchant");
         var npc = Win("npc");
 
-        // a zero quantity reads as one; + steps up; Enter confirms
-        Press(Cell(npc, "hp_pot_1"));
+        // a click at an item's cell asks how many; a zero quantity reads as one; + steps up; Enter confirms
+        MouseAt(Cell(npc, "hp_pot_1"));
         Type("0");
         Tap(Key.Enter);
         Assert.Equal(1, (int)WaitSent("buy")["n"]);
-        Press(Cell(npc, "mp_pot_1"));
+        MouseAt(Cell(npc, "mp_pot_1"));
         var q = F<VisualElement>("qtyEl");
         Click(q, "+"); Click(q, "+");
         Click(q, "Satın Al");
@@ -83,7 +83,7 @@ public class HudTestsB : WorldTest
 
         // the sell tab offers the stack whole
         Click(npc, "Sat");
-        Press(Cell(npc, "wolf_pelt"));
+        MouseAt(Cell(npc, "wolf_pelt"));
         Click(F<VisualElement>("qtyEl"), "Sat");
         var s = WaitSent("sell");
         Assert.Equal((0, 4), ((int)s["i"], (int)s["n"]));
