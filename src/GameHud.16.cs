@@ -161,7 +161,7 @@ public partial class GameHud : MonoBehaviour
 				tip.CreateLabel(EscapeText(line), good, 12.744f, 600, 0f, 0f);
 		}
 		string users = UsersText(id);
-		bool usable = KData.Strs(d["users"]).Contains(Game.ClassId);
+		bool usable = users.Length == 0 || KData.Strs(d["users"]).Contains(Game.ClassId);
 		if (users.Length > 0)
 			tip.CreateLabel("Sınıf: " + users, usable ? muted : bad, 12.744f, 600, usable ? 0f : 4f, usable ? 6f : 0f);
 

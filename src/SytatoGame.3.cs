@@ -143,13 +143,13 @@ public partial class SytatoGame : MonoBehaviour {
         }
 
         // In this zone, while on a route or hunting, the nearest closed pen door within range is
-        // opened, at most once every 1.2 seconds.
+        // opened, at most once every 1.2 seconds; the door the walk goes to opens itself on arrival.
         if (vel is Vector2 v && zone == "vadi") {
             // Hunt / route walking: open any pen door in the way.
             if (route != null || huntKind != null)
             if (Time.time - doorTryAt > 1.2f) {
                 foreach (var e in ents.Values)
-                    if (e.type == "door" && !(doorState.TryGetValue(e.penId, out var oo) && oo) && e.Dist(s) <= KData.DOOR_RANGE) {
+                    if (e.type == "door" && e != doorGoal && !(doorState.TryGetValue(e.penId, out var oo) && oo) && e.Dist(s) <= KData.DOOR_RANGE) {
                         doorTryAt = Time.time;
                         SendMove();
                         Send("door", "id", e.penId);

@@ -295,21 +295,42 @@ public class HudTestsB : WorldTest
         Assert.Contains("Kısa Kılıç|Silah · Kademe 1", card);
         Assert.Contains("Saldırı +12", card);
         Assert.Contains("Sağ tık: kuşan", card);
+        Assert.Equal(slots[1].worldBound.xMax + 8f, tip.worldBound.xMin, 2f);   // beside the hovered cell
+        MouseAt(slots[0], -1);                                // a potion names no class: every class uses it
+        Assert.DoesNotContain("kullanamaz", string.Join("|", tip.Query<Label>().ToList().Select(l => l.text)));
         MouseAt(slots[6], -1);
         Assert.False(UIStandIn.IsShown(tip));
     }
 
-    [Fact]
-    public void CtrlClickSplitsAStack()
+    // A stack of four wolf pelts in the first bag slot, Ctrl + clicked: the amount dialog to split it.
+    void SplitDialog()
     {
         Inv(It("wolf_pelt", 4));
         Tap(Key.I);
         Keyboard.current.Press(Key.LeftCtrl);
         MouseAt(F<List<VisualElement>>("invSlots")[0]);
         Keyboard.current.Release(Key.LeftCtrl);
+    }
+
+    [Fact]
+    public void CtrlClickSplitsAStack()
+    {
+        SplitDialog();
         Type("3"); Tap(Key.Enter);                            // the amount dialog
         var s = WaitSent("split");
         Assert.Equal((0, 3), ((int)s["i"], (int)s["n"]));
+    }
+
+    [Fact]
+    public void APressBesideTheQuantityDialogClosesItAndSendsNothing()
+    {
+        SplitDialog();
+        Assert.NotNull(F<VisualElement>("qtyEl"));
+        MouseAt(new Vector2(Screen.width * 0.8f, Screen.height / 3f));   // the dimmed overlay, beside the bag: not the world under it
+        Assert.Null(F<VisualElement>("qtyEl"));
+        Assert.Null(G.moveGoal);
+        Assert.Empty(Sent("split"));
+        Assert.Empty(Sent("move"));
     }
 
     [Fact]
