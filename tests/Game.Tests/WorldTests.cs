@@ -267,11 +267,12 @@ public class WorldTests : WorldTest
         Until(() => G.zone == "vadi" && G.self && !KMenu.LoadingOpen, 20);
         EngineHost.Frames(30);
         var door = Ent("door_p1");
+        var open = F<Dictionary<string, bool>>(G, "doorState");
         Assert.True(door.Dist(G.self) > 10f);
         ClickAt(door.transform.position + Vector3.up);
-        Until(() => G.doorGoal == null && F<Dictionary<string, bool>>(G, "doorState").GetValueOrDefault("p1"), 20);
+        Until(() => G.doorGoal == null && open.GetValueOrDefault("p1"), 20);
         EngineHost.Frames(90);                               // past the route opener's 1.2 s
-        Assert.True(F<Dictionary<string, bool>>(G, "doorState")["p1"]);
+        Assert.True(open["p1"]);
         Assert.Single(Sent("door"));
     }
 
