@@ -353,7 +353,8 @@ public partial class GameHud : MonoBehaviour
         g.pickingMode = PickingMode.Ignore; return g;
     }
     // `cols` cards per row with a `gap` between them; in the end each card grows from a
-    // zero basis so the cards of a row share its width equally.
+    // basis that lets `cols` cards fit a row but not one more, so the cards of a row share its
+    // width equally.
     static void GridCell(VisualElement c, int i, int cols = 2, float gap = 8)
     {
         c.style.width = Length.Percent(100f / cols); c.style.flexGrow = 0; c.style.flexShrink = 0;
@@ -363,7 +364,8 @@ public partial class GameHud : MonoBehaviour
         // and force a wrap.
         if (i % cols != cols - 1) c.style.marginRight = gap;
         // This final step overrides the percent widths set just above: every card grows from a
-        // zero basis, so the cards in a row share its width equally after the gaps.
-        c.style.width = StyleKeyword.Auto; c.style.flexBasis = 0; c.style.flexGrow = 1;
+        // basis wide enough that one card more than `cols` wraps, so the cards in a row share its
+        // width equally after the gaps.
+        c.style.width = StyleKeyword.Auto; c.style.flexBasis = Length.Percent(100f / (cols + 0.5f)); c.style.flexGrow = 1;
     }
 }
