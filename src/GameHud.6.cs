@@ -111,7 +111,7 @@ public partial class GameHud : MonoBehaviour
             JToken sk = StaticData["SKILLS"][(object)ids[i]];
             // Unlock levels are read by skill position, not skill id, so SKILL_LEVELS must stay in
             // the same order as the class's skill list; a missing entry defaults to level 1.
-            int lvl = (int)KData.Num(sl?[i], 1);
+            int lvl = (int)KData.Num(sl != null && i < sl.Count ? sl[i] : null, 1);
             bool lk = slv < lvl;
             // Bar entries refer to skills by position ("s0", "s1", ...), which is also what the
             // drag handle and the bar lookup compare against.
