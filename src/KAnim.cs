@@ -231,6 +231,7 @@ public static class KAnim {
             "left" => float.IsNaN(rs.left) ? "0px" : rs.left + "px",
             "top" => float.IsNaN(rs.top) ? "0px" : rs.top + "px",
             "width" => rs.width + "px",
+            "height" => rs.height + "px",
             "color" => Hex(rs.color),
             "background-color" or "background" => Hex(rs.backgroundColor),
             "border-color" => Hex(rs.borderTopColor),
