@@ -202,7 +202,7 @@ public static class KDom
         Clear(ve);
         // A plain VisualElement gets built children added directly, with no row grouping or
         // restyle.
-        if (e == null) { foreach (var k in HtmlParser.Parse(html)) ve.Add(Build(k, null)); return; }
+        if (e == null) { foreach (var k in HtmlParser.Parse(html)) { if (k.tag == null) { string s = Collapse(k.text).Trim(); if (s.Length > 0) AddText(ve, s); continue; } ve.Add(Build(k, null)); } return; }
         // The row class from an earlier all-inline build is removed here; BuildKids adds it again
         // if it still applies.
         e.RemoveFromClassList("k-row");
@@ -384,7 +384,7 @@ public static class KDom
         {
             // Class and id are kept out of the attrs list; style, disabled and title also fall
             // through and are recorded as attributes.
-            case "class": foreach (var c in v.Split(' ')) { if (c.Length > 0) e.AddToClassList(c); } return;
+            case "class": if (!building) { SetClassName(e, v); return; } foreach (var c in v.Split(' ')) { if (c.Length > 0) e.AddToClassList(c); } return;
             case "id": e.name = v; return;
             case "style": KStyle.SetInline(e, v); break;
             case "disabled": e.SetEnabled(false); break;
@@ -427,6 +427,7 @@ public static class KDom
                 if (prev.Length < MAX_VAL) e.RemoveFromClassList("a-" + San(n) + "--" + San(prev));
                 if (n == "disabled") e.SetEnabled(true);
                 if (n == "hidden") e.RemoveFromClassList("k-hidden");
+                if (n == "checked") RemoveClass(e, "k-checked");
                 if (n == "title") e.tooltip = null;
                 // Dropping the style attribute clears inline properties and CSS variables as well.
                 if (n == "style") { e.inline = null; e.vars = null; KStyle.ClassChanged(e, null); }
