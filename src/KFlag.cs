@@ -91,7 +91,7 @@ public class Effects : MonoBehaviour {
     private readonly List<EffectHandle> list = new List<EffectHandle>();
     private readonly List<Transform> boards = new List<Transform>();
     private static Texture2D glowTex;
-    private static Mesh quad, ringMesh, ringThin, ringFill, ringDot;
+    private static Mesh quad, ringMesh, ringThin, ringFill, ringDot, ringMark;
 
     public class EffectHandle {
         public string kind;
@@ -312,8 +312,8 @@ public class Effects : MonoBehaviour {
         (float delay, int c)[] rings = { (0, 0xFFE08A), (.12f, 0xFFB040) };
         foreach (var (delay, c) in rings) {
             Material m = Mat(A(KData.HexI(c), 0));
-            // Each mark builds its own ring mesh with inner radius .66.
-            GameObject g = MeshObj("isaret", Ring(.66f, 32), m);
+            // All marks share one ring mesh with inner radius .66.
+            GameObject g = MeshObj("isaret", ringMark ? ringMark : ringMark = Ring(.66f, 32), m);
             g.transform.position = at + Vector3.up * .1f; g.transform.localScale = Vector3.one * .75f;
             // The second ring starts .12 s later.
             Add(new EffectHandle { kind = "mark", Node = g, mat = m, Elapsed = -delay, life = .65f });
@@ -420,7 +420,7 @@ public class Effects : MonoBehaviour {
                     break;
             }
             // onEnd runs before the node is destroyed, so it can still read the node.
-            if (u >= 1) { f.onEnd?.Invoke(); Destroy(f.Node); list.RemoveAt(i); }
+            if (u >= 1) { f.onEnd?.Invoke(); Release(f); Destroy(f.Node); list.RemoveAt(i); }
         }
         // Bilboard tahtalar
         if (cam) {
@@ -437,7 +437,13 @@ public class Effects : MonoBehaviour {
 
     public void ClearAll() {
         // The destroyed sprites drop out of boards on the next LateUpdate.
-        foreach (var f in list) if (f.Node) Destroy(f.Node);
+        foreach (var f in list) if (f.Node) { Release(f); Destroy(f.Node); }
         list.Clear();
+    }
+
+    private void Release(EffectHandle f) {
+        // Every effect node, a Custom one too, holds materials made for it alone by Mat.
+        foreach (var mr in f.Node.GetComponentsInChildren<MeshRenderer>(true))
+            if (mr.sharedMaterial) Destroy(mr.sharedMaterial);
     }
 }
