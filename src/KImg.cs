@@ -74,7 +74,7 @@ public static class KImg
         if (url.StartsWith("tex:"))
         {
             // tex: entries are only registered by callers; a RenderTexture here yields null, and
-            // SetSrc handles that case separately.
+            // SetSrc and SetBackground handle that case separately.
             return dynamicTextures.TryGetValue(url, out Texture dt) ? dt as Texture2D : null;
         }
         if (tex.TryGetValue(url, out Texture2D t2)) return t2;
@@ -176,6 +176,8 @@ public static class KImg
     {
         var t = LoadTexture(url);
         if (t != null) { e.style.backgroundImage = Background.FromTexture2D(t); return; }
+        if (url != null && url.StartsWith("tex:") && dynamicTextures.TryGetValue(url, out Texture dz) && dz is RenderTexture drt)
+        { e.style.backgroundImage = Background.FromRenderTexture(drt); return; }
         var v = Vector(url);
         if (v != null) e.style.backgroundImage = Background.FromVectorImage(v);
     }
