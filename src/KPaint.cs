@@ -90,7 +90,10 @@ public static class KPaint
 
         // The signature joins every input that affects painting, with var() resolved. An unchanged
         // signature skips reparsing and only requests a repaint.
-        var sig = bg + "|" + bsh + "|" + bbi + "|" + bol + "|" + boff + "|" + msk + "|" + fil + "|" + e.Style.own.GetValueOrDefault("--k-mask-size") + "|" + e.Style.own.GetValueOrDefault("--k-mask-composite") + "|" + e.Style.own.GetValueOrDefault("--k-bgpos");
+        var sig = bg + "|" + bsh + "|" + bbi + "|" + bol + "|" + boff + "|" + msk + "|" + fil + "|" + e.Style.own.GetValueOrDefault("--k-mask-size") + "|" + e.Style.own.GetValueOrDefault("--k-mask-composite") + "|" + e.Style.own.GetValueOrDefault("--k-bgpos")
+                  + "|" + Inline(e, "background-position") + "|" + Inline(e, "background-size") + "|" + e.Style.own.GetValueOrDefault("--k-bgsize")
+                  + "|" + Inline(e, "background-repeat") + "|" + e.Style.own.GetValueOrDefault("--k-bgrep")
+                  + "|" + Inline(e, "-webkit-mask-size") + "|" + Inline(e, "mask-size");
         if (sig.Contains("var(")) sig = KStyle.ResolveVars(e, sig);
         data.TryGetValue(e, out var prev);
         if (prev != null && prev.Signature == sig) { e.MarkDirtyRepaint(); return; }
@@ -118,7 +121,8 @@ public static class KPaint
             prev = new Data();
             data[e] = prev;
             e.generateVisualContent += Draw;
-            e.RegisterCallback<DetachFromPanelEvent>(_ => { });
+            e.RegisterCallback<DetachFromPanelEvent>(OnDetach);
+            e.RegisterCallback<AttachToPanelEvent>(OnAttach);
         }
         var d = prev;
         d.Signature = sig;
@@ -179,6 +183,16 @@ public static class KPaint
 
     static string Inline(DomElement e, string p) => e.inline != null && e.inline.TryGetValue(p, out var v) ? v : null;
 
+    static void OnDetach(DetachFromPanelEvent ev)
+    {
+        if (ev.currentTarget is DomElement el && data.Remove(el)) el.generateVisualContent -= Draw;
+    }
+
+    static void OnAttach(AttachToPanelEvent ev)
+    {
+        if (ev.currentTarget is DomElement el && !data.ContainsKey(el)) Resolve(el);
+    }
+
     // --- parse ---
 
     // filter: blur/grayscale/sepia/invert/contrast/hue-rotate/opacity/brightness/saturate/drop-shadow.
@@ -230,7 +244,7 @@ public static class KPaint
         {
             // A glow alone can create the paint data and attach Draw, even though painted stays
             // false.
-            if (!data.TryGetValue(e, out var d0)) { d0 = new Data(); data[e] = d0; e.generateVisualContent += Draw; }
+            if (!data.TryGetValue(e, out var d0)) { d0 = new Data(); data[e] = d0; e.generateVisualContent += Draw; e.RegisterCallback<DetachFromPanelEvent>(OnDetach); e.RegisterCallback<AttachToPanelEvent>(OnAttach); }
             d0.glow = glow; d0.glowR = gr; e.MarkDirtyRepaint();
         }
         else if (data.TryGetValue(e, out var d1)) d1.glow = null;
@@ -452,8 +466,10 @@ public static class KPaint
                 : rad;
 
             // With a mask set, backgrounds are not filled here. Mask uses them as its colour
-            // instead.
-            if (d.Backgrounds != null && d.mask == null)
+            // instead, and a mask url that does not load leaves the element blank, as in CSS.
+            // Mask draws a gradient only with exclude, so other gradient masks fill as usual.
+            bool masked = d.mask != null && (d.mask != "gradient" || d.maskExclude);
+            if (d.Backgrounds != null && !masked)
                 for (int i = d.Backgrounds.Count - 1; i >= 0; i--) Fill(mgc, e, d, inner, innerRad, d.Backgrounds[i], i == 0, i);
 
             if (d.bimgUrl != null) BorderImage(mgc, local, d, bt, br, bb, bl);
@@ -823,9 +839,9 @@ public static class KPaint
                         if ((up || bot) && (left || right))
                         {
                             // Corner keywords point perpendicular to the diagonal. For a 200×100
-                            // box, atan2(200,100) is about 63.4°, so "to top right" is 63.4° and
-                            // "to bottom left" is 243.4°.
-                            float diag = Mathf.Atan2(gr.width, gr.height) * Mathf.Rad2Deg;
+                            // box, atan2(100,200) is about 26.6°, so "to top right" is 26.6° and
+                            // "to bottom left" is 206.6°.
+                            float diag = Mathf.Atan2(gr.height, gr.width) * Mathf.Rad2Deg;
                             ang = up && right ? diag : bot && right ? (180 - diag) : bot && left ? (180 + diag) : (360 - diag);
                         }
                         else ang = up ? 0 : right ? 90 : bot ? 180 : 270;
