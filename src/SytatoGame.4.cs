@@ -71,7 +71,7 @@ public partial class SytatoGame : MonoBehaviour
         CurrentZone = null;
         if (zones != null)
             foreach (var v in zones) if (v.name == z) CurrentZone = v;
-        if (CurrentZone == null) return;
+        if (CurrentZone == null) { sceneReady = true; return; }
         // The raw height bytes are converted once and cached on the zone, so later loads reuse the
         // array.
         if (CurrentZone.h == null && CurrentZone.heights)
