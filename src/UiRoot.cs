@@ -36,7 +36,8 @@ public class UiRoot : MonoBehaviour
         panel.scale = Mathf.Clamp(dpi / 96f, 1f, 3f);
         panel.sortingOrder = 10;  // oyun kamera UI'sinin üstünde
         panel.clearColor = false;
-        doc = gameObject.GetComponent<UIDocument>() ?? gameObject.AddComponent<UIDocument>();
+        doc = gameObject.GetComponent<UIDocument>();
+        if (doc == null) doc = gameObject.AddComponent<UIDocument>();
         doc.panelSettings = panel;
         var rv = doc.rootVisualElement;
         rv.style.flexGrow = 1f;
