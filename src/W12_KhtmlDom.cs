@@ -53,9 +53,9 @@ public static class HtmlParser {
                         if (p < n && html[p] == '=') {
                             p++; while (p < n && char.IsWhiteSpace(html[p])) p++;
                             // A quoted value runs to the matching quote; if the quote is never
-                            // closed, p ends one past the input length, which still ends every
-                            // loop because each checks p < n.
-                            if (p < n && (html[p] == '"' || html[p] == '\'')) { char q = html[p++]; int s2 = p; while (p < n && html[p] != q) p++; av = Decode(html.Substring(s2, p - s2)); p++; }
+                            // closed, p stops at the input length, which ends every loop because
+                            // each checks p < n.
+                            if (p < n && (html[p] == '"' || html[p] == '\'')) { char q = html[p++]; int s2 = p; while (p < n && html[p] != q) p++; av = Decode(html.Substring(s2, p - s2)); if (p < n) p++; }
                             else { int s2 = p; while (p < n && !char.IsWhiteSpace(html[p]) && html[p] != '>') p++; av = Decode(html.Substring(s2, p - s2)); }
                         }
                         // Attribute names are lowercased except on svg, whose camel-case
@@ -206,13 +206,13 @@ public class CssSelector {
                     case "~=": if (System.Array.IndexOf(v.Split(' '), av) < 0) return false; break;
                     case "|=": if (v != av && !v.StartsWith(av + "-", System.StringComparison.Ordinal)) return false; break; }
         }
-        if (sm.states != null && !ignoreStates) foreach (var st in sm.states) {
+        if (sm.states != null) foreach (var st in sm.states) {
             // first-child and last-child are decided from sibling links and are checked even when
             // only structure matters, unlike the other states.
             if (st == "first-child") { if (e.PrevNode != null) return false; continue; }
             if (st == "last-child") { if (e.NextNode != null) return false; continue; }
             if (st == "scope" || st == "root") continue;
-            if (!e.State(st)) return false;
+            if (!ignoreStates && !e.State(st)) return false;
         }
         if (sm.not != null) foreach (var n in sm.not) if (MatchSimple(n, e, ignoreStates)) return false;
         return true;
