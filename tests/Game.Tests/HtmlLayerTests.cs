@@ -56,6 +56,13 @@ public class HtmlLayerTests : HostTest
         KDom.SetClassName(items[0], "k-hidden");
         EngineHost.Frame();
         Assert.DoesNotContain("Bir", Host.Screen());
+        // A class attribute set later replaces the classes, as className does.
+        KDom.SetAttr(ul, "class", "small");
+        Assert.True(ul.ClassListContains("small") && !ul.ClassListContains("menu"));
+        // Markup in a plain VisualElement: its loose text becomes a text element too.
+        var plain = new VisualElement();
+        KDom.SetHtml(plain, "Merhaba <b>dünya</b>");
+        Assert.Equal(new[] { "Merhaba", "dünya" }, plain.Query<KText>().ToList().Select(t => t.raw));
     }
 
     [Fact]
@@ -80,6 +87,10 @@ public class HtmlLayerTests : HostTest
         Assert.False(M("cb", ":checked"));
         KDom.Click(KDom.ById("cb"));
         Assert.True(M("cb", "input:checked"));
+        KDom.SetAttr(KDom.ById("e"), "checked", "");
+        Assert.True(M("e", ":checked"));
+        KDom.RemoveAttr(KDom.ById("e"), "checked");
+        Assert.False(M("e", ":checked"));
 
         KDom.Focus(KDom.ById("t"));
         Assert.True(M("t", "input:focus") && M("a", "div:focus-within"));
@@ -237,6 +248,7 @@ public class HtmlLayerTests : HostTest
         Assert.Equal("q", top[5].Attr("src"));
         var open = HtmlParser.Parse("1 < 2<p title=\"x");
         Assert.Equal(("1 < 2", "x"), (open[0].text, open[1].Attr("title")));
+        Assert.Equal("x", HtmlParser.Parse("<style title=\"x").Single().Attr("title"));   // cut off in a raw text tag's attribute
 
         var raw = HtmlParser.Parse("<textarea><b>&lt;i&gt;</b></textarea><svg viewBox='0 0 4 4'><svg></svg><g/></svg>");
         Assert.Equal("<b><i></b>", raw[0].text);
