@@ -102,13 +102,13 @@ public partial class GameHud : MonoBehaviour
         var note = WNote(d, "Çubukta 7 yuva var (1-5 ve F1-F2). Yeteneği buradan ekle ya da simgesini çubuktaki yuvaya sürükle. Çubuktan çıkarmak için yuvayı çubuğun dışına sürükle ya da <b>Çıkar</b>'a bas. <b>İksirler:</b> envanterden (I) iksiri tutup çubuktaki yuvaya sürükle.");
         note.style.marginTop = 0f;
         note.style.marginBottom = 8f;
-        var ids = KData.Strs(cdat[(object)"skills"]);
+        var ids = KData.Strs(cdat["skills"]);
         string[] labs = { "1", "2", "3", "4", "5", "F1", "F2" };
         for (int i = 0; i < ids.Count; i++)
         {
             var slot = new SkillBarSlot();
             slot.Panel = panel;
-            JToken sk = StaticData["SKILLS"][(object)ids[i]];
+            JToken sk = StaticData["SKILLS"][ids[i]];
             // Unlock levels are read by skill position, not skill id, so SKILL_LEVELS must stay in
             // the same order as the class's skill list; a missing entry defaults to level 1.
             int lvl = (int)KData.Num(sl != null && i < sl.Count ? sl[i] : null, 1);
@@ -116,14 +116,14 @@ public partial class GameHud : MonoBehaviour
             // Bar entries refer to skills by position ("s0", "s1", ...), which is also what the
             // drag handle and the bar lookup compare against.
             slot.SkillKey = "s" + i;
-            var row = WBoxEl(d, (UnityEngine.Color?)Rgba(0, 0, 0, 0.22f), (UnityEngine.Color?)Rgba(217, 181, 106, 0.18f));
+            var row = WBoxEl(d, Rgba(0, 0, 0, 0.22f), Rgba(217, 181, 106, 0.18f));
             row.style.flexDirection = FlexDirection.Row;
             row.style.alignItems = Align.Center;
             Pad(row, 6, 8, 6, 8);
             row.style.marginBottom = 5f;
             if (lk)
                 row.style.opacity = 0.55f;
-            var mini = WBoxEl(row, (UnityEngine.Color?)Rgba(0, 0, 0, 0.40f), (UnityEngine.Color?)Rgba(217, 181, 106, 0.35f));
+            var mini = WBoxEl(row, Rgba(0, 0, 0, 0.40f), Rgba(217, 181, 106, 0.35f));
             mini.style.width = (mini.style.height = 40f);
             mini.style.flexShrink = 0f;
             mini.style.overflow = Overflow.Hidden;
@@ -145,13 +145,13 @@ public partial class GameHud : MonoBehaviour
             texts.style.flexShrink = 1f;
             texts.style.minWidth = 0f;
             texts.pickingMode = PickingMode.Ignore;
-            WT(texts, "" + EscapeText((string)KData.Str(sk[(object)"name"], "")), 14.868f, 700, (UnityEngine.Color?)InkColor);
-            WT(texts, lk ? string.Format("Seviye {0}'de açılır", lvl) : EscapeText((string)KData.Str(sk[(object)"desc"], "")), 11.682f, 600, (UnityEngine.Color?)MUTED);
+            WT(texts, EscapeText(KData.Str(sk["name"], "")), 14.868f, 700, InkColor);
+            WT(texts, lk ? string.Format("Seviye {0}'de açılır", lvl) : EscapeText(KData.Str(sk["desc"], "")), 11.682f, 600, MUTED);
             int posIdx = hbar == null ? -1 : System.Array.IndexOf(hbar, slot.SkillKey);
             if (posIdx >= 0)
             {
                 // labs has seven entries, so a bar position of 7 or more would index past it.
-                var lb = (VisualElement)WT(row, labs[posIdx], 12.744f, 600, (UnityEngine.Color?)GoldHighlight, "baloo");
+                VisualElement lb = WT(row, labs[posIdx], 12.744f, 600, GoldHighlight, "baloo");
                 lb.style.minWidth = 22f;
                 lb.style.unityTextAlign = TextAnchor.MiddleCenter;
                 lb.style.marginLeft = 10f;
@@ -169,7 +169,7 @@ public partial class GameHud : MonoBehaviour
         // Only the first group that passes IsClassAllowed is used; alternatives are the other
         // classes in that group.
         JToken gs = groups?.FirstOrDefault(panel.IsClassAllowed);
-        List<string> alts = KData.Strs(gs?[(object)"classes"]).Where(panel.IsDifferentClass).ToList();
+        List<string> alts = KData.Strs(gs?["classes"]).Where(panel.IsDifferentClass).ToList();
         if (alts.Count == 0)
         {
             WNote(d, "Sınıf değiştirme yalnızca alt yollar arasında yapılır: <b>Suikastçı ↔ Okçu</b> ve <b>Şifacı ↔ Efsuncu</b>. " + ClassName2(Game.ClassId) + " sınıfının başka yolu yok.");
@@ -184,7 +184,7 @@ public partial class GameHud : MonoBehaviour
         // first alternative is preselected.
         panel.SelectedClass = ClassChangeSelection != null && alts.Contains(ClassChangeSelection) ? ClassChangeSelection : alts[0];
         // The cooldown is stored in milliseconds; the 600000 default shows as 10 minutes.
-        WNote(d, "Şu anki sınıfın: <b>" + ClassName2(Game.ClassId) + "</b>. Kendi sınıfının diğer yoluna geçebilirsin (Suikastçı ↔ Okçu, Şifacı ↔ Efsuncu). Seviyen, eşyaların, görevlerin ve mesleklerin korunur; yeni yolun kullanamadığı silah çantana iner, stat puanların sıfırlanır (yeniden dağıtırsın). Değiştirince karakterin yeniden girer. " + (prem ? "<color=#ffd84a><b>Premium üyesin: ücretsiz.</b></color>" : "Premium üyeler ücretsiz değiştirir; Premium'suz <b>" + FormatNumber(panel.cost) + " " + Cur + "</b> (seviyene göre) ya da Altın Çarşısı'ndaki <b>" + (string)KData.Str(KData.Item("class_scroll")?[(object)"name"], "") + "</b> ile.") + string.Format(" İki değişiklik arasında {0} dakika beklenir.", KData.Num(StaticData["CLASS_CHANGE_CD_MS"], 600000) / 60000f));
+        WNote(d, "Şu anki sınıfın: <b>" + ClassName2(Game.ClassId) + "</b>. Kendi sınıfının diğer yoluna geçebilirsin (Suikastçı ↔ Okçu, Şifacı ↔ Efsuncu). Seviyen, eşyaların, görevlerin ve mesleklerin korunur; yeni yolun kullanamadığı silah çantana iner, stat puanların sıfırlanır (yeniden dağıtırsın). Değiştirince karakterin yeniden girer. " + (prem ? "<color=#ffd84a><b>Premium üyesin: ücretsiz.</b></color>" : "Premium üyeler ücretsiz değiştirir; Premium'suz <b>" + FormatNumber(panel.cost) + " " + Cur + "</b> (seviyene göre) ya da Altın Çarşısı'ndaki <b>" + KData.Str(KData.Item("class_scroll")?["name"], "") + "</b> ile.") + string.Format(" İki değişiklik arasında {0} dakika beklenir.", KData.Num(StaticData["CLASS_CHANGE_CD_MS"], 600000) / 60000f));
         var choices = Row(d, Justify.FlexStart);
         Mar(choices, 8, 0, 8, 0);
         foreach (string c0 in alts)
@@ -197,9 +197,9 @@ public partial class GameHud : MonoBehaviour
             o.style.flexBasis = 0f;
             o.style.marginRight = 8f;
             ClassBadge(o, c0, 26f).style.marginRight = 6f;
-            WT(o, ClassName2(c0), 14.868f, 600, (UnityEngine.Color?)(c0 == opt.Panel.SelectedClass ? GoldHighlight : InkColor));
+            WT(o, ClassName2(c0), 14.868f, 600, c0 == opt.Panel.SelectedClass ? GoldHighlight : InkColor);
         }
-        var normalBadge = WBoxEl(d, (UnityEngine.Color?)Rgba(0, 0, 0, 0.25f), (UnityEngine.Color?)(UnityEngine.Color)new Color32(122, 90, 38, 255), 6f, 1f);
+        var normalBadge = WBoxEl(d, Rgba(0, 0, 0, 0.25f), new Color32(122, 90, 38, 255), 6f, 1f);
         normalBadge.style.flexDirection = FlexDirection.Row;
         Pad(normalBadge, 8, 8, 8, 8);
         normalBadge.style.marginBottom = 8f;
@@ -208,7 +208,7 @@ public partial class GameHud : MonoBehaviour
         bt.style.flexShrink = 1f;
         bt.pickingMode = PickingMode.Ignore;
         WT(bt, "<b>" + ClassName2(panel.SelectedClass) + "</b>");
-        WInfo(bt, EscapeText((string)KData.Str(StaticData["CLASSES"][(object)panel.SelectedClass]?[(object)"desc"], "")));
+        WInfo(bt, EscapeText(KData.Str(StaticData["CLASSES"][panel.SelectedClass]?["desc"], "")));
         panel.Panel = Row(d, Justify.FlexStart);
         panel.Panel.style.flexWrap = Wrap.Wrap;
         if (prem)
