@@ -346,7 +346,7 @@ public partial class GameHud : MonoBehaviour
     }
 
     // ── .choice-grid: the CLASS / RACE chooser's 2-column card grid ───────────────────
-    static VisualElement Grid2(VisualElement p)
+    static VisualElement ChoiceGrid(VisualElement p)
     {
         var g = UiKit.Div(null, p);
         g.style.flexDirection = FlexDirection.Row; g.style.flexWrap = Wrap.Wrap;

@@ -407,7 +407,7 @@ public partial class GameHud : MonoBehaviour
 		UiKit.Txt($"{menu.Player.nameRich ?? EscapeText(menu.Player.name)} <size=11><color=#9c917c>Lv{menu.Player.lvl}</color></size>", "h-menu-i", menu.Menu, "nunito", 800).pickingMode = PickingMode.Ignore;
 		menu.PlayerId = menu.Player.id;
 		menu.PlayerName = menu.Player.name;
-		menu.AddItem("Fısılda", menu.Whisper5);
+		menu.AddItem("Fısılda", menu.Whisper);
 		menu.AddItem("Ticaret", menu.RequestTrade);
 		// Party invites are offered only to the same race, except in the "orta" zone.
 		if (menu.Player.race == Game.race || Game.zone == "orta")

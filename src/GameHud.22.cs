@@ -640,7 +640,7 @@ public partial class GameHud : MonoBehaviour
         public FriendRequest Panel;
         public Action RemoveAction;
 
-        internal void Whisper2()
+        internal void Whisper()
         {
             Panel.Hud.WhisperTo(Name);
         }
@@ -736,7 +736,7 @@ public partial class GameHud : MonoBehaviour
         public Action OnLeaderConfirm;
         public Action OnKickConfirm;
 
-        internal void Whisper3()
+        internal void Whisper()
         {
             Panel.Hud.WhisperTo(Name);
         }

@@ -80,7 +80,7 @@ public partial class GameHud {
             this.Hud.Game.Send("pleave", System.Array.Empty<object>());
         }
 
-        internal void Whisper4() {
+        internal void Whisper() {
             this.Hud.WhisperTo(this.MemberName);
         }
 
@@ -507,7 +507,7 @@ public partial class GameHud {
         /// Returns 1 for a title match and 0 otherwise, so sorting by this can put title hits ahead
         /// of body-text hits.
         /// </summary>
-        internal int Rank2(JObject p) {
+        internal int Rank(JObject p) {
             if (!this.MatchesTitle(p)) {
                 return 0;
             }
@@ -739,7 +739,7 @@ public partial class GameHud {
             this.PositionWindow();
         }
 
-        internal void BringToFront2(UnityEngine.UIElements.PointerDownEvent _) {
+        internal void BringToFront(UnityEngine.UIElements.PointerDownEvent _) {
             this.Window.BringToFront();
         }
     }

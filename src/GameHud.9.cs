@@ -187,7 +187,7 @@ public partial class GameHud : MonoBehaviour
         if (me) pm.AddItem("Partiden Ayrıl", pm.SendLeave);
         else
         {
-            pm.AddItem("Fısılda", pm.Whisper4);
+            pm.AddItem("Fısılda", pm.Whisper);
             pm.AddItem("Oyuncu Bilgisi", pm.ShowInfo);
             if (iAmLead)
             {

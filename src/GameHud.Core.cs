@@ -225,7 +225,7 @@ public partial class GameHud : MonoBehaviour
         public string PlayerId, PlayerName;
         public VisualElement Menu;
         public void AddItem(string t, Action fn) => UiKit.Click(UiKit.Txt(t, "h-menu-i", Menu, "nunito", 700), () => { Hud.CloseMenu(); fn(); });
-        public void Whisper5() => Hud.OpenWhisper(PlayerName, true);
+        public void Whisper() => Hud.OpenWhisper(PlayerName, true);
         public void RequestTrade() => Hud.Game.Send("treq", "id", PlayerId);
         public void InviteToParty() => Hud.Game.Send("pinv", "id", PlayerId);
         public void RequestFriend() => Hud.Game.Send("freq", "id", PlayerId);

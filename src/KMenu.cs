@@ -791,11 +791,11 @@ public class KMenu : MonoBehaviour
                 // Irk seçimi: hesabın tüm karakterleri aynı ırktan.
                 foreach (JObject k in KINGDOMS)
                 {
-                    int Id2 = (int)k["id"];
-                    bool locked = lockRace != null && Id2 != lockRace;
+                    int raceId = (int)k["id"];
+                    bool locked = lockRace != null && raceId != lockRace;
                     // Locked races get no click action; picking mode is still set so their tooltip
                     // appears on hover.
-                    var ch = UiKit.Opt(og, null, f.race == Id2, locked ? null : new System.Action(() => { f.race = Id2; Rebuild(); }));
+                    var ch = UiKit.Opt(og, null, f.race == raceId, locked ? null : new System.Action(() => { f.race = raceId; Rebuild(); }));
                     UiKit.Div("m-kd", ch).style.backgroundColor = UiKit.Hex((string)k["color"]);
                     UiKit.Txt((string)k["name"], "kop-t", ch, "nunito");
                     if (locked)

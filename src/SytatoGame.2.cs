@@ -251,13 +251,13 @@ public partial class SytatoGame : MonoBehaviour
             var m = NearestMob(e => KData.MobBase(e.kind) == kind, 40);
             // A matching mob within 40 units is attacked directly. Otherwise the player walks to
             // the nearest camp in this zone that has this kind as minion or chief.
-            if (m) { ctx.ClearGoals2(); target = m; attacking = true; return; }   // bölgede yoksa kamp noktasına otomatik yürü
+            if (m) { ctx.ClearGoals(); target = m; attacking = true; return; }   // bölgede yoksa kamp noktasına otomatik yürü
             JToken pick = null; float bd = float.MaxValue;
             foreach (var c in KData.Shared["MOB_CAMPS"]?[zone] as JArray ?? new JArray())
                 if (Str(c["minion"]) == kind || Str(c["chief"]) == kind || KData.MobBase(Str(c["chief"])) == kind)
                 { float d = Vector2.Distance(new Vector2(KData.Num(c["x"]), KData.Num(c["z"])), self.Position); if (d < bd) { bd = d; pick = c; } }
             if (pick == null) { ctx.Hud.Sys($"{Str(KData.Shared["MOBS"]?[kind]?["name"])} bu bölgede yok; ışınlanma kapısını kullan."); ctx.GoToGateway(); return; }
-            ctx.ClearGoals2();
+            ctx.ClearGoals();
             moveGoal = new Vector2(KData.Num(pick["x"]), KData.Num(pick["z"])); huntKind = kind;
             ctx.Hud.Sys($"{Str(pick["name"])} bölgesine gidiliyor.");
             return;
@@ -265,14 +265,14 @@ public partial class SytatoGame : MonoBehaviour
         if (t == "stone")
         {
             var s = NearestMob(e => e.kind == "stone", 400f);   // mühür taşı
-            if (s) { ctx.ClearGoals2(); target = s; attacking = true; return; }
+            if (s) { ctx.ClearGoals(); target = s; attacking = true; return; }
             // Stone positions are used only when the HUD list belongs to the current zone.
             var list = Str(ctx.Hud.stones?["zone"]) == zone ? ctx.Hud.stones["list"] as JArray : null;
             if (list == null || list.Count == 0) { ctx.Hud.Sys("Bu bölgede şu an Mühür Taşı yok; biraz sonra yeniden çıkar ya da başka bölgeye geç."); return; }
             var near = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(
                 System.Linq.Enumerable.Select(list, x => new Vector2(KData.Num(x[0]), KData.Num(x[1]))),
                 ctx.DistanceToSelf));
-            ctx.ClearGoals2();
+            ctx.ClearGoals();
             moveGoal = near; ctx.Hud.Sys("En yakın Mühür Taşı'na gidiliyor (büyük haritada işaretli).");
             return;
         }
@@ -293,7 +293,7 @@ public partial class SytatoGame : MonoBehaviour
             foreach (var e in ents.Values)
                 if (e && e.type == "node" && nodes.Contains(e.kind) && e.avail)
                 { float d2 = e.Dist(self); if (d2 < best) { best = d2; pick = e; } }
-            if (pick) { ctx.ClearGoals2(); nodeGoal = pick; target = pick;
+            if (pick) { ctx.ClearGoals(); nodeGoal = pick; target = pick;
                 // A route is planned only beyond 10 units; closer nodes are walked to straight.
                 if (best > 10) PlanRoute(dots: false, goal: pick); return; }
             ctx.Hud.Sys(Str(g["prof"]) == "fish" ? "Balık Tutma Yeri bu bölgede yok; Orta Diyar ya da Bereket Vadisi'ndeki köprülere git." : "Bu kaynak yalnızca Bereket Vadisi'nde; ışınlanma kapısından Bereket Vadisi'ne git.");
@@ -304,7 +304,7 @@ public partial class SytatoGame : MonoBehaviour
         {
             var a = KData.Zone("dungeon")?["arena"];
             // The player stops 20 units short of the arena centre on z.
-            ctx.ClearGoals2(); moveGoal = new Vector2(KData.Num(a?["x"]), KData.Num(a?["z"]) - 20);
+            ctx.ClearGoals(); moveGoal = new Vector2(KData.Num(a?["x"]), KData.Num(a?["z"]) - 20);
             return;
         }
         ctx.GoToGateway();

@@ -28,12 +28,12 @@ public partial class SytatoGame : MonoBehaviour
 		/// <summary>
 		/// Every travel goal is cleared so that only the newly set one drives movement.
 		/// </summary>
-		internal void ClearGoals2() { Game.target=null; Game.attacking=false; Game.moveGoal=null; Game.npcGoal=null; Game.gateGoal=null; Game.doorGoal=null; Game.pickGoal=null; Game.huntKind=null; Game.nodeGoal=null; }
+		internal void ClearGoals() { Game.target=null; Game.attacking=false; Game.moveGoal=null; Game.npcGoal=null; Game.gateGoal=null; Game.doorGoal=null; Game.pickGoal=null; Game.huntKind=null; Game.nodeGoal=null; }
 		/// <summary>
 		/// Goals are cleared only when a gate exists; the first gate found in ents is used, not the
 		/// nearest.
 		/// </summary>
-		internal void GoToGateway(){foreach(Entity k in Game.ents.Values){ if(k!=null && k.type=="gate"){ClearGoals2();Game.gateGoal=k;return;}}}
+		internal void GoToGateway(){foreach(Entity k in Game.ents.Values){ if(k!=null && k.type=="gate"){ClearGoals();Game.gateGoal=k;return;}}}
 		internal void GoToNpcOfType(string type)
 		{
 			// An NPC whose id carries the player's race prefix wins at once; otherwise the nearest
@@ -43,7 +43,7 @@ public partial class SytatoGame : MonoBehaviour
 			// With no match the player is told to return to the village, and the current goals
 			// stay untouched.
 			if(nc==null){ Hud.Sys("Bu bölgede "+(type=="elder"?"görev veren":Str(KData.Shared["NPC_TYPES"]?[type]?["title"],"bu NPC").ToLower(new System.Globalization.CultureInfo("tr-TR")))+" yok; köyüne dön.");return;}
-			ClearGoals2();Game.npcGoal=nc;
+			ClearGoals();Game.npcGoal=nc;
 		}
 		internal void TravelToElder ()
 		{

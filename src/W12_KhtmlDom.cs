@@ -132,7 +132,7 @@ public static class HtmlParser {
 // Zusammengesetzte Selektoren mit Kombinatoren, :not() und Pseudoklassen.
 public class CssSelector {
     class Simple { public string tag, id; public List<string> Classes; public List<(string, string, string)> attrs; public List<string> states; public List<Simple> not; }
-    class Part { public Simple Simple2; public char comb; } // comb = Kombinator zum linken Nachbarn
+    class Part { public Simple simple; public char comb; } // comb = Kombinator zum linken Nachbarn
     static readonly Dictionary<string, CssSelector> cache = new Dictionary<string, CssSelector>();
     readonly List<List<Part>> alts = new List<List<Part>>();
     /// <summary>
@@ -153,7 +153,7 @@ public class CssSelector {
                 // comb records the combinator to the part on the left; the first part has none,
                 // and adjacent simple selectors separated only by whitespace get the descendant
                 // combinator.
-                parts.Add(new Part { Simple2 = sm, comb = parts.Count == 0 ? (char)0 : (comb == 0 ? ' ' : comb) });
+                parts.Add(new Part { simple = sm, comb = parts.Count == 0 ? (char)0 : (comb == 0 ? ' ' : comb) });
                 comb = (char)0;
             }
             if (parts.Count > 0) alts.Add(parts);
@@ -223,7 +223,7 @@ public class CssSelector {
     /// match fails further left.
     /// </summary>
     static bool MatchFrom(List<Part> parts, int k, INode e, bool ignoreStates) {
-        if (!MatchSimple(parts[k].Simple2, e, ignoreStates)) return false;
+        if (!MatchSimple(parts[k].simple, e, ignoreStates)) return false;
         if (k == 0) return true;
         var comb = parts[k].comb;
         if (comb == '>') { var p = e.ParentNode; return p != null && MatchFrom(parts, k - 1, p, ignoreStates); }
