@@ -39,7 +39,7 @@ public partial class GameHud
         b.pickingMode = PickingMode.Position;
         b.style.justifyContent = Justify.Center;
         WHover(b, skin, hover, 8);
-        var t = (VisualElement)WT(b, text, size, 500, col, "baloo");
+        VisualElement t = WT(b, text, size, 500, col, "baloo");
         t.style.unityTextAlign = TextAnchor.MiddleCenter;
         t.style.letterSpacing = 1;
         t.style.textShadow = new StyleTextShadow(new TextShadow
@@ -275,7 +275,7 @@ public partial class GameHud
             chk.style.marginRight = 7;
             // Strips a trailing parenthesised part such as a shortcut hint from the tooltip,
             // except ones starting with Esc.
-            var nmL = (VisualElement)WT(row, System.Text.RegularExpressions.Regex.Replace(tip, @" \((?!Esc)[^)]*\)$", ""), 12.744f, 600);
+            VisualElement nmL = WT(row, System.Text.RegularExpressions.Regex.Replace(tip, @" \((?!Esc)[^)]*\)$", ""), 12.744f, 600);
             nmL.style.whiteSpace = WhiteSpace.NoWrap;
             nmL.style.flexShrink = 0;
             if (!locked)

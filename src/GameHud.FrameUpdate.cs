@@ -36,7 +36,7 @@ public partial class GameHud : MonoBehaviour {
         var wrap = IgnorePicking(Div(null, rim)); wrap.style.flexGrow = 1; SetBorderRadius(wrap, 8); SetBorderStyle(wrap, 1, Color.black);
         var el = IgnorePicking(Div(null, wrap)); el.style.flexGrow = 1; SetBorderRadius(el, 7); el.style.overflow = Overflow.Hidden; el.style.backgroundColor = Hex("#140c06");
         if (ic != null && ic.StartsWith("sk:")) { var sp = new Image { image = SkIcon(ic.Substring(3)), scaleMode = ScaleMode.StretchToFill, pickingMode = PickingMode.Ignore }; Abs(sp, 0, 0, 34, 34); el.Add(sp); }
-        else if (ic != null) { var isp = (VisualElement)Img(ic, null, el); isp.pickingMode = PickingMode.Ignore; Abs(isp, 4, 4, 26, 26); }
+        else if (ic != null) { VisualElement isp = Img(ic, null, el); isp.pickingMode = PickingMode.Ignore; Abs(isp, 4, 4, 26, 26); }
         var pie = new BuffPie(); Abs(pie, 0, 0, 34, 34); el.Add(pie);
         // Darken the bottom strip so the countdown holds contrast over bright art.
         var shade = IgnorePicking(Div(null, el)); shade.style.position = Position.Absolute; shade.style.left = shade.style.right = shade.style.bottom = 0; shade.style.height = 20; shade.style.backgroundImage = new StyleBackground(bfGrad);

@@ -77,7 +77,7 @@ public partial class GameHud {
         }
 
         internal void SendLeave() {
-            this.Hud.Game.Send("pleave", System.Array.Empty<object>());
+            this.Hud.Game.Send("pleave");
         }
 
         internal void Whisper() {
@@ -272,15 +272,15 @@ public partial class GameHud {
         }
 
         internal void SendLock() {
-            this.Hud.Game.Send("tlock", System.Array.Empty<object>());
+            this.Hud.Game.Send("tlock");
         }
 
         internal void SendConfirm() {
-            this.Hud.Game.Send("tconfirm", System.Array.Empty<object>());
+            this.Hud.Game.Send("tconfirm");
         }
 
         internal void SendCancel() {
-            this.Hud.Game.Send("tcancel", System.Array.Empty<object>());
+            this.Hud.Game.Send("tcancel");
         }
     }
 

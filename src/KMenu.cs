@@ -279,7 +279,7 @@ public class KMenu : MonoBehaviour
     {
         var bg = UiKit.Div("m-modal", UiKit.Root);
         var box = UiKit.Panel(bg, "m-credits", "Kaynaklar", () => bg.RemoveFromHierarchy());
-        var note = (VisualElement)UiKit.Txt("Oyundaki tüm modeller, ikonlar ve kütüphaneler ücretsiz paketlerdir. Teşekkürler!", "note", box);
+        VisualElement note = UiKit.Txt("Oyundaki tüm modeller, ikonlar ve kütüphaneler ücretsiz paketlerdir. Teşekkürler!", "note", box);
         note.style.marginTop = 0; note.style.marginBottom = 10;
         var sc = new ScrollView(ScrollViewMode.Vertical);
         sc.AddToClassList("kscroll");
@@ -716,7 +716,7 @@ public class KMenu : MonoBehaviour
 
             // ---- 1) karakterler ----
             var cp = UiKit.Panel(s, "m-cl", "Karakterler");
-            if (chars.Count == 0) { var hint = (VisualElement)UiKit.Txt("Henüz karakterin yok.", "note", cp); hint.style.marginTop = 0; }
+            if (chars.Count == 0) { VisualElement hint = UiKit.Txt("Henüz karakterin yok.", "note", cp); hint.style.marginTop = 0; }
             foreach (JObject c in chars)
             {
                 int CharacterId = (int)c["id"], race = (int)c["race"];
