@@ -79,7 +79,7 @@ public partial class GameHud : MonoBehaviour {
 			m.CenterX = StartCenter.x - dp.x / Host.mapN * unitPix;
 			// Subtracting the delta makes the map follow the pointer: dragging right moves the
 			// centre left in world space.
-			m.CenterZ = StartCenter.y - dp.y / Host.mapN * unitPix;      // local +y is world -z
+			m.CenterZ = StartCenter.y - dp.y / Host.mapN * unitPix;      // local +y is world +z, as in MapPos
 			Host.DrawMap();
 		}
 		public void OnPointerUp(PointerUpEvent ev) {
