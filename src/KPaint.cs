@@ -116,14 +116,7 @@ public static class KPaint
 
         // Data is looked up again because ApplyFilter may have created it for a glow. Draw is
         // attached only when the data is created, so it is never added twice.
-        if (prev == null && !data.TryGetValue(e, out prev))
-        {
-            prev = new Data();
-            data[e] = prev;
-            e.generateVisualContent += Draw;
-            e.RegisterCallback<DetachFromPanelEvent>(OnDetach);
-            e.RegisterCallback<AttachToPanelEvent>(OnAttach);
-        }
+        if (prev == null && !data.TryGetValue(e, out prev)) prev = NewData(e);
         var d = prev;
         d.Signature = sig;
         d.painted = true;
@@ -182,6 +175,16 @@ public static class KPaint
     }
 
     static string Inline(DomElement e, string p) => e.inline != null && e.inline.TryGetValue(p, out var v) ? v : null;
+
+    // New paint data for e: Draw paints it, and it is dropped while e is off its panel.
+    static Data NewData(DomElement e)
+    {
+        var d = data[e] = new Data();
+        e.generateVisualContent += Draw;
+        e.RegisterCallback<DetachFromPanelEvent>(OnDetach);
+        e.RegisterCallback<AttachToPanelEvent>(OnAttach);
+        return d;
+    }
 
     static void OnDetach(DetachFromPanelEvent ev)
     {
@@ -244,7 +247,7 @@ public static class KPaint
         {
             // A glow alone can create the paint data and attach Draw, even though painted stays
             // false.
-            if (!data.TryGetValue(e, out var d0)) { d0 = new Data(); data[e] = d0; e.generateVisualContent += Draw; e.RegisterCallback<DetachFromPanelEvent>(OnDetach); e.RegisterCallback<AttachToPanelEvent>(OnAttach); }
+            if (!data.TryGetValue(e, out var d0)) d0 = NewData(e);
             d0.glow = glow; d0.glowR = gr; e.MarkDirtyRepaint();
         }
         else if (data.TryGetValue(e, out var d1)) d1.glow = null;
