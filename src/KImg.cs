@@ -68,6 +68,10 @@ public static class KImg
 
     public static bool IsSvg(string url) => url != null && (url.EndsWith(".svg") || url.StartsWith("data:image/svg"));
 
+    // A tex: entry that is a RenderTexture, which LoadTexture leaves out.
+    static RenderTexture RenderTex(string url) =>
+        url != null && url.StartsWith("tex:") && dynamicTextures.TryGetValue(url, out Texture t) ? t as RenderTexture : null;
+
     public static Texture2D LoadTexture(string url)
     {
         if (string.IsNullOrEmpty(url)) return null;
@@ -158,7 +162,7 @@ public static class KImg
         if (string.IsNullOrEmpty(src)) return;
         var t = LoadTexture(src);
         if (t != null) e.style.backgroundImage = Background.FromTexture2D(t);
-        else if (src.StartsWith("tex:") && dynamicTextures.TryGetValue(src, out Texture dz) && dz is RenderTexture drt)
+        else if (RenderTex(src) is { } drt)
             e.style.backgroundImage = Background.FromRenderTexture(drt);
         else
         {
@@ -176,8 +180,7 @@ public static class KImg
     {
         var t = LoadTexture(url);
         if (t != null) { e.style.backgroundImage = Background.FromTexture2D(t); return; }
-        if (url != null && url.StartsWith("tex:") && dynamicTextures.TryGetValue(url, out Texture dz) && dz is RenderTexture drt)
-        { e.style.backgroundImage = Background.FromRenderTexture(drt); return; }
+        if (RenderTex(url) is { } drt) { e.style.backgroundImage = Background.FromRenderTexture(drt); return; }
         var v = Vector(url);
         if (v != null) e.style.backgroundImage = Background.FromVectorImage(v);
     }
