@@ -239,7 +239,7 @@ void Craft(VisualElement b, string prof) {
     UiKit.Txt("Hangi sınıf için:", "n-row-s c-cl", tr2, "nunito", 700);
     foreach (var k in ((JObject)StaticData["CLASSES"]).Properties()) { var kk = k.Name; UiKit.Opt(tr2, KData.Str(k.Value["name"]), kk == craftCls, () => { craftCls = kk; RenderNpc(); }, "c-cls"); }
   }
-  foreach (var r in rcs.Where(r => KData.Str(r["prof"], "craft") == prof && (tab == "Arıtma" ? KData.Bool(r["tool"]) : tab == "Silah" ? KData.Str(r["slot"]) == "weapon" : tab == "Zırh" ? KData.Str(r["slot"]) == "armor" : tab == "Kask" ? KData.Str(r["slot"]) == "helm" : tab == "Kalkan" ? KData.Str(r["slot"]) == "shield" : tab == "Alet" ? KData.Bool(r["qtool"]) : KData.Str(r["slot"]).Length == 0 && !KData.Bool(r["acc"]))).OrderBy(r => KData.Num(r["lvl"]))) {
+  foreach (var r in rcs.Where(r => KData.Str(r["prof"], "craft") == prof && (tab == "Takı" ? KData.Bool(r["acc"]) : tab == "Silah" ? KData.Str(r["slot"]) == "weapon" : tab == "Zırh" ? KData.Str(r["slot"]) == "armor" : tab == "Kask" ? KData.Str(r["slot"]) == "helm" : tab == "Kalkan" ? KData.Str(r["slot"]) == "shield" : tab == "Alet" ? KData.Bool(r["tool"]) || KData.Bool(r["qtool"]) : KData.Str(r["slot"]).Length == 0 && !KData.Bool(r["acc"]) && !KData.Bool(r["tool"]) && !KData.Bool(r["qtool"]))).OrderBy(r => KData.Num(r["lvl"]))) {
     // Slotted gear uses the class picked in the class row; everything else uses the player's own
     // class.
     cr.AddCraftRow(r, RecipeOut(r, KData.Str(r["slot"]).Length > 0 ? craftCls : Game.ClassId));

@@ -159,8 +159,19 @@ public class HudTestsB : WorldTest
     {
         Me(new JObject { ["akce"] = 1000 });
         Inv(It("wood_oak", 3));
+        var recipes = (JArray)KData.Shared["RECIPES"];
+        recipes.Add(new JObject { ["id"] = "r_pelt", ["out"] = "wolf_pelt" });
+        recipes.Add(new JObject { ["id"] = "r_ring", ["out"] = "scroll_low", ["acc"] = true });
+        recipes.Add(new JObject { ["id"] = "r_tool", ["out"] = "mp_pot_1", ["tool"] = true });
         Npc("crafter");
         var npc = Win("npc");
+        var outs = new[] { "Kurt Postu", "Düşük Yükseltme Parşömeni", "Küçük Mana İksiri" };
+        foreach (var (tab, made) in new[] { ("Arıtma", outs[0]), ("Takı", outs[1]), ("Alet", outs[2]) })
+        {
+            Click(Win("npc"), tab);                           // refining, jewellery and tools each under their own tab
+            var texts = string.Join("\n", Texts(Win("npc")));
+            Assert.Equal(new[] { made }, outs.Where(texts.Contains));
+        }
         Click(npc, "Silah");
         Assert.Contains("Kısa Kılıç", Host.Screen());
         Assert.Contains("3/5", Host.Screen());
