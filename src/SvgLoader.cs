@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
@@ -114,7 +115,8 @@ public static class SvgLoader
         public string lastKey;
         public Dictionary<string, Color> animProps; // live animation override
     }
-    static readonly Dictionary<DomElement, Host> hosts = new Dictionary<DomElement, Host>();
+    // weak keys: a host goes with its element once nothing else holds it
+    static readonly ConditionalWeakTable<DomElement, Host> hosts = new ConditionalWeakTable<DomElement, Host>();
     static readonly Dictionary<string, VectorImage> cache = new Dictionary<string, VectorImage>();
     // --o transitions run on unscaled wall time
     const float TWEEN_DUR = 0.42f;
@@ -124,7 +126,8 @@ public static class SvgLoader
     public static void SetMarkup(DomElement e, string markup)
     {
         var h = new Host { markup = markup, tree = Parse(markup), animStart = Time.unscaledTime };
-        hosts[e] = h;
+        h.tree.host = e;
+        hosts.AddOrUpdate(e, h);
         var wv = h.tree.GetAttribute("width"); var hv = h.tree.GetAttribute("height");
         if (wv != null) e.style.width = KStyle.Num(wv);
         if (hv != null) e.style.height = KStyle.Num(hv);
@@ -138,9 +141,9 @@ public static class SvgLoader
         if (e.panel != null) Render(e);
     }
 
-    public static void Resolve(DomElement e) { if (hosts.ContainsKey(e)) Render(e); }
+    public static void Resolve(DomElement e) { if (hosts.TryGetValue(e, out _)) Render(e); }
 
-    public static void VarsChanged(DomElement e) { if (hosts.ContainsKey(e)) Render(e); }
+    public static void VarsChanged(DomElement e) { if (hosts.TryGetValue(e, out _)) Render(e); }
 
     public static void AnimProp(DomElement e, string prop, Color c)
     {
@@ -161,7 +164,7 @@ public static class SvgLoader
 
     static void Render(DomElement e)
     {
-        var h = hosts[e];
+        hosts.TryGetValue(e, out var h);
         float now = Time.unscaledTime;
 
         // resolve the transition for --o: if its source value changed, retarget

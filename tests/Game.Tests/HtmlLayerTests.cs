@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;
@@ -196,6 +197,20 @@ public class HtmlLayerTests : HostTest
         var v = KDom.ById("v");
         Assert.NotNull(v.style.backgroundImage.value.vectorImage);
         Assert.Equal((10f, 8f), (v.style.width.value.value, v.style.height.value.value));
+
+        // A style rule reaches an inner shape through a class of the svg's ancestor.
+        KStyle.SvgRules = new JArray(new JObject { ["sel"] = ".on rect", ["decls"] = new JObject { ["fill"] = "blue" } });
+        var plain = s.style.backgroundImage.value.vectorImage;
+        KDom.AddClass(s.parent, "on");
+        EngineHost.Frames(2);
+        Assert.NotSame(plain, s.style.backgroundImage.value.vectorImage);
+
+        // A removed svg is let go once nothing else holds it.
+        WeakReference Removed() { var b = Box("<svg width='4' height='4'><rect width='2' height='2'/></svg>"); KDom.Remove(b); return new WeakReference(KDom.QuerySelector(b, "svg")); }
+        var gone = Removed();
+        EngineHost.Frames(2);
+        GC.Collect(); GC.WaitForPendingFinalizers(); GC.Collect();
+        Assert.False(gone.IsAlive);
     }
 
     [Fact]
